@@ -1,0 +1,8 @@
+namespace qualetro.data
+{
+    public class MailbagRecipient
+    {
+        public string? EmailAddress { get; set; }
+        public Mailbag? Mailbag { get; set; }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace qualetro.services
+{
+    public static class ImapSequenceOptimizer
+    {
+        /// <summary>
+        /// Parses an IMAP-style set of numbers and ranges and rewrites it as sorted, merged ranges.
+        /// For example, "7,3,1:2" gives "1:3,7". Input that cannot be parsed yields an empty
+        /// string.
+        /// </summary>
+        public static string Optimize(string sequence, int minRangeLength = 2)
+        {
+            if (string.IsNullOrWhiteSpace(sequence))
+            {
+                return string.Empty;
+            }
+
+            HashSet<long> values = [];
+
+            foreach (string token in sequence.Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string value = token.Trim();
+
+                if (string.IsNullOrEmpty(value))
+                {
+                    continue;
+                }
+
+                // Tokens that fail to parse, such as "*" or "1:2:3", are dropped without an error.
+                if (value.Contains(':'))
+                {
+                    string[] parts = value.Split(':');
+
+                    if (parts.Length == 2 &&
+                        long.TryParse(parts[0].Trim(), out long a) &&
+                        long.TryParse(parts[1].Trim(), out long b))
+                    {
+                        // A reversed range such as "9:5" is treated the same as "5:9".
+                        long low = Math.Min(a, b);
+                        long high = Math.Max(a, b);
+
+                        // Every number in the range is added one by one, so the work grows with
+                        // the width of the range.
+                        for (long i = low; i <= high; i++)
+                        {
+                            values.Add(i);
+                        }
+                    }
+                }
+                else if (long.TryParse(value, out long single))
+                {
+                    values.Add(single);
+                }
+            }
+
+            if (values.Count == 0)
+            {
+                return string.Empty;
+            }
+
+            // The HashSet has already removed duplicates and has no order. Grouping runs of
+            // consecutive numbers needs ascending order.
+            var sorted = values.OrderBy(n => n).ToList();
+
+            List<string> parts2 = new();
+
+            long start = sorted[0];
+            long prev = sorted[0];
+
+            for (int i = 1; i < sorted.Count; i++)
+            {
+                long current = sorted[i];
+
+                if (current == prev + 1)
+                {
+                    prev = current;
+                    continue;
+                }
+
+                AddGroup(parts2, start, prev, minRangeLength);
+
+                start = current;
+                prev = current;
+            }
+
+            // Closes the last run, which the loop never flushes itself.
+            AddGroup(parts2, start, prev, minRangeLength);
+
+            return string.Join(",", parts2);
+        }
+
+        /// <summary>
+        /// Writes one run as "start:end" when it has at least minRangeLength numbers. Shorter runs
+        /// are written as separate numbers. With minRangeLength 3, the run 4,5 gives "4,5".
+        /// </summary>
+        private static void AddGroup(List<string> parts, long start, long prev, int minRangeLength)
+        {
+            long length = prev - start + 1;
+
+            if (length >= minRangeLength)
+            {
+                parts.Add($"{start}:{prev}");
+            }
+            else if (length == 2)
+            {
+                parts.Add(start.ToString());
+                parts.Add(prev.ToString());
+            }
+            else
+            {
+                for (long n = start; n <= prev; n++)
+                {
+                    parts.Add(n.ToString());
+                }
+            }
+        }
+    }
+
+}
