@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace qualetro.aifilters;
 
-public class OpenAIProcessor : IAIFilterProcessor
+public class OpenAIProcessor : qualetro.openai.IOpenAIProcessor
 {
     ILogger<OpenAIProcessor> logger;
     OpenAISettings oaSettings;
@@ -97,9 +97,6 @@ public class OpenAIProcessor : IAIFilterProcessor
 
             if (!response.IsSuccessStatusCode) 
             {
-                // The error is counted here and again in the catch that receives this exception,
-                // so one failure increments it twice.
-                await spamStatsItem.IncrementErrorAsync();
                 throw new Exception($"Request failed with status code {response.StatusCode}");
             }  
 

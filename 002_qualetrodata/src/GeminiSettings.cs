@@ -19,7 +19,7 @@ public class GeminiSettings : IAIFilterSettings
     public bool Enable { get; set; } = false;
 
     /// <summary>Determines the action to take if the content is considered spam.</summary>
-    public qualetro.utils.SpamAction SpamAction { get; set; }
+    public SpamAction SpamAction { get; set; }
 
     public string Model { get; set; } = "gemini-2.5-flash";
     public string ApiKey { get; set; } = string.Empty;
@@ -55,7 +55,7 @@ public class GeminiSettings : IAIFilterSettings
                 if (await reader.ReadAsync())
                 {
                     this.Enable = reader.GetBoolean(reader.GetOrdinal("Enable"));
-                    this.SpamAction = (qualetro.utils.SpamAction)reader.GetInt32(reader.GetOrdinal("SpamAction"));
+                    this.SpamAction = (SpamAction)reader.GetInt32(reader.GetOrdinal("SpamAction"));
                     // ApiKey and Model are trimmed on load but written back unchanged.
                     this.ApiKey = reader.GetString(reader.GetOrdinal("ApiKey")).Trim();
                     this.Model = reader.GetString(reader.GetOrdinal("Model")).Trim();

@@ -62,13 +62,6 @@ namespace qualetro.data
 		Account FindCatchAllAccount(string domainName);
 
 		/// <summary>
-		/// Search for a domain group by id.
-		/// </summary>
-		/// <param name="id">The id to search for.</param>
-		/// <returns>The index of the found domain group else -1 if not found.</returns>
-		int FindDomainGroupIndexByDomainGroupId(string id);
-
-		/// <summary>
 		/// Find DKIM info for a specific domain.
 		/// </summary>
 		/// <param name="domainName">The domain for which to return dkim information.</param>

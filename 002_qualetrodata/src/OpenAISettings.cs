@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace qualetro.data
 {
-    public class OpenAISettings : IAIFilterSettings
+    public class OpenAISettings : IAIFilterSettings, IOpenAISettings
     {
         private readonly ILogger<OpenAISettings> logger;
         private readonly string connString;

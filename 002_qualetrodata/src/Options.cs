@@ -29,6 +29,12 @@ public class Options : IOptions
     public int DeliveryQueuePageSize { get; set; }
     public int AutoLockoutPageSize { get; set; }
 
+    public Options(ILogger<Options> logger, IConfiguration config)
+    {
+        this.logger = logger;
+        this.connString = config.GetConnectionString("DbConn") ?? "Data Source=data/qualetro.dat";
+        LoadFromDatabaseAsync().Wait();
+    }
 
     /// <summary>
     /// Only the first row returned is read. A NULL or unconvertible column throws partway through.
@@ -50,7 +56,7 @@ public class Options : IOptions
             {
                 LocalHost = reader["LocalHost"].ToString().Trim();
                 // this is a comma delimited string, in array
-                DnsServers = reader["DnsServers"].ToString().Split(',').ToList();
+                DnsServers = reader["DnsServers"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
                 ServerName = reader["ServerName"].ToString().Trim();
                 Timeout = Convert.ToInt32(reader["Timeout"]);
                 ImapIdleTimeout = Convert.ToInt32(reader["ImapIdleTimeout"]);

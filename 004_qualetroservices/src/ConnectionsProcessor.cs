@@ -65,7 +65,7 @@ namespace qualetro.services
                         token.ThrowIfCancellationRequested();
 
                         // get an instance of IProtocolProcessor
-                        var protocolProcessor = m_protocolProcessorFactory.CreateProcessor(protocolType, isSecondary, socket, token);
+                        var protocolProcessor = m_protocolProcessorFactory.CreateProcessor(protocolType, isSecondary, binding.Secure, socket, token);
                         if (!protocolProcessor.SslError)
                         {
                             protocolProcessor.Id = threadId;

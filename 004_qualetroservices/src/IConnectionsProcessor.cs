@@ -10,6 +10,6 @@ namespace qualetro.services
 
         Task ProcessConnectionsAsync(CancellationToken? token,
                                         ServerProtocols protocolType,
-                                        qualetro.data.Binding binding);
+                                        Binding binding);
     }
 }

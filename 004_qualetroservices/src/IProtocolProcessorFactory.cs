@@ -7,6 +7,6 @@ namespace qualetro.services
         /// <summary>
         /// socket may be null, in which case the processor has no connection yet.
         /// </summary>
-        IProtocolProcessor CreateProcessor (ServerProtocols protocol, bool isSecondary, Socket? socket, CancellationToken cancellationToken);
+        IProtocolProcessor CreateProcessor (ServerProtocols protocol, bool isSecondary, bool isSecure, Socket? socket, CancellationToken cancellationToken);
     }
 }

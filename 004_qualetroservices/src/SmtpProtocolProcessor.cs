@@ -876,7 +876,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                                 SendLine("550 SpamAssassin reported spam. Rejecting.");
                                 break;
                             }
-                            else if (saSettings.SpamAction == SpamAction.DeliverToSpamFolder)
+                            else if (saSettings.SpamAction == SpamAction.Quarantine)
                             {
                                 deliverIntoSpam = true;                               
                             }
@@ -892,7 +892,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                                 SendLine("550 OpenAI reported spam. Rejecting.");
                                 break;
                             }
-                            else if (openAISettings.SpamAction == SpamAction.DeliverToSpamFolder)
+                            else if (openAISettings.SpamAction == SpamAction.Quarantine)
                             {
                                 deliverIntoSpam = true;                               
                             }

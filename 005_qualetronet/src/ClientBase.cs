@@ -633,7 +633,9 @@ namespace qualetro.net
         private async Task<(TcpClient, IPAddress)> GetClientAndHostAddressAsync()
         {
             TcpClient client;
-            var iPAddresses = await Dns.GetHostAddressesAsync(Host);
+            // The trailing dot of a DNS answer (MX "mail.example.org.") is dropped, as for SNI: the
+            // system resolver does not find "localhost." in /etc/hosts.
+            var iPAddresses = await Dns.GetHostAddressesAsync(Host.Trim().TrimEnd('.'));
             if (iPAddresses.Length == 0)
                 throw new Exception("No addresses found for the host.");
 

@@ -7,27 +7,6 @@ using System.Threading.Tasks;
 
 namespace qualetro.net
 {
-    public interface IAddressFilters
-    {
-        bool IsTrusted(string address);
-        bool IsBanned(string address);
-        bool IsTrusted(IPAddress address);
-        bool IsBanned(IPAddress address);
-        /// <summary>
-        /// The trusted flag picks which list the address joins: true for trusted, false for banned.
-        /// </summary>
-        Task AddEntryAsync(string address, bool trusted);
-        Task AddEntryAsync(IPAddress address, bool trusted);
-        Task RemoveEntryAsync(string address);
-        Task RemoveEntryAsync(IPAddress address);
-        /// <summary>
-        /// Removes by stored record number rather than by address, so callers listing entries can
-        /// delete one they got from GetEntriesAsync.
-        /// </summary>
-        Task DeleteEntryAsync(int recNo);
-        Task<List<AddressFilter>> GetEntriesAsync(bool trusted);
-    }
-
     public interface IDnsResolver
     {
         public IPHostEntry GetHostEntry(string name);

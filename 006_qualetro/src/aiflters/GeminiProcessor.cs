@@ -34,7 +34,7 @@ public class GeminiProcessor : qualetro.aifilters.IAIFilterProcessor
         }
     }
 
-    public async Task<bool> IsSpam(string emailContent)
+    public async Task<bool> IsSpam(string emailContent, bool useTunnel = false)
     {
         // A disabled filter returns before the key check, so a missing key is tolerated while the
         // filter is off.

@@ -122,6 +122,7 @@ namespace qualetro
 
             // --------------
 
+            builder.Services.AddSingleton(_ => { var conn = new Microsoft.Data.Sqlite.SqliteConnection(builder.Configuration.GetConnectionString("DbConn") ?? "Data Source=data/qualetro.dat"); conn.Open(); return conn; });
             builder.Services.AddSingleton<IServices, Services>();
             builder.Services.AddSingleton<IBindings, Bindings>();
             builder.Services.AddSingleton<IDeliveryService, DeliveryService>();
@@ -160,9 +161,13 @@ namespace qualetro
             builder.Services.AddSingleton<OpenAISettings>();
             builder.Services.AddSingleton<GeminiSettings>();
             builder.Services.AddSingleton<OpenAIProcessor>();
+            builder.Services.AddSingleton<IOpenAISettings>(sp => sp.GetRequiredService<OpenAISettings>());
+            builder.Services.AddSingleton<qualetro.openai.IOpenAIProcessor>(sp => sp.GetRequiredService<OpenAIProcessor>());
             builder.Services.AddSingleton<IpV4GeminiProcessor>();
 
             builder.Services.AddSingleton<IAuthentication, Authentication>();
+            builder.Services.AddSingleton<ILoginOptions, LoginOptions>();
+            builder.Services.AddSingleton<ITFAOptions, TFAOptions>();
             builder.Services.AddSingleton<IOptions, Options>();
 
             builder.Services.AddSingleton<IAbuseIPDbSettings, AbuseIPDbSettings>();

@@ -8,6 +8,11 @@ public interface IAuthentication
     /// Returns the matching account, or null when the sign-in fails.
     /// </summary>
     Account? IsUserAuthenticated(UserLogin userLogin);
+
+    /// <summary>
+    /// True when the name and password are the admin's of the login options.
+    /// </summary>
+    bool IsAdminAuthenticated(UserLogin userLogin);
 }
 
 public interface IWebMailHandler

@@ -24,17 +24,17 @@ public class ServicesModel : PageModel
         _apiInterface = qualetroApiInterface ;
         _logger = logger;
         _certificate = certificate;
-        ServicesList = new List<ServiceDto>();
-        BindingsList = new List<List<BindingDto>>();
+        ServicesList = new List<Service>();
+        BindingsList = new List<List<Binding>>();
         LocalIPAddresses = new List<string>();
         DeliveryIPAddresses = new List<string>();
         Delivery = new DeliveryServiceDto();
     }
 
     [BindProperty]
-    public List<ServiceDto> ServicesList { get; set; }
+    public List<Service> ServicesList { get; set; }
     [BindProperty]
-    public List<List<BindingDto>> BindingsList { get; set; }
+    public List<List<Binding>> BindingsList { get; set; }
     public List<string> LocalIPAddresses { get; set; }
     public List<string> DeliveryIPAddresses { get; set; }
     [BindProperty]
@@ -101,7 +101,7 @@ public class ServicesModel : PageModel
         try
         {
             _logger.LogInformation("Adding a binding for {ServiceType}", serviceType);
-            var s = new BindingDto
+            var s = new Binding
             {
                 ServiceType = serviceType.ToLower(),
                 IPAddress = ipAddress,
@@ -141,7 +141,7 @@ public class ServicesModel : PageModel
         try
         {
             _logger.LogInformation("Updating a binding {RecNo}", recNo);
-            var s = new BindingDto
+            var s = new Binding
             {
                 RecNo = recNo,
                 ServiceType = serviceType.ToLower(),

@@ -1,0 +1,10 @@
+namespace qualetro.net
+{
+    /// <summary>
+    /// Authentication type used when logging in to server
+    /// </summary>
+    public enum AuthType
+    {
+        Plain
+    }
+}
