@@ -44,7 +44,9 @@ namespace qualetro
             // below.
             SQLitePCL.Batteries.Init();
 
-            var builder = WebApplication.CreateBuilder(args);
+            // Settings and web files come from the program's own folder, as Serilog's do above;
+            // relative data and log paths stay relative to the folder it is started from.
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 
             // Check for TLS certificate in Environment Variables (Docker override)
             var envCertPath = Environment.GetEnvironmentVariable("CERT_PATH");
