@@ -47,6 +47,7 @@ namespace qualetro
             // Settings and web files come from the program's own folder, as Serilog's do above;
             // relative data and log paths stay relative to the folder it is started from.
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+            builder.WebHost.UseStaticWebAssets();
 
             // Check for TLS certificate in Environment Variables (Docker override)
             var envCertPath = Environment.GetEnvironmentVariable("CERT_PATH");
