@@ -39,7 +39,7 @@ public sealed class ProgramHost : IDisposable
             db.InsertDefaultsAsync().Wait();
         }
         finally { Directory.SetCurrentDirectory(cwd); }
-        Sql($"UPDATE Bindings SET IPAddress='127.0.0.1', Port=CASE ServiceType WHEN 'smtp' THEN {Smtp} WHEN 'pop3' THEN {Pop} ELSE {Imap} END; UPDATE Options SET DnsServers='127.0.0.1'");
+        Sql($"UPDATE Bindings SET IPAddress='127.0.0.1', Port=CASE ServiceType WHEN 'smtp' THEN {Smtp} WHEN 'pop3' THEN {Pop} ELSE {Imap} END; UPDATE Options SET DnsServers='{TestDns.Address}'");
         if (setup != null)
         {
             using var conn = new SqliteConnection(ConnString);

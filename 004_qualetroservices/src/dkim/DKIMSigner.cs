@@ -29,9 +29,7 @@ namespace qualetro.dkim
             };
 
             var message = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(msgData)));
-            var format = FormatOptions.Default.Clone();
-            format.NewLineFormat = NewLineFormat.Dos;
-            signer.Sign(format, message, SignedHeaders);
+            signer.Sign(message, SignedHeaders);
 
             // Only the new header is put in front (MimeKit folds it with bare LFs); the message text stays as it was signed.
             var signature = message.Headers.First(h => h.Id == HeaderId.DkimSignature);
