@@ -42,9 +42,8 @@ namespace qualetro.services
             // query is lazy, so it reads the list when enumerated, not when called.
             return (IEnumerable<ImapProtocolProcessor>)this.Where(item =>
             {
-                // item.Account is dereferenced for every IMAP item before the type check. A null
-                // Account throws here.
-                if (item.ProtocolType == ServerProtocols.Imap && item.Account.Id == account.Id)
+                // A session that has not logged in yet has no Account and never matches.
+                if (item.ProtocolType == ServerProtocols.Imap && item.Account?.Id == account.Id)
                 {
                     if (item is ImapProtocolProcessor imapProcessor)
                     {
@@ -64,7 +63,7 @@ namespace qualetro.services
                 // The conditions are tested in order, so the folder is read only for IMAP
                 // processors of the same account. Folder names match ignoring case.
                 if (o.ProtocolType == ServerProtocols.Imap 
-                    && o.Account.Id == account.Id 
+                    && o.Account?.Id == account.Id 
                     && o is ImapProtocolProcessor imapProcessor
                     && imapProcessor.CurrentFolder != null
                     && imapProcessor.CurrentFolder.Equals(currentFolder, StringComparison.OrdinalIgnoreCase))

@@ -63,17 +63,20 @@ namespace qualetro.services
                     if (socket != null)
                     {
                         token.ThrowIfCancellationRequested();
+                        var id = threadId++;
 
-                        // get an instance of IProtocolProcessor
-                        var protocolProcessor = m_protocolProcessorFactory.CreateProcessor(protocolType, isSecondary, binding.Secure, socket, token);
-                        if (!protocolProcessor.SslError)
+                        // Using 'await' will hold up connection acceptance, and so would the TLS handshake
+                        // that the factory does for a Secure binding
+                        _ = Task.Run(() =>
                         {
-                            protocolProcessor.Id = threadId;
-
-                            _ = Task.Run(protocolProcessor.RunService, token);      // Using 'await' will hold up connection acceptance
-
-                            threadId++;
-                        }
+                            // get an instance of IProtocolProcessor
+                            var protocolProcessor = m_protocolProcessorFactory.CreateProcessor(protocolType, isSecondary, binding.Secure, socket, token);
+                            if (!protocolProcessor.SslError)
+                            {
+                                protocolProcessor.Id = id;
+                                protocolProcessor.RunService();
+                            }
+                        }, token);
                     }
                 }
 

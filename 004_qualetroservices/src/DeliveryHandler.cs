@@ -10,6 +10,7 @@ using DnsClient.Protocol;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.SignalR;
 
 namespace qualetro.services
 {
@@ -29,6 +30,7 @@ namespace qualetro.services
         private readonly IDeliveryService m_deliveryService;
         private readonly ISmartServer smartServer;
         private readonly IDeliveryStats deliveryStats;
+        private readonly IHubContext<MessageHub> hubContext;
         private readonly int nextAttempt;
         private readonly int maxDeliveryAttempts;
         private readonly int maxMailbagDeliveryAttempts;
@@ -52,9 +54,10 @@ namespace qualetro.services
         /// <param name="smartServer">SMTP smart server</param>
         /// <param name="deliveryStats">Delivery stats</param>
         /// <param name="conn">SQLite connection</param>
+        /// <param name="hubContext">SignalR hub, tells the delivery queue page when an item starts and ends</param>
         public DeliveryHandler(ILogger<IDeliveryHandler> logger, IConfiguration config, IServiceProvider serviceProvider, IDeliveryConnections deliveryConnections,
             IDnsResolver dnsProcessor, ICertificate certificate, IBouncer bouncer, IHelpers helpers, IDeliveryService deliveryService, ISmartServer smartServer,
-            IDeliveryStats deliveryStats, SqliteConnection conn)
+            IDeliveryStats deliveryStats, SqliteConnection conn, IHubContext<MessageHub> hubContext)
         {
             this.logger = logger;
             this.config = config;
@@ -68,6 +71,7 @@ namespace qualetro.services
             this.smartServer = smartServer;
             this.deliveryStats = deliveryStats;
             this.conn = conn;
+            this.hubContext = hubContext;
 
             nextAttempt = m_deliveryService.NextAttempt;
             maxDeliveryAttempts = m_deliveryService.MaxDeliveryAttempts;
@@ -200,7 +204,18 @@ namespace qualetro.services
         private async Task<DeliveryStatus> DeliverMailAsync(IDeliveryItem item)
         {
             lastError = string.Empty;
-            var destServers = await GetDestServersAsync(item.TargetDomain);
+            List<string> destServers;
+            try
+            {
+                destServers = await GetDestServersAsync(item.TargetDomain);
+            }
+            catch (Exception e)
+            {
+                // No answer from DNS is a temporary error too
+                lastError = e.GetExtendedExceptionMessage();
+                logger.LogError("Temporary error: {message}", lastError);
+                return DeliveryStatus.TempError;
+            }
 
             var data = File.ReadAllText(Path.Combine(outbox, item.FileName));
             foreach (var destServer in destServers)
@@ -368,6 +383,7 @@ namespace qualetro.services
                 var deliveryStatus = DeliveryStatus.None;
 
                 await InitializeDelivery(item);
+                await hubContext.Clients.All.SendAsync("DeliveryItemStarted", new { recNo = item.RecNo, status = deliveryStatus.ToString() });
 
                 if (item.IsMailbagDelivery)
                 {
@@ -389,6 +405,7 @@ namespace qualetro.services
                 }
 
                 await FinalizeDelivery(item, deliveryStatus);
+                await hubContext.Clients.All.SendAsync("DeliveryItemCompleted", new { recNo = item.RecNo, status = deliveryStatus.ToString() });
             }
             finally
             {

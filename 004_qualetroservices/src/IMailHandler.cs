@@ -65,6 +65,13 @@ namespace qualetro.services
 
         Task DeleteDeliveryItemAsync (int recNo);
 
+        /// <summary>
+        /// The full path of the queued message file.
+        /// </summary>
+        Task<string> GetDeliveryItemFileName (int recNo);
+
+        Task UpdateNextAttemptTimeAsync (int recNo, DateTime nextAttemptTime);
+
         void WipeOutbox ();
         #endregion
 

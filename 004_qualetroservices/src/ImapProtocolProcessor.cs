@@ -518,7 +518,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
         {
             string mailboxName = imapCommand.Arguments;
             string mailboxFolders = helpers.GenerateFolderName(Account!, SanitizeFolderName(mailboxName), false);
-            string infoFile = Path.Combine(helpers.GetMailboxRoot(Account!), mailboxFolders, "folderinfo.json");
+            string infoFile = Path.Combine(mailboxFolders, "folderinfo.json");
 
             FolderInfo info = FolderInfo.Load(infoFile);
             info.Subscribed = false;
@@ -1289,7 +1289,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
         }
 
-        string tmp = imapUtils.MakeEnvelope(msg, internalDate, "UTF8");
+        string tmp = imapUtils.MakeEnvelope(msg, internalDate, "UTF-8");
         return $"ENVELOPE ({tmp.Trim()}) ";
     }
 
@@ -1658,7 +1658,9 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
             string data = literal;
             int uidValidity = mailHandler.GetUidlValidity(Account!, mailboxName);
-            mailHandler.DeliverMailToMailboxAsync(Account!, mailboxName, data, "").Wait();
+            int uid = mailHandler.DeliverMailToMailboxAsync(Account!, mailboxName, data, "").Result;
+            if (messageFlags.Count > 0)
+                mailHandler.SetTheFlags(Account!, mailboxName, messageFlags.ToArray(), $"Uid={uid}", true);
             SendLineTag(imapCommand.Tag, "OK APPEND completed");
 
             SendStatusChange($"* {mailHandler.GetCountOfMessages(Account!, mailboxName)} EXISTS");
@@ -1963,7 +1965,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
         int limit = services.Imap.Limit;
         if (limit > 0)
         {
-            if (connectionList.GetCount(ProtocolType) >= limit)
+            if (connectionList.GetCount(ProtocolType) > limit)
             {
                 SendLine("BAD Server busy, please try later");
                 logger.LogWarning("IMAP server is busy: allowed {Allowed}, current {Current}", limit, connectionList.GetCount(ProtocolType));

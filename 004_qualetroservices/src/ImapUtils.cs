@@ -1489,7 +1489,7 @@ namespace qualetro.services
                         string dtEnd = dt.AddDays(1).ToString(fmt);
                         if (notFlag)
                         {
-                            langSb.Append($"(Received NOT BETWEEN ('{dtStart}' AND '{dtEnd}')) AND ");
+                            langSb.Append($"(Received NOT BETWEEN '{dtStart}' AND '{dtEnd}') AND ");
                             notFlag = false;
                         }
                         else

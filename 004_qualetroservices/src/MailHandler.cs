@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using qualetro.data;
+using qualetro.mime;
 using qualetro.utils;
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
@@ -236,13 +237,15 @@ namespace qualetro.services
             }
         }
 
-        private async Task<int> PutToMessagesTableAsync(Account account, string folderName, string mailData, string uidl)
+        private async Task<int> PutToMessagesTableAsync(Account account, string folderName, string mailData, string uidl, string mailFrom = "")
         {
             RetrieveHeadersAndSubject(mailData, out string subject, out string headers);
+            var parsedHeaders = MimeMessage.LoadHeaders(headers);
+            var from = parsedHeaders.Headers.GetFieldValue("From");
 
             await using var cmd = _sqliteConnection.CreateCommand();
             var uid = GetUidNext(account, folderName);
-            cmd.CommandText = "INSERT INTO messages (GroupId,UserId,FolderName,UIDL,Uid,Received,Size,Seen,Answered,Flagged,Deleted,Draft,Recent,Headers,Subject,FromAddress) VALUES (@GroupId,@UserId,@FolderName,@UIDL,@Uid,@Received,@Size,false,false,false,false,false,true,@Headers,@Subject,'')";
+            cmd.CommandText = "INSERT INTO messages (GroupId,UserId,FolderName,UIDL,Uid,Received,Size,Seen,Answered,Flagged,Deleted,Draft,Recent,Headers,Subject,FromAddress,FromAddr,SXSubject,SXFromAddr) VALUES (@GroupId,@UserId,@FolderName,@UIDL,@Uid,@Received,@Size,false,false,false,false,false,true,@Headers,@Subject,@FromAddress,@FromAddr,@SXSubject,@SXFromAddr)";
             cmd.Parameters.AddWithValue("@GroupId", string.IsNullOrEmpty(account.ParentGroupId) ? "_default" : account.ParentGroupId);
             cmd.Parameters.AddWithValue("@UserId", account.Id);
             cmd.Parameters.AddWithValue("@FolderName", folderName);
@@ -252,6 +255,10 @@ namespace qualetro.services
             cmd.Parameters.AddWithValue("@Size", mailData.Length);
             cmd.Parameters.AddWithValue("@Headers", headers);
             cmd.Parameters.AddWithValue("@Subject", subject);
+            cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
+            cmd.Parameters.AddWithValue("@FromAddr", from);
+            cmd.Parameters.AddWithValue("@SXSubject", StringUtils.GetSoundexForSentence(parsedHeaders.Subject));
+            cmd.Parameters.AddWithValue("@SXFromAddr", StringUtils.GetSoundexForSentence(from));
             await cmd.ExecuteNonQueryAsync();
 
             _logger.LogDebug("Message with UIDL {uidl} has been inserted into the database for account {account}, folder {folderName}", uidl, account.Id, folderName);
@@ -264,13 +271,13 @@ namespace qualetro.services
         {
             var UIDL = Guid.NewGuid().ToString("n");
 
-            var uid = await PutToMessagesTableAsync(account, folderName, mailData, UIDL);
-
             var mailboxFolder = _helpers.GenerateFolderName(account, folderName, true);
             if (!Directory.Exists(mailboxFolder))
             {
                 Directory.CreateDirectory(mailboxFolder);
             }
+
+            var uid = await PutToMessagesTableAsync(account, folderName, mailData, UIDL, mailFrom);
 
             var fileName = _helpers.GenerateEmailFileName(account, UIDL, folderName);
             File.WriteAllText(fileName, StringUtils.NormalizeText(mailData));
@@ -601,7 +608,7 @@ namespace qualetro.services
             return items;
         }
 
-        private async Task<string> GetDeliveryItemFileName(int recNo)
+        public async Task<string> GetDeliveryItemFileName(int recNo)
         {
             await using var cmd = _sqliteConnection.CreateCommand();
             cmd.CommandText = "SELECT FileName FROM deliveryqueue WHERE RecNo=@RecNo";
@@ -621,6 +628,15 @@ namespace qualetro.services
 
             await using var cmd = _sqliteConnection.CreateCommand();
             cmd.CommandText = "DELETE FROM deliveryqueue WHERE RecNo=@RecNo";
+            cmd.Parameters.AddWithValue("@RecNo", recNo);
+            await cmd.ExecuteNonQueryAsync();
+        }
+
+        public async Task UpdateNextAttemptTimeAsync(int recNo, DateTime nextAttemptTime)
+        {
+            await using var cmd = _sqliteConnection.CreateCommand();
+            cmd.CommandText = "UPDATE deliveryqueue SET NextAttemptTime=@NextAttemptTime WHERE RecNo=@RecNo";
+            cmd.Parameters.AddWithValue("@NextAttemptTime", nextAttemptTime);
             cmd.Parameters.AddWithValue("@RecNo", recNo);
             await cmd.ExecuteNonQueryAsync();
         }
@@ -1033,7 +1049,7 @@ namespace qualetro.services
         public void RenameMailbox(Account account, string oldFolderName, string newFolderName)
         {
             var oldFolderPath = _helpers.GenerateFolderName(account, oldFolderName, true);
-            var newFolderPath = _helpers.GenerateFolderName(account, newFolderName, true);
+            var newFolderPath = _helpers.GenerateFolderName(account, newFolderName, false);
 
             Directory.Move(oldFolderPath, newFolderPath);
             using var cmd = _sqliteConnection.CreateCommand();
@@ -1054,7 +1070,7 @@ namespace qualetro.services
             cmd.Parameters.AddWithValue("@UserId", account.Id);
             cmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
             var result = cmd.ExecuteScalar();
-            return result is DateTime dateTime ? Convert.ToDateTime(dateTime) : DateTime.Now;
+            return result is DateTime || (result is string text && DateTime.TryParse(text, out _)) ? Convert.ToDateTime(result) : DateTime.Now;
         }
 
         public string? GetMessageHeaders(Account account, int uid, string folderName)

@@ -54,8 +54,8 @@ namespace qualetro.services
 
         #region Methods
         /// <summary>
-        /// Sends up to linesCount lines from the start of the stored file, headers included. A
-        /// count of zero or less sends nothing, and a shorter file ends early.
+        /// Sends the headers, the blank line after them and up to linesCount lines of the body;
+        /// a shorter file ends early.
         /// </summary>
         private void SendTopNLines(string uidl, int linesCount)
         {
@@ -64,19 +64,21 @@ namespace qualetro.services
             var fileName = helpers.GenerateEmailFileName(Account, uidl, "INBOX");
 
             var lineNo = 0;
+            var inHeaders = true;
             var result = new StringBuilder();
             using (var reader = new StreamReader(fileName))
             {
-                while (lineNo < linesCount && !reader.EndOfStream)
+                while ((inHeaders || lineNo < linesCount) && !reader.EndOfStream)
                 {
-                    result.AppendLine(reader.ReadLine());
-                    lineNo++;
+                    var line = reader.ReadLine();
+                    result.AppendLine(line);
+                    if (inHeaders) inHeaders = line != ""; else lineNo++;
                 }
             }
 
             // Lines are joined with Environment.NewLine by AppendLine, then passed through
-            // NormalizeText before being encoded.
-            var buffer = Encoding.UTF8.GetBytes(result.ToString().NormalizeText());
+            // NormalizeText and byte-stuffed before being encoded.
+            var buffer = Encoding.UTF8.GetBytes(result.ToString().NormalizeText().Replace("\r\n.", "\r\n.."));
 
             WriteToLog($"Sending {buffer.Length} bytes");
             Writer.BaseStream.Write(buffer, 0, buffer.Length);
@@ -96,9 +98,9 @@ namespace qualetro.services
             {
                 mailString = mailString.Replace("\n", "\r\n");
             }
-            // Byte-stuffs only lines that consist of a single dot, so the client does not read
-            // them as the terminator. Lines that merely start with a dot are not stuffed.
-            mailString = mailString.Replace("\r\n.\r\n", "\r\n..\r\n");
+            // Byte-stuffs every line that starts with a dot, so the client does not read a
+            // single dot as the terminator and strips the added dot again.
+            mailString = mailString.Replace("\r\n.", "\r\n..");
             var contents = Encoding.UTF8.GetBytes(mailString);
             SendLine("+OK");
             WriteToLog($"Sending {contents.Length} bytes...");
@@ -169,12 +171,11 @@ namespace qualetro.services
             }
             #endregion
 
-            // A limit of zero or less means unlimited. The count is taken with this connection
-            // possibly already included, so compare with that in mind.
+            // A limit of zero or less means unlimited. The count includes this connection.
             var concurrentConnectionLimit = services.Pop.Limit;
             if (concurrentConnectionLimit > 0)
             {
-                if (connectionList.GetCount(ProtocolType) >= concurrentConnectionLimit)
+                if (connectionList.GetCount(ProtocolType) > concurrentConnectionLimit)
 
                 {
                     SendLine("-ERR Server busy, please try later");
@@ -364,9 +365,8 @@ namespace qualetro.services
                             break;
                         }
 
-                        // Only the first argument is used, so a password containing spaces is cut
-                        // short, depending on how ServerCommand splits arguments.
-                        var password = command.Arguments[0];
+                        // The rest of the line after "PASS ", so a password may contain spaces.
+                        var password = commandLine[5..];
 
                         Account = accountList.AuthenticateAccount(username, password);
                         if (Account != null)

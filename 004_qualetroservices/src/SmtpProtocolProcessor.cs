@@ -419,6 +419,9 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
             if (temp == ".") break;
 
+            if (temp.StartsWith(".."))
+                temp = temp[1..];
+
             msgBody.Append(temp.TrimEnd() + "\r\n");
 
             if (maxAllowedMessageSize <= 0) continue;
@@ -525,7 +528,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
         var allowed = services.Smtp.Limit;
         var current = connectionList.GetCount(ProtocolType);
 
-        if (allowed > 0 && current >= allowed)
+        if (allowed > 0 && current > allowed)
         {
             SendLine("500 Server busy, please try later");
             
@@ -572,8 +575,11 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                         heloParameter = smtpCommand.Arguments[0];
                     var authLoginLine = "250-AUTH=PLAIN LOGIN";
                     var authPlainLine = "250-AUTH PLAIN LOGIN";
-                    SendLine(authLoginLine);
-                    SendLine(authPlainLine);
+                    if (!options.DisableSmtpAuth)
+                    {
+                        SendLine(authLoginLine);
+                        SendLine(authPlainLine);
+                    }
                     if ((certificate.Cert != null) && !IsSecure && !startTlsActive)
                         SendLine("250-STARTTLS");
                     SendLine("250 HELP");
@@ -581,7 +587,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                     if (smtpCommand.Arguments.Count > 0)
                         heloParameter = smtpCommand.Arguments[0];
                     break;
-                case "auth_login":
+                case "auth_login" when !options.DisableSmtpAuth:
                     var userName = "";
                     var password = "";
                     if (smtpCommand.Arguments.Count > 0)
@@ -628,7 +634,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                     }
 
                     break;
-                case "auth_plain":
+                case "auth_plain" when !options.DisableSmtpAuth:
                     string temp2;
                     if (smtpCommand.Arguments.Count == 0)
                     {
@@ -683,6 +689,10 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                         break;
                     }
 
+                    // A new mail transaction: the recipients of the previous one are not kept
+                    rcptTo.Clear();
+                    remoteRcptTo.Clear();
+                    mailbagRcptTo.Clear();
                     if (smtpCommand.Arguments.Count > 0)
                     {
                         try
@@ -720,7 +730,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                     var allowRelay = options.AllowRelay;
                     if (smtpCommand.Arguments.Count <= 0) break;
                     var toAddress = PickAddress(smtpCommand.Arguments[0]);
-                    var user = accountList.FindAccountByEmailAddress(toAddress);
+                    var user = accountList.FindAccountByEmailAddress(toAddress) ?? accountList.FindCatchAllAccount(toAddress);
                     if (user != null)
                     {
                         if (string.IsNullOrEmpty(user.ForwardTo))
@@ -777,8 +787,8 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                                         "Attempts to hack a password", true))
                                 {
                                     terminate = true;
-                                    break;
                                 }
+                                break;
                             }
 
                             if (mailbags.DeliveryServerIsUp(mailbag))
@@ -987,7 +997,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                     SendLine("250 Reset state");
                     break;
                 case "help":
-                    SendLine("214 Welcome to " + GenerateGreeting(this.services.Smtp.Greeting));
+                    SendLine("214-Welcome to " + GenerateGreeting(this.services.Smtp.Greeting));
                     SendLine("214-Following commands are supported:");
                     SendLine("214-HELO    EHLO   MAIL    RCPT   DATA");
                     SendLine("214-RSET    NOOP   AUTH-LOGIN     AUTH-PLAIN");

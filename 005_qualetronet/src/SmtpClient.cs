@@ -140,6 +140,11 @@ namespace qualetro.net
                 await SendLineAsync("QUIT");
                 await ReceiveLineAsync();
             }
+            catch (Exception e)
+            {
+                // The server may have closed the connection after its last reply; that reply, not QUIT, decides the outcome
+                logger.LogInformation("QUIT failed: {message}", e.Message);
+            }
             finally
             {
                 Disconnect();

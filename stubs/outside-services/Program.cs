@@ -5,9 +5,14 @@
 // report; GET /api/v2/blacklist lists the reported addresses whose confidence score is at least
 // confidenceMinimum (default 100); GET /api/v2/check tells about one address. Every call needs a Key header
 // (any value). Its own rule for the confidence score: 25 for each report of the address, at most 100.
+// OpenAI chat completions API (point the openai EndPoint setting at /v1/chat/completions here): classifies the
+// text of the last "user" message by its own rule: "Spam" if it holds one of the words lottery, casino,
+// viagra or jackpot (any case), else "Legitimate". It needs an "Authorization: Bearer" header (any key).
 // Everything is kept in memory only.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 var app = WebApplication.Create(args);
 var reports = new ConcurrentDictionary<string, List<(DateTime At, string Categories, string Comment)>>();
@@ -48,5 +53,24 @@ app.MapGet("/api/v2/blacklist", (int? confidenceMinimum) => Results.Ok(new
 app.MapGet("/api/v2/check", (string ipAddress) => reports.TryGetValue(ipAddress, out var list)
     ? Results.Ok(new { data = new { ipAddress, abuseConfidenceScore = Score(ipAddress), totalReports = list.Count, lastReportedAt = (DateTime?)list.Max(r => r.At) } })
     : Results.Ok(new { data = new { ipAddress, abuseConfidenceScore = 0, totalReports = 0, lastReportedAt = (DateTime?)null } }));
+
+app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
+{
+    if (!request.Headers.Authorization.ToString().StartsWith("Bearer "))
+        return Results.Json(new { error = new { message = "You didn't provide an API key.", type = "invalid_request_error" } }, statusCode: 401);
+    var body = await request.ReadFromJsonAsync<JsonObject>();
+    string text = (string?)body?["messages"]?.AsArray().LastOrDefault(m => (string?)m?["role"] == "user")?["content"] ?? "";
+    string answer = Regex.IsMatch(text, @"\b(lottery|casino|viagra|jackpot)\b", RegexOptions.IgnoreCase) ? "Spam" : "Legitimate";
+    int promptTokens = text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
+    return Results.Ok(new
+    {
+        id = "chatcmpl-" + Guid.NewGuid().ToString("n"),
+        @object = "chat.completion",
+        created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+        model = (string?)body?["model"] ?? "",
+        choices = new[] { new { index = 0, message = new { role = "assistant", content = answer }, logprobs = (object?)null, finish_reason = "stop" } },
+        usage = new { prompt_tokens = promptTokens, completion_tokens = 1, total_tokens = promptTokens + 1 }
+    });
+});
 
 app.Run();

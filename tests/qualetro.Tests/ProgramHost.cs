@@ -20,7 +20,8 @@ public sealed class ProgramHost : IDisposable
     public int Pop { get; } = FreePort();
     public int Imap { get; } = FreePort();
     public string ConnString => "Data Source=" + Path.Combine(Folder, "data", "qualetro.dat");
-    private readonly Process process;
+    private Process process;
+    private readonly ProcessStartInfo start;
 
     public ProgramHost(Action<SqliteConnection>? setup = null, params string[] settings)
     {
@@ -28,17 +29,12 @@ public sealed class ProgramHost : IDisposable
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:DbConn"] = ConnString,
-            ["Storage:Data"] = "data/",
+            // Absolute, not by changing the working directory, which tests running in parallel share.
+            ["Storage:Data"] = Path.Combine(Folder, "data") + "/",
         }).Build();
-        string cwd = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(Folder);
-        try
-        {
-            var db = new DbManager(NullLogger<DbManager>.Instance, config);
-            db.CreateOrUpdateDatabaseAsync().Wait();
-            db.InsertDefaultsAsync().Wait();
-        }
-        finally { Directory.SetCurrentDirectory(cwd); }
+        var db = new DbManager(NullLogger<DbManager>.Instance, config);
+        db.CreateOrUpdateDatabaseAsync().Wait();
+        db.InsertDefaultsAsync().Wait();
         Sql($"UPDATE Bindings SET IPAddress='127.0.0.1', Port=CASE ServiceType WHEN 'smtp' THEN {Smtp} WHEN 'pop3' THEN {Pop} ELSE {Imap} END; UPDATE Options SET DnsServers='{TestDns.Address}'");
         if (setup != null)
         {
@@ -48,7 +44,7 @@ public sealed class ProgramHost : IDisposable
         }
         SqliteConnection.ClearAllPools();
 
-        var start = new ProcessStartInfo("dotnet", Path.Combine(ProgramFolder, "qualetro.dll"))
+        start = new ProcessStartInfo("dotnet", Path.Combine(ProgramFolder, "qualetro.dll"))
         {
             WorkingDirectory = Folder,
             RedirectStandardOutput = true,
@@ -60,6 +56,12 @@ public sealed class ProgramHost : IDisposable
             var parts = setting.Split('=', 2);
             start.Environment[parts[0].Replace(":", "__")] = parts[1];
         }
+        Start();
+    }
+
+    /// <summary>Starts the program, again after Stop on the same folder, database and ports.</summary>
+    public void Start()
+    {
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { lock (Output) Output.Add(e.Data ?? ""); };
         process.ErrorDataReceived += (_, e) => { lock (Output) Output.Add(e.Data ?? ""); };

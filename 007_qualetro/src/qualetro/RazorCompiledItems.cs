@@ -10,3 +10,4 @@
 [assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(qualetro.Pages.auth.help.Pages_auth_help_MiniLoginOptions2FAHelp), "mvc.1.0.razor-page", "/Pages/auth/help/MiniLoginOptions2FAHelp.cshtml")]
 [assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(qualetro.Pages.auth.help.Pages_auth_help_MiniOptionsAllowRelayHelp), "mvc.1.0.razor-page", "/Pages/auth/help/MiniOptionsAllowRelayHelp.cshtml")]
 [assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(qualetro.Pages.auth.Pages_auth__DomainGroupViewPartial), "mvc.1.0.view", "/Pages/auth/_DomainGroupViewPartial.cshtml")]
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(qualetro.Pages.auth.Pages_auth_AutoLockoutDb), "mvc.1.0.razor-page", "/Pages/auth/AutoLockoutDb.cshtml")]

@@ -6,14 +6,28 @@ using Microsoft.Extensions.Logging;
 using qualetro.data;
 
 namespace qualetro.Pages.auth;
-[Authorize(Roles ="Administrator")]
+[Authorize(Roles ="Admin")]
 [ValidateAntiForgeryToken]
 
-public class AutoLockoutModel : AdminModel {
-    public AutoLockoutModel(AuthDbContext context, QualetroMailConfigProvider qualetroMailConfigProvider) :
-            base(context: context, qualetroMailConfigProvider: qualetroMailConfigProvider) { }
+public class AutoLockoutModel(IAutoLockoutSettings autoLockoutSettings, ILogger<AutoLockoutModel> logger) : PageModel {
+    public IAutoLockoutSettings AutoLockout => autoLockoutSettings;
 
-    public IActionResult OnPost() {
-        return Page();
+    // The view writes this string straight into the checkbox.
+    public string AutoLockoutEnabled => autoLockoutSettings.Enable ? "checked" : "";
+
+    public async Task<IActionResult> OnPostUpdateSettingsAsync(string autoLockoutEnabled, int errorCount, int timePeriod, int lockoutFor) {
+        try {
+            logger.LogInformation("Updating Autolockout settings.");
+            autoLockoutSettings.Enable = autoLockoutEnabled == "on";
+            autoLockoutSettings.ErrorCount = errorCount;
+            autoLockoutSettings.TimePeriod = timePeriod;
+            autoLockoutSettings.LockOutFor = lockoutFor;
+            await autoLockoutSettings.UpdateAsync();
+            return new JsonResult(new { success = true });
+        }
+        catch (Exception ex) {
+            logger.LogError(ex, "Error updating Autolockout settings.");
+            return new JsonResult(new { success = false, message = ex.Message });
+        }
     }
 }

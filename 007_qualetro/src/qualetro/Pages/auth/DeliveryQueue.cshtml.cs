@@ -11,12 +11,16 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Logging;
+using System.Net;
+using System.Text.Json.Serialization;
 using qualetro.services;
 using qualetro.data;
+using qualetro.mime;
 
-[Authorize(Roles = "Administrator,Provider")]
+[Authorize(Roles = "Admin")]
+[IgnoreAntiforgeryToken]
 public sealed class DeliveryQueueModel(
-    ILogger<DeliveryQueueModel> logger
+    ILogger<DeliveryQueueModel> logger, IMailHandler mailHandler, IOptions options
 ) : PageModel
 {
     private readonly ILogger<DeliveryQueueModel> _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -27,18 +31,17 @@ public sealed class DeliveryQueueModel(
     public async Task<IActionResult> OnGetRetrieveDeliveryQueueAsync(
         int page = 1,
         string sortColumn = "created",
-        string sortDirection = "desc",
-        int pageSize = qualetro.services.Constants.MaximumPageSize
+        string sortDirection = "desc"
     )
     {
         try
         {
+            int pageSize = options.DeliveryQueuePageSize;
             // Any direction other than "ASC", in any letter case, sorts descending.
             sortDirection = sortDirection.ToUpperInvariant();
             var pageIndex = Math.Max(1, page);
-            // The count and the page fetch are separate queries. Since the queue changes while
-            // deliveries run, totals can briefly disagree with the rows returned.
-            int totalRecords = await DB.DeliveryQueue.Count();
+            var items = await mailHandler.GetDisplayDeliveryItemsAsync();
+            int totalRecords = items.Count;
             // An empty queue reports page 0 of 0. The client then shows its "queue is empty" row.
             if (totalRecords == 0)
             {
@@ -56,58 +59,51 @@ public sealed class DeliveryQueueModel(
             // A page past the end gives an empty list with currentPage set to the requested page,
             // not an error.
             int offset = (pageIndex - 1) * pageSize;
-            var baseQuery = DB.DeliveryQueue.Select();
+            var baseQuery = items;
             // The column is lower-cased so the page's camelCase keys such as "targetDomain" and
-            // "nextAttemptTime" match. An unknown column falls back to created, and null dates
-            // there are mapped to the SQL minimum so they sort as oldest.
+            // "nextAttemptTime" match. An unknown column falls back to created.
             var orderedQuery = sortColumn.ToLowerInvariant() switch
             {
                 "recno" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.recNo)
-                    : baseQuery.OrderByDescending(item => item.recNo),
+                    ? baseQuery.OrderBy(item => item.RecNo)
+                    : baseQuery.OrderByDescending(item => item.RecNo),
                 "from" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.from)
-                    : baseQuery.OrderByDescending(item => item.from),
+                    ? baseQuery.OrderBy(item => item.From)
+                    : baseQuery.OrderByDescending(item => item.From),
                 "to" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.to)
-                    : baseQuery.OrderByDescending(item => item.to),
+                    ? baseQuery.OrderBy(item => item.To)
+                    : baseQuery.OrderByDescending(item => item.To),
                 "created" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.created)
-                    : baseQuery.OrderByDescending(item => item.created),
+                    ? baseQuery.OrderBy(item => item.Created)
+                    : baseQuery.OrderByDescending(item => item.Created),
                 "nextattempttime" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.nextAttemptTime)
-                    : baseQuery.OrderByDescending(item => item.nextAttemptTime),
+                    ? baseQuery.OrderBy(item => item.NextAttemptTime)
+                    : baseQuery.OrderByDescending(item => item.NextAttemptTime),
                 "targetdomain" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.targetDomain)
-                    : baseQuery.OrderByDescending(item => item.targetDomain),
+                    ? baseQuery.OrderBy(item => item.TargetDomain)
+                    : baseQuery.OrderByDescending(item => item.TargetDomain),
                 "attempts" => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.attempts)
-                    : baseQuery.OrderByDescending(item => item.attempts),
+                    ? baseQuery.OrderBy(item => item.Attempts)
+                    : baseQuery.OrderByDescending(item => item.Attempts),
                 _ => sortDirection == "ASC"
-                    ? baseQuery.OrderBy(item => item.created ?? ApplicationDbContext.SqlDateTimeMinValue)
-                    : baseQuery.OrderByDescending(item => item.created ?? ApplicationDbContext.SqlDateTimeMinValue)
+                    ? baseQuery.OrderBy(item => item.Created)
+                    : baseQuery.OrderByDescending(item => item.Created)
             };
-            var deliveryQueueRecords = await orderedQuery
+            var deliveryQueueRecords = orderedQuery
                 .Skip(offset)
                 .Take(pageSize)
                 .Select(item => new
                 {
-                    item.recNo,
-                    item.from,
-                    item.to,
-                    item.ok,
-                    created = item.created,
-                    item.fCreated,
-                    item.nextAttemptTime,
-                    item.fNextAttemptTime,
-                    item.targetDomain,
-                    item.status,
-                    item.lastAttemptTime,
-                    item.fLastAttemptTime,
-                    item.attempts,
-                    item.processing
+                    item.RecNo,
+                    item.From,
+                    item.To,
+                    FCreated = item.Created.ToString("yyyy-MM-dd HH:mm:ss"),
+                    FNextAttemptTime = item.NextAttemptTime.ToString("yyyy-MM-dd HH:mm:ss"),
+                    item.TargetDomain,
+                    item.Attempts,
+                    item.Processing
                 })
-                .ToListAsync();
+                .ToList();
             return new JsonResult(new
             {
                 success = true,
@@ -127,13 +123,13 @@ public sealed class DeliveryQueueModel(
     }
 
     public async Task<IActionResult> OnGetViewHistoryAsync(
-        long recNo
+        int recNo
     )
     {
         try
         {
             // The placeholder means the client always receives a string to display.
-            string history = await DB.DeliveryQueue.GetHistory(recNo) ?? "(no history found)";
+            string history = await mailHandler.GetDeliveryHistoryAsync(recNo) is { Length: > 0 } text ? text : "(no history found)";
             return new JsonResult(new
             {
                 success = true,
@@ -149,25 +145,27 @@ public sealed class DeliveryQueueModel(
     }
 
     public async Task<IActionResult> OnGetViewItemAsync(
-        long recNo
+        int recNo
     )
     {
         try
         {
-            var item = await DB.DeliveryQueue.GetMimeMessageById(recNo);
-            if (item == null) return new JsonResult(new { success = false, message = "The specified delivery queue item was not found." });
-            // The HTML body is shown in a sandboxed iframe on the client. MimeKit returns null
-            // here for messages with no HTML part.
+            var fileName = await mailHandler.GetDeliveryItemFileName(recNo);
+            if (!System.IO.File.Exists(fileName)) return new JsonResult(new { success = false, message = "The specified delivery queue item was not found." });
+            var message = new MimeMessage(fileName);
+            static int CountAttachments(MimeItem item) => (item.ContentDisposition == Disposition.Attachment ? 1 : 0) + item.SubItems.Sum(CountAttachments);
+            // The HTML body is shown in a sandboxed iframe on the client; a message with no HTML
+            // part shows its plain text.
             return new JsonResult(new
             {
                 success = true,
-                from = item.message.From.ToString(),
-                to = item.message.To.ToString(),
-                cc = item.message.Cc.ToString(),
-                subject = item.message.Subject,
-                date = item.message.Date.ToString(),
-                body = item.message.GetHtmlBody(),
-                attachmentcount = item.message.Attachments.Count()
+                from = message.From.Email,
+                to = string.Join(", ", message.To.Select(address => address.Email)),
+                cc = string.Join(", ", message.CC.Select(address => address.Email)),
+                subject = message.Subject,
+                date = message.Date.ToString(),
+                body = message.GetTextHtmlPart() ?? $"<pre>{WebUtility.HtmlEncode(message.GetTextPlainPart())}</pre>",
+                attachmentcount = CountAttachments(message.Content)
             });
         }
         catch (Exception ex)
@@ -192,8 +190,11 @@ public sealed class DeliveryQueueModel(
             // An empty selection is refused here so the delete helper is never called with nothing
             // to do.
             if (recNos == null || recNos.Count == 0) return new JsonResult(new { success = false, message = "No delivery queue entries selected for deletion." });
-            var result = await DB.DeliveryQueue.DeleteMultipleEntriesAsync(recNos);
-            return new JsonResult(new { success = result.Item1, message = result.Item2 });
+            foreach (var recNo in recNos)
+            {
+                await mailHandler.DeleteDeliveryItemAsync(recNo);
+            }
+            return new JsonResult(new { success = true, message = $"{recNos.Count} delivery queue entries have been deleted." });
         }
         catch (Exception ex)
         {
@@ -217,11 +218,9 @@ public sealed class DeliveryQueueModel(
                 string.IsNullOrWhiteSpace(data.newDate) ||
                 !DateTime.TryParse(data.newDate, out var parsedDate)) return new JsonResult(new { success = false, message = "Invalid request parameters." });
             var recNo = data.recNo.Value;
-            // The client sends an ISO string in UTC. TryParse turns it into local time and
-            // ToFileTimeUtc converts it back, so the stored instant matches what was picked. The
-            // value counts 100-nanosecond units since 1601 UTC, so one second is 10,000,000.
-            var date = parsedDate.ToFileTimeUtc();
-            await DB.DeliveryQueue.UpdateDate(recNo, date);
+            // The client sends an ISO string in UTC. TryParse turns it into local time, the time
+            // the queue stores, so the stored instant matches what was picked.
+            await mailHandler.UpdateNextAttemptTimeAsync((int)recNo, parsedDate);
             return new JsonResult(new { success = true, message = "The next attempt date has been updated successfully." });
         }
         catch (Exception ex)
@@ -231,4 +230,20 @@ public sealed class DeliveryQueueModel(
             return new JsonResult(new { success = false, message = "An error occurred while updating the date. Please try again." });
         }
     }
+}
+
+/// <summary>
+/// The page sends record numbers as JSON strings.
+/// </summary>
+[JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)]
+public sealed class DeleteSelectedRequest
+{
+    public List<int> recNos { get; set; }
+}
+
+[JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)]
+public sealed class UpdateDateRequest
+{
+    public long? recNo { get; set; }
+    public string newDate { get; set; }
 }

@@ -45,15 +45,15 @@ public class ServicesModel : PageModel
     {
         // Populate the services
         ServicesList.Clear();
-        ServicesList.Add(_apiInterface.GetServiceByProtocol(ServerProtocols.ESMTP));
-        ServicesList.Add(_apiInterface.GetServiceByProtocol(ServerProtocols.ESMTPS));
-        ServicesList.Add(_apiInterface.GetServiceByProtocol(ServerProtocols.LMTP));
+        ServicesList.Add(_apiInterface.GetServiceByProtocol(ServerProtocols.Smtp));
+        ServicesList.Add(_apiInterface.GetServiceByProtocol(ServerProtocols.Imap));
+        ServicesList.Add(_apiInterface.GetServiceByProtocol(ServerProtocols.Pop));
 
-        //Populate the bindings. Index 0: SMTP bindings; Index 1: SMTPS bindings; Index 2: LMTP bindings
+        //Populate the bindings. Index 0: SMTP bindings; Index 1: IMAP bindings; Index 2: POP3 bindings
         BindingsList.Clear();
-        BindingsList.Add(_apiInterface.GetBindingsByProtocol(ServerProtocols.ESMTP));
-        BindingsList.Add(_apiInterface.GetBindingsByProtocol(ServerProtocols.ESMTPS));
-        BindingsList.Add(_apiInterface.GetBindingsByProtocol(ServerProtocols.LMTP));
+        BindingsList.Add(_apiInterface.GetBindingsByProtocol(ServerProtocols.Smtp));
+        BindingsList.Add(_apiInterface.GetBindingsByProtocol(ServerProtocols.Imap));
+        BindingsList.Add(_apiInterface.GetBindingsByProtocol(ServerProtocols.Pop));
 
         //Add default IP addresses
         LocalIPAddresses.Add("::");
@@ -164,7 +164,7 @@ public class ServicesModel : PageModel
 
     public async Task<ActionResult> OnPostUpdateDeliveryAsync(string enable, int nextAttempt, 
         int deliveryQueuePeriod, int maxDeliveryThreads, int maxDeliveryAttempts, int maxMailbagDeliveryAttempts,
-        string bindIpAddress, int deliveryIncrement, string useTLS, string useClientCertificate)
+        string bindIpAddress)
     {
         try
         {
@@ -177,10 +177,7 @@ public class ServicesModel : PageModel
                 MaxDeliveryThreads = maxDeliveryThreads,
                 MaxDeliveryAttempts = maxDeliveryAttempts,
                 MaxMailbagDeliveryAttempts = maxMailbagDeliveryAttempts,
-                BindIpAddress = bindIpAddress == "Any" ? string.Empty : bindIpAddress,
-                DeliveryIncrement =deliveryIncrement,
-                UseTLS = useTLS == "on",
-                UseClientCertificate = useClientCertificate == "on"
+                BindIpAddress = bindIpAddress == "Any" ? string.Empty : bindIpAddress
             };
 
             await _apiInterface.UpdateDeliveryServiceAsync(s);
