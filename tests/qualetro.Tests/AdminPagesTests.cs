@@ -22,16 +22,7 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
     {
         public ProgramHost Host { get; } = new(conn =>
         {
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["ConnectionStrings:DbConn"] = conn.ConnectionString,
-                ["Storage:Data"] = Path.GetDirectoryName(conn.DataSource) + "/",
-            }).Build();
-            var accountOptionsHandler = new AccountOptionsHandler(config, NullLogger<AccountOptionsHandler>.Instance);
-            var accountList = new DbAccountList(config, NullLogger<DbAccountList>.Instance,
-                new Helpers(NullLogger<IHelpers>.Instance, config, new Options(NullLogger<Options>.Instance, config), accountOptionsHandler),
-                accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
-            accountList.AddDomainNameAsync("_default", "example.com").Wait();
+            var accountList = ProgramHost.Accounts(ProgramHost.Config(conn), "example.com");
             accountList.AddAccountAsync(new Account { Logins = ["carol"], Password = "s3cret-Pw" }).Wait();
             new SqliteCommand("UPDATE Options SET AllowRelay=1; UPDATE delivery SET Enable=0", conn).ExecuteNonQuery();
         });

@@ -93,16 +93,8 @@ public sealed class DeliveryFixture : IDisposable
 
     public static void Setup(SqliteConnection conn, int relayPort)
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["ConnectionStrings:DbConn"] = "Data Source=" + conn.DataSource,
-            ["Storage:Data"] = Path.GetDirectoryName(conn.DataSource) + "/",
-        }).Build();
-        var accountOptionsHandler = new AccountOptionsHandler(config, NullLogger<AccountOptionsHandler>.Instance);
-        var accountList = new DbAccountList(config, NullLogger<DbAccountList>.Instance,
-            new Helpers(NullLogger<IHelpers>.Instance, config, new Options(NullLogger<Options>.Instance, config), accountOptionsHandler),
-            accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
-        accountList.AddDomainNameAsync("_default", "example.com").Wait();
+        var config = ProgramHost.Config(conn);
+        var accountList = ProgramHost.Accounts(config, "example.com");
         accountList.AddAccountAsync(new Account { Logins = ["alice"], Password = "alice-Pw1" }).Wait();
         new MailbagsData(NullLogger<MailbagsData>.Instance, config).InsertMailbag(
             new Mailbag { Id = "bag", Domains = ["bag.test"], DestinationServer = "127.0.0.1", DestinationPort = relayPort, ValidUsers = ["dan"] }).Wait();

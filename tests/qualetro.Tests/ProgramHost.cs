@@ -115,6 +115,24 @@ public sealed class ProgramHost : IDisposable
         }
     }
 
+    /// <summary>The program's settings as its own classes read them, over the database that a setup gets.</summary>
+    public static IConfiguration Config(SqliteConnection conn) => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    {
+        ["ConnectionStrings:DbConn"] = "Data Source=" + conn.DataSource,
+        ["Storage:Data"] = Path.GetDirectoryName(conn.DataSource) + "/",
+    }).Build();
+
+    /// <summary>The program's own account list over that database, with the given domain added to the default group.</summary>
+    public static DbAccountList Accounts(IConfiguration config, string domain)
+    {
+        var accountOptionsHandler = new AccountOptionsHandler(config, NullLogger<AccountOptionsHandler>.Instance);
+        var accountList = new DbAccountList(config, NullLogger<DbAccountList>.Instance,
+            new Helpers(NullLogger<IHelpers>.Instance, config, new Options(NullLogger<Options>.Instance, config), accountOptionsHandler),
+            accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
+        accountList.AddDomainNameAsync("_default", domain).Wait();
+        return accountList;
+    }
+
     public void Sql(string sql)
     {
         using var conn = new SqliteConnection(ConnString);

@@ -28,16 +28,7 @@ public sealed class MailServerFixture : IDisposable
         }
         Host = new ProgramHost(conn =>
         {
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-            {
-                ["ConnectionStrings:DbConn"] = "Data Source=" + conn.DataSource,
-                ["Storage:Data"] = Path.GetDirectoryName(conn.DataSource) + "/",
-            }).Build();
-            var accountOptionsHandler = new AccountOptionsHandler(config, NullLogger<AccountOptionsHandler>.Instance);
-            var accountList = new DbAccountList(config, NullLogger<DbAccountList>.Instance,
-                new Helpers(NullLogger<IHelpers>.Instance, config, new Options(NullLogger<Options>.Instance, config), accountOptionsHandler),
-                accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
-            accountList.AddDomainNameAsync("_default", "example.com").Wait();
+            var accountList = ProgramHost.Accounts(ProgramHost.Config(conn), "example.com");
             foreach (var (login, password) in new[] { ("carol", "s3cret-Pw"), ("dave", "s3cret-Pw"), ("erin", "open sesame") })
                 accountList.AddAccountAsync(new Account { Logins = [login], Password = password }).Wait();
             new SqliteCommand($"UPDATE Options SET AllowRelay=1; INSERT INTO Bindings (ServiceType, IPAddress, Port, Secure) VALUES ('smtp', '127.0.0.1', {SecureSmtp}, 1)", conn).ExecuteNonQuery();

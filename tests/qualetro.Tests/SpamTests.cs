@@ -20,16 +20,8 @@ public class SpamTests
 
     private static ProgramHost Start(Action<SqliteConnection, IConfiguration, DbAccountList> setup, params string[] settings) => new(conn =>
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["ConnectionStrings:DbConn"] = "Data Source=" + conn.DataSource,
-            ["Storage:Data"] = Path.GetDirectoryName(conn.DataSource) + "/",
-        }).Build();
-        var accountOptionsHandler = new AccountOptionsHandler(config, NullLogger<AccountOptionsHandler>.Instance);
-        var accountList = new DbAccountList(config, NullLogger<DbAccountList>.Instance,
-            new Helpers(NullLogger<IHelpers>.Instance, config, new Options(NullLogger<Options>.Instance, config), accountOptionsHandler),
-            accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
-        accountList.AddDomainNameAsync("_default", Domain).Wait();
+        var config = ProgramHost.Config(conn);
+        var accountList = ProgramHost.Accounts(config, Domain);
         foreach (var login in new[] { "rcpt", "alice" })
             accountList.AddAccountAsync(new Account { Logins = [login], Password = "s3cret-Pw" }).Wait();
         setup(conn, config, accountList);

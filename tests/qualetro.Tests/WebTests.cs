@@ -28,16 +28,7 @@ public class WebTests(WebTests.Site site) : IClassFixture<WebTests.Site>
             {
                 var tfaOptions = new TFAOptions(NullLogger<ITFAOptions>.Instance, conn) { Enabled = true, SecretKey = AdminSecret, Codes = ["admin-backup-1"] };
                 tfaOptions.UpdateAsync().Wait();
-                var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-                {
-                    ["ConnectionStrings:DbConn"] = conn.ConnectionString,
-                    ["Storage:Data"] = Path.GetDirectoryName(conn.DataSource) + "/",
-                }).Build();
-                var accountOptionsHandler = new AccountOptionsHandler(config, NullLogger<AccountOptionsHandler>.Instance);
-                var accountList = new DbAccountList(config, NullLogger<DbAccountList>.Instance,
-                    new Helpers(NullLogger<IHelpers>.Instance, config, new Options(NullLogger<Options>.Instance, config), accountOptionsHandler),
-                    accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
-                accountList.AddDomainNameAsync("_default", "example.com").Wait();
+                var accountList = ProgramHost.Accounts(ProgramHost.Config(conn), "example.com");
                 accountList.AddAccountAsync(new Account { Logins = ["alice"], Password = "alice-Pw1", FirstName = "Alice" }).Wait();
                 accountList.AddAccountAsync(new Account { Logins = ["bob"], Password = "bob-Pw1", FirstName = "Bob" }).Wait();
             });
