@@ -141,6 +141,7 @@ public class AdminLoginModel(ILogger<IndexModel> logger, ILoginOptions loginOpti
         {
             ErrorMessage = "Please fill in all required fields.";
         }
+        UseTFA = tfaOptions.Enabled && !string.IsNullOrEmpty(tfaOptions.SecretKey);
         return Page();
     }
 }
