@@ -77,7 +77,7 @@ public class SequenceParser : ISequenceParser
                 }
                 else
                 {
-                    long number = Convert.ToInt64(s);
+                    long number = s.Trim() == "*" ? maxNumber : Convert.ToInt64(s);
                     if (imapItems != null)
                     {
                         number = RecNoAt(imapItems, number);
@@ -178,7 +178,7 @@ public class SequenceParser : ISequenceParser
                 }
                 else
                 {
-                    long number = Convert.ToInt64(s);
+                    long number = s.Trim() == "*" ? maxNumber : Convert.ToInt64(s);
                     numbers.Add(number);
                 }
             }

@@ -5,6 +5,7 @@ using qualetro.mime;
 using qualetro.utils;
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace qualetro.services
 {
@@ -252,7 +253,7 @@ namespace qualetro.services
             cmd.Parameters.AddWithValue("@UIDL", uidl);
             cmd.Parameters.AddWithValue("@Uid", uid);
             cmd.Parameters.AddWithValue("@Received", DateTime.Now);
-            cmd.Parameters.AddWithValue("@Size", mailData.Length);
+            cmd.Parameters.AddWithValue("@Size", Encoding.UTF8.GetByteCount(StringUtils.NormalizeText(mailData)));
             cmd.Parameters.AddWithValue("@Headers", headers);
             cmd.Parameters.AddWithValue("@Subject", subject);
             cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
@@ -1096,7 +1097,7 @@ namespace qualetro.services
         {
             var uidList = new List<int>();
             using var cmd = _sqliteConnection.CreateCommand();
-            if (sqlString == null)
+            if (string.IsNullOrEmpty(sqlString))
             {
                 cmd.CommandText = "SELECT Uid FROM messages WHERE FolderName=@FolderName AND UserId=@UserId AND GroupId=@GroupId ORDER BY Uid";
             }

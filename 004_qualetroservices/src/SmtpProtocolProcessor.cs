@@ -422,7 +422,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             if (temp.StartsWith(".."))
                 temp = temp[1..];
 
-            msgBody.Append(temp.TrimEnd() + "\r\n");
+            msgBody.Append(temp + "\r\n");
 
             if (maxAllowedMessageSize <= 0) continue;
             if (msgBody.Length <= maxAllowedMessageSize) continue;

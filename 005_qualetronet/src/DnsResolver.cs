@@ -108,14 +108,9 @@ namespace qualetro.net
         {
             List<string> records = new List<string>();
             IDnsQueryResponse response = client.Query(domainName, QueryType.TXT, QueryClass.IN);
-            // Each string in a record is returned as its own entry. A long TXT value split into
-            // several strings, such as a long key record, is therefore not joined back together.
             foreach (TxtRecord txt in response.Answers.TxtRecords())
             {
-                foreach (string s in txt.Text)
-                {
-                    records.Add(s);
-                }
+                records.Add(string.Concat(txt.Text));
             }
             return records;
         }
@@ -131,10 +126,7 @@ namespace qualetro.net
             IDnsQueryResponse response = await client.QueryAsync(domainName, QueryType.TXT, QueryClass.IN);
             foreach (TxtRecord txt in response.Answers.TxtRecords())
             {
-                foreach (string s in txt.Text)
-                {
-                    records.Add(s);
-                }
+                records.Add(string.Concat(txt.Text));
             }
             return records;
         }

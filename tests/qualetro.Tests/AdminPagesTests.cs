@@ -24,7 +24,8 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
         {
             var accountList = ProgramHost.Accounts(ProgramHost.Config(conn), "example.com");
             accountList.AddAccountAsync(new Account { Logins = ["carol"], Password = "s3cret-Pw" }).Wait();
-            new SqliteCommand("UPDATE Options SET AllowRelay=1; UPDATE delivery SET Enable=0", conn).ExecuteNonQuery();
+            new SqliteCommand("UPDATE Options SET AllowRelay=1, DeliveryQueuePageSize=1; UPDATE delivery SET Enable=0; " +
+                "INSERT INTO deliveryqueue (Created, NextAttemptTime, FromAddress, TargetDomain) VALUES ('2000-01-01', '2000-01-01', 'older@example.com', 'older.test')", conn).ExecuteNonQuery();
         });
 
         public void Dispose() => Host.Dispose();
@@ -112,6 +113,8 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
         string recNo = record.GetProperty("recNo").ToString();
         Assert.Equal(("carol@example.com", "remote.test"), (record.GetProperty("from").GetString(), record.GetProperty("targetDomain").GetString()));
         Assert.Equal("Queued for the admin", (await JsonAsync(browser.GetAsync($"/auth/DeliveryQueue?Handler=ViewItem&recNo={recNo}"))).GetProperty("subject").GetString());
+        var secondPage = await JsonAsync(browser.GetAsync(queuePage.Replace("page=1", "page=2")));
+        Assert.Equal((2, "older@example.com"), (secondPage.GetProperty("currentPage").GetInt32(), secondPage.GetProperty("pageRecords")[0].GetProperty("from").GetString()));
 
         // The page sends record numbers as strings and the date as ISO UTC.
         await AssertSuccessAsync(PostJsonAsync(browser, "/auth/DeliveryQueue?Handler=UpdateDate", new { recNo, newDate = "2030-01-02T03:04:00.000Z" }));
@@ -119,7 +122,7 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
         Assert.Equal(DateTime.Parse("2030-01-02T03:04:00.000Z").ToString("yyyy-MM-dd HH:mm:ss"), record.GetProperty("fNextAttemptTime").GetString());
 
         await AssertSuccessAsync(PostJsonAsync(browser, "/auth/DeliveryQueue?Handler=DeleteSelected", new { recNos = new[] { recNo } }));
-        Assert.Equal(0, (await JsonAsync(browser.GetAsync(queuePage))).GetProperty("totalRecords").GetInt32());
+        Assert.Equal(1, (await JsonAsync(browser.GetAsync(queuePage))).GetProperty("totalRecords").GetInt32());
         Assert.False(File.Exists(file));
     }
 
@@ -146,7 +149,8 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
     [Fact]
     public async Task LockoutSettingsFromTheirPageLockAnAddressThatAutoLockoutDbListsAfterRestartAndDeletes()
     {
-        using var host = new ProgramHost();
+        using var host = new ProgramHost(conn => new SqliteCommand("UPDATE Options SET AutoLockoutPageSize=1; " +
+            "INSERT INTO autolockout (IPAddress, FirstOffense, OffenseCount, LockedOut, LockExpires) VALUES ('192.0.2.7', '2000-01-01', 9, 1, '2999-01-01')", conn).ExecuteNonQuery());
         using (var browser = SignIn(host))
         {
             string token = Token(await browser.GetStringAsync("/auth/AutoLockout"));
@@ -176,11 +180,12 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
         const string lockedPage = "/auth/AutoLockoutDb?Handler=RetrieveAutoLockoutRecords&page=1&sortColumn=lockExpires&sortDirection=asc";
         var locked = Assert.Single((await JsonAsync(admin.GetAsync(lockedPage))).GetProperty("pageRecords").EnumerateArray());
         Assert.Equal("127.0.0.1", locked.GetProperty("ipAddress").GetString());
+        Assert.Equal("192.0.2.7", (await JsonAsync(admin.GetAsync(lockedPage.Replace("page=1", "page=2")))).GetProperty("pageRecords")[0].GetProperty("ipAddress").GetString());
         using (var smtp = new LineClient(host.Smtp))
             Assert.StartsWith("500 ", smtp.ReadLine());
 
         await AssertSuccessAsync(PostJsonAsync(admin, "/auth/AutoLockoutDb?Handler=DeleteIpAddresses", new { recNos = new[] { locked.GetProperty("recNo").ToString() } }));
-        Assert.Equal(0, (await JsonAsync(admin.GetAsync(lockedPage))).GetProperty("totalRecords").GetInt32());
+        Assert.Equal(1, (await JsonAsync(admin.GetAsync(lockedPage))).GetProperty("totalRecords").GetInt32());
         using (var smtp = new LineClient(host.Smtp))
             Assert.StartsWith("220 ", smtp.ReadLine());
     }

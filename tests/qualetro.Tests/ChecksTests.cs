@@ -77,7 +77,7 @@ public class ChecksTests : IDisposable
     [Fact]
     public void SpfPassesAddressesTheRecordListsAndFailsOthersUnderDashAll()
     {
-        TestDns.AddTxt($"spf.{Domain}", $"v=spf1 mx ip4:127.0.1.0/24 include:_spf.spf.{Domain} -all");
+        TestDns.AddTxt($"spf.{Domain}", "v=spf1 mx ip4:127.0.1.0/24 ", $"include:_spf.spf.{Domain} -all");
         TestDns.AddTxt($"_spf.spf.{Domain}", "v=spf1 ip4:127.0.2.5 ~all");
         TestDns.AddMx($"spf.{Domain}", 10, $"mx.spf.{Domain}");
         TestDns.AddA($"mx.spf.{Domain}", "127.0.3.7");
@@ -162,8 +162,9 @@ public static class TestDns
     public static void AddA(string name, string ip) => Add(name, 1, IPAddress.Parse(ip).GetAddressBytes());
     public static void AddMx(string name, int preference, string host) => Add(name, 15, [0, (byte)preference, .. Encode(host)]);
     // The text goes out in strings of at most 255 bytes, as a long DKIM key does.
-    public static void AddTxt(string name, string text) =>
-        Add(name, 16, Encoding.ASCII.GetBytes(text).Chunk(255).SelectMany(chunk => chunk.Prepend((byte)chunk.Length)).ToArray());
+    // Several texts are sent as the several strings of one record.
+    public static void AddTxt(string name, params string[] texts) =>
+        Add(name, 16, texts.SelectMany(text => Encoding.ASCII.GetBytes(text).Chunk(255)).SelectMany(chunk => chunk.Prepend((byte)chunk.Length)).ToArray());
 
     private static void Add(string name, int type, byte[] data) => records.GetOrAdd((name.ToLowerInvariant(), type), _ => []).Add(data);
 

@@ -126,7 +126,9 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
     [Fact]
     public void Pop3ListsRetrievesAndDeletesTheDeliveredMessageAndRefusesAWrongPassword()
     {
-        Deliver("dave@example.com", "For POP", "Hello over POP3\r\n..with a dot");
+        // Trailing blanks and UTF-8 text come back byte for byte, and the size is the stored file's.
+        Deliver("dave@example.com", "For POP", "Hello over POP3\r\n..with a dot\r\nnaïve café  \r\n-- ");
+        int size = Encoding.UTF8.GetByteCount(Assert.Single(Stored("dave", "INBOX")));
         using (var pop = new LineClient(Host.Pop))
         {
             Assert.StartsWith("+OK ", pop.ReadLine());
@@ -134,7 +136,7 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
             Assert.StartsWith("-ERR", pop.Ask("PASS wrong"));
             Assert.StartsWith("+OK", pop.Ask("PASS s3cret-Pw"));
             var stat = pop.Ask("STAT").Split(' ');
-            Assert.Equal("1", stat[1]);
+            Assert.Equal(("1", size.ToString()), (stat[1], stat[2]));
             pop.Send("LIST");
             Assert.Equal(["+OK", "1 " + stat[2], "."], pop.ReadUntil("."));
             pop.Send("UIDL");
@@ -144,7 +146,7 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
             for (var line = pop.ReadLine(); line != "."; line = pop.ReadLine())
                 message.Append(line + "\n");
             Assert.Contains("\nSubject: For POP\n", message.ToString());
-            Assert.EndsWith("\n\nHello over POP3\n..with a dot\n", message.ToString());
+            Assert.EndsWith("\n\nHello over POP3\n..with a dot\nnaïve café  \n-- \n", message.ToString());
             Assert.StartsWith("+OK", pop.Ask("DELE 1"));
             Assert.StartsWith("+OK", pop.Ask("QUIT"));
             Assert.Throws<IOException>(() => pop.ReadLine());
@@ -202,6 +204,8 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         Assert.Equal("* 2 EXISTS", imap.ReadLine());
         imap.Send("DONE");
         Assert.StartsWith("i1 OK", imap.ReadLine());
+        Assert.Contains("* SEARCH 1 2", Ask("SEARCH ALL"));
+        Assert.StartsWith("* 2 FETCH (FLAGS", Ask("FETCH * (FLAGS)")[0]);
         Ask("LOGOUT");
     }
 

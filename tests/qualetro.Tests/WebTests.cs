@@ -79,8 +79,8 @@ public class WebTests(WebTests.Site site) : IClassFixture<WebTests.Site>
             smtp.Ask("QUIT");
         }
         Assert.Equal(smtpConnections + 1, await SmtpConnectionsShownAsync(browser));
-        Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/auth/help/IndexHelp")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/auth/help/ServicesHelp")).StatusCode);
+        foreach (var help in new[] { "IndexHelp", "ServicesHelp", "DeliveryQueueHelp", "AutoLockoutHelp", "AutoLockoutDbHelp", "AbuseIPDbHelp" })
+            Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/auth/help/" + help)).StatusCode);
         // The account page is a user's, not the admin's.
         AssertRedirect("/Index", await browser.GetAsync("/user/Account"));
     }

@@ -14,7 +14,7 @@ namespace qualetro.Pages.auth;
 [IgnoreAntiforgeryToken]
 public class AutoLockoutDbModel(ILogger<AutoLockoutDbModel> logger, IAutoLockout autoLockout, IOptions options) : PageModel
 {
-    public async Task<IActionResult> OnGetRetrieveAutoLockoutRecordsAsync(int page = 1, string sortColumn = "ipAddress", string sortDirection = "desc")
+    public async Task<IActionResult> OnGetRetrieveAutoLockoutRecordsAsync([FromQuery] int page = 1, string sortColumn = "ipAddress", string sortDirection = "desc")
     {
         try
         {

@@ -29,7 +29,7 @@ public sealed class DeliveryQueueModel(
     /// The defaults match the page's initial sort, created descending.
     /// </summary>
     public async Task<IActionResult> OnGetRetrieveDeliveryQueueAsync(
-        int page = 1,
+        [FromQuery] int page = 1,
         string sortColumn = "created",
         string sortDirection = "desc"
     )
