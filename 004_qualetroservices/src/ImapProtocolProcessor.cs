@@ -1309,7 +1309,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
     private void SendFetchData(ImapCommand imapCommand, string mailboxName, bool isUid, string sequence, List<string> messageDataItems)
     {
-        int maxUID = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) : imapItems.Count;
+        int maxUID = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) - 1 : imapItems.Count;
         string condition = isUid
                  ? sequenceParser.SequenceToSql(sequence, (long)maxUID, null)
                  : sequenceParser.SequenceToSql(sequence, (long)maxUID, imapItems);
@@ -1496,7 +1496,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
         try
         {
-            int uidMax = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) : imapItems.Count;
+            int uidMax = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) - 1 : imapItems.Count;
 
             //break the arguments into sequence|name|operation|flags-list
 
@@ -1734,7 +1734,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
             }
 
             //figure out the message indexes to work with
-            int maxUID = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) : imapItems.Count;
+            int maxUID = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) - 1 : imapItems.Count;
             List<long> indexes = sequenceParser.GetNumbersFromSequence(messageRange, maxUID);
             imapItems = mailHandler.GetImapItems(Account!, CurrentFolder!);
 

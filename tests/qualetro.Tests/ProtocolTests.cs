@@ -206,6 +206,7 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         Assert.StartsWith("i1 OK", imap.ReadLine());
         Assert.Contains("* SEARCH 1 2", Ask("SEARCH ALL"));
         Assert.StartsWith("* 2 FETCH (FLAGS", Ask("FETCH * (FLAGS)")[0]);
+        Assert.StartsWith("* 2 FETCH (", Ask("UID FETCH * (FLAGS)")[0]);
         Ask("LOGOUT");
     }
 
