@@ -253,7 +253,7 @@ namespace qualetro.services
             cmd.Parameters.AddWithValue("@UIDL", uidl);
             cmd.Parameters.AddWithValue("@Uid", uid);
             cmd.Parameters.AddWithValue("@Received", DateTime.Now);
-            cmd.Parameters.AddWithValue("@Size", Encoding.UTF8.GetByteCount(StringUtils.NormalizeText(mailData)));
+            cmd.Parameters.AddWithValue("@Size", Encoding.UTF8.GetByteCount(mailData));
             cmd.Parameters.AddWithValue("@Headers", headers);
             cmd.Parameters.AddWithValue("@Subject", subject);
             cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
@@ -271,6 +271,8 @@ namespace qualetro.services
         public async Task<int> DeliverMailToMailboxAsync(Account account, string folderName, string mailData, string mailFrom = "")
         {
             var UIDL = Guid.NewGuid().ToString("n");
+            // Stored, and counted in the messages row, with CRLF line breaks
+            mailData = StringUtils.NormalizeText(mailData);
 
             var mailboxFolder = _helpers.GenerateFolderName(account, folderName, true);
             if (!Directory.Exists(mailboxFolder))
@@ -281,7 +283,7 @@ namespace qualetro.services
             var uid = await PutToMessagesTableAsync(account, folderName, mailData, UIDL, mailFrom);
 
             var fileName = _helpers.GenerateEmailFileName(account, UIDL, folderName);
-            File.WriteAllText(fileName, StringUtils.NormalizeText(mailData));
+            File.WriteAllText(fileName, mailData);
             return uid;
         }
 
