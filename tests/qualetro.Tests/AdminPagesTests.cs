@@ -91,20 +91,9 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
             "dkimSelector", "pages", "privateKey", privateKey)));
         Assert.Equal(publicKey, (await JsonAsync(browser.GetAsync("/auth/Dkim?Handler=DisplayDkimRecord&domain=example.com&selector=pages"))).GetProperty("dkimRecord").GetString());
 
-        using (var smtp = new LineClient(site.Host.Smtp))
-        {
-            smtp.ReadLine();
-            smtp.Send("EHLO client.test");
-            smtp.ReadUntil("250 ");
-            Assert.StartsWith("235", smtp.Ask("AUTH PLAIN " + Base64("\0carol@example.com\0s3cret-Pw")));
-            Assert.StartsWith("250", smtp.Ask("MAIL FROM:<carol@example.com>"));
-            Assert.StartsWith("250", smtp.Ask("RCPT TO:<friend@remote.test>"));
-            Assert.StartsWith("354", smtp.Ask("DATA"));
-            smtp.Send("From: carol@example.com\r\nTo: friend@remote.test\r\nSubject: Queued for the admin\r\n\r\nHello friend\r\n.");
-            Assert.StartsWith("250", smtp.ReadLine());
-            // The message is queued after the 250, before the next command is read.
-            Assert.StartsWith("221", smtp.Ask("QUIT"));
-        }
+        // The message is queued after the 250, before the next command is read, so it is there once QUIT is answered.
+        Assert.StartsWith("250", site.Host.SendMail("carol@example.com", "friend@remote.test",
+            "From: carol@example.com\r\nTo: friend@remote.test\r\nSubject: Queued for the admin\r\n\r\nHello friend\r\n", "s3cret-Pw"));
         string file = Assert.Single(Directory.GetFiles(Path.Combine(site.Host.Folder, "data", "outbox")));
         Assert.Contains("DKIM-Signature: v=1; a=rsa-sha256; d=example.com; s=pages;", File.ReadAllText(file));
 

@@ -115,20 +115,8 @@ public class DeliveryTests(DeliveryFixture fixture) : IClassFixture<DeliveryFixt
     private ProgramHost Host => fixture.Host;
 
     /// <summary>alice, logged in with AUTH PLAIN, sends a message to `to`.</summary>
-    public static void SendFromAlice(ProgramHost host, string to)
-    {
-        using var smtp = new LineClient(host.Smtp);
-        smtp.ReadLine();
-        smtp.Send("EHLO client.test");
-        smtp.ReadUntil("250 ");
-        Assert.StartsWith("235", smtp.Ask("AUTH PLAIN " + Convert.ToBase64String(Encoding.UTF8.GetBytes("\0alice@example.com\0alice-Pw1"))));
-        Assert.StartsWith("250", smtp.Ask("MAIL FROM:<alice@example.com>"));
-        Assert.StartsWith("250", smtp.Ask($"RCPT TO:<{to}>"));
-        Assert.StartsWith("354", smtp.Ask("DATA"));
-        smtp.Send($"From: alice@example.com\r\nTo: {to}\r\nSubject: For {to}\r\n\r\nHello\r\n.");
-        Assert.StartsWith("250", smtp.ReadLine());
-        smtp.Ask("QUIT");
-    }
+    public static void SendFromAlice(ProgramHost host, string to) =>
+        Assert.StartsWith("250", host.SendMail("alice@example.com", to, $"From: alice@example.com\r\nTo: {to}\r\nSubject: For {to}\r\n\r\nHello\r\n", "alice-Pw1"));
 
     public static T WaitFor<T>(Func<T> find, Func<T, bool> done)
     {

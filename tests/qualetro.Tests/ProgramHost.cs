@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -131,6 +132,26 @@ public sealed class ProgramHost : IDisposable
             accountOptionsHandler, new LoginsLogHandler(config, NullLogger<LoginsLogHandler>.Instance));
         accountList.AddDomainNameAsync("_default", domain).Wait();
         return accountList;
+    }
+
+    /// <summary>
+    /// Sends one message over SMTP, after AUTH PLAIN when a password is given, and returns the reply to its text
+    /// (dot-stuffed here); the reply to QUIT comes once the message is stored or queued.
+    /// </summary>
+    public string SendMail(string from, string to, string message, string? password = null)
+    {
+        using var smtp = new LineClient(Smtp);
+        smtp.ReadLine();
+        smtp.Send("EHLO mx.remote.test");
+        smtp.ReadUntil("250 ");
+        if (password != null)
+            Assert.StartsWith("235", smtp.Ask("AUTH PLAIN " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"\0{from}\0{password}"))));
+        Assert.StartsWith("250", smtp.Ask($"MAIL FROM:<{from}>"));
+        Assert.StartsWith("250", smtp.Ask($"RCPT TO:<{to}>"));
+        Assert.StartsWith("354", smtp.Ask("DATA"));
+        string reply = smtp.Ask(message.TrimEnd('\r', '\n').Replace("\r\n.", "\r\n..") + "\r\n.");
+        Assert.StartsWith("221", smtp.Ask("QUIT"));
+        return reply;
     }
 
     public void Sql(string sql)

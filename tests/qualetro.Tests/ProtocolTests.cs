@@ -50,19 +50,8 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
     private static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
     /// <summary>Mail from outside, as another server delivers it: no authentication.</summary>
-    private void Deliver(string to, string subject, string body)
-    {
-        using var smtp = new LineClient(Host.Smtp);
-        smtp.ReadLine();
-        smtp.Send("EHLO mx.remote.test");
-        smtp.ReadUntil("250 ");
-        Assert.StartsWith("250", smtp.Ask("MAIL FROM:<alice@remote.test>"));
-        Assert.StartsWith("250", smtp.Ask($"RCPT TO:<{to}>"));
-        Assert.StartsWith("354", smtp.Ask("DATA"));
-        smtp.Send($"From: Alice Example <alice@remote.test>\r\nTo: {to}\r\nSubject: {subject}\r\n\r\n{body}\r\n.");
-        Assert.StartsWith("250", smtp.ReadLine());
-        smtp.Ask("QUIT");
-    }
+    private void Deliver(string to, string subject, string body) =>
+        Assert.StartsWith("250", Host.SendMail("alice@remote.test", to, $"From: Alice Example <alice@remote.test>\r\nTo: {to}\r\nSubject: {subject}\r\n\r\n{body}\r\n"));
 
     private SqliteConnection Database()
     {
@@ -127,7 +116,7 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
     public void Pop3ListsRetrievesAndDeletesTheDeliveredMessageAndRefusesAWrongPassword()
     {
         // Trailing blanks and UTF-8 text come back byte for byte, and the size is the stored file's.
-        Deliver("dave@example.com", "For POP", "Hello over POP3\r\n..with a dot\r\nnaïve café  \r\n-- ");
+        Deliver("dave@example.com", "For POP", "Hello over POP3\r\n.with a dot\r\nnaïve café  \r\n-- ");
         int size = Encoding.UTF8.GetByteCount(Assert.Single(Stored("dave", "INBOX")));
         using (var pop = new LineClient(Host.Pop))
         {

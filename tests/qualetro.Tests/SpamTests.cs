@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -26,26 +25,6 @@ public class SpamTests
             accountList.AddAccountAsync(new Account { Logins = [login], Password = "s3cret-Pw" }).Wait();
         setup(conn, config, accountList);
     }, settings);
-
-    /// <summary>
-    /// Sends one message over SMTP, after AUTH PLAIN when a password is given, and returns the reply to its text;
-    /// the reply to QUIT comes once the message is stored.
-    /// </summary>
-    private static string Send(ProgramHost host, string from, string to, string message, string? password = null)
-    {
-        using var smtp = new LineClient(host.Smtp);
-        smtp.ReadLine();
-        smtp.Send("EHLO mx.remote.test");
-        smtp.ReadUntil("250 ");
-        if (password != null)
-            Assert.StartsWith("235", smtp.Ask("AUTH PLAIN " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"\0{from}\0{password}"))));
-        Assert.StartsWith("250", smtp.Ask($"MAIL FROM:<{from}>"));
-        Assert.StartsWith("250", smtp.Ask($"RCPT TO:<{to}>"));
-        Assert.StartsWith("354", smtp.Ask("DATA"));
-        string reply = smtp.Ask(message.TrimEnd().Replace("\r\n.", "\r\n..") + "\r\n.");
-        Assert.StartsWith("221", smtp.Ask("QUIT"));
-        return reply;
-    }
 
     private static string Message(string subject, string body, string from = "Sender <sender@elsewhere.test>") =>
         $"From: {from}\r\nTo: rcpt@{Domain}\r\nSubject: {subject}\r\n\r\n{body}\r\n";
@@ -78,10 +57,10 @@ public class SpamTests
         });
         string Reply(SpamAction action) => action == SpamAction.Reject ? "550 " : "250 ";
 
-        Assert.StartsWith(Reply(saAction), Send(host, "sender@elsewhere.test", $"rcpt@{Domain}", Message("GTUBE", "XJS*C4JDBQADN1.NSBN3*2IDNEN*GTUBE-STANDARD-ANTI-UBE-TEST-EMAIL*C.34X")));
+        Assert.StartsWith(Reply(saAction), host.SendMail("sender@elsewhere.test", $"rcpt@{Domain}", Message("GTUBE", "XJS*C4JDBQADN1.NSBN3*2IDNEN*GTUBE-STANDARD-ANTI-UBE-TEST-EMAIL*C.34X")));
         // The OpenAI stand-in's rule: the word "lottery" makes spam.
-        Assert.StartsWith(Reply(openAIAction), Send(host, "sender@elsewhere.test", $"rcpt@{Domain}", Message("Lucky you", "You have won the lottery, send your bank details.")));
-        Assert.StartsWith("250 ", Send(host, "sender@elsewhere.test", $"rcpt@{Domain}", Message("Lunch", "See you at noon at the usual place.")));
+        Assert.StartsWith(Reply(openAIAction), host.SendMail("sender@elsewhere.test", $"rcpt@{Domain}", Message("Lucky you", "You have won the lottery, send your bank details.")));
+        Assert.StartsWith("250 ", host.SendMail("sender@elsewhere.test", $"rcpt@{Domain}", Message("Lunch", "See you at noon at the usual place.")));
 
         Assert.Contains("\r\nSubject: Lunch\r\n", Assert.Single(Stored(host, "INBOX")));
         Assert.Contains(saAction == SpamAction.Quarantine ? "\r\nX-Spam-Flag: YES\r\n" : "\r\nSubject: Lucky you\r\n", Assert.Single(Stored(host, "Spam")));
@@ -109,11 +88,11 @@ public class SpamTests
         });
         string message = $"From: Alice <alice@{Domain}>\r\nTo: bob@remote.test\r\nSubject: Signed\r\n\r\nHello Bob,\r\nsee you.\r\n";
 
-        Assert.StartsWith("250 ", Send(host, $"alice@{Domain}", "bob@remote.test", message, "s3cret-Pw"));
+        Assert.StartsWith("250 ", host.SendMail($"alice@{Domain}", "bob@remote.test", message, "s3cret-Pw"));
         string signed = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "data", "outbox"))));
         Assert.StartsWith($"DKIM-Signature: v=1; a=rsa-sha256; d={Domain}; s=sel;", signed);
-        Assert.StartsWith("250 ", Send(host, $"alice@{Domain}", $"rcpt@{Domain}", signed));
-        Assert.Equal($"550 5.7.1 Rejected by the DMARC policy of {Domain}", Send(host, $"alice@{Domain}", $"rcpt@{Domain}", message));
+        Assert.StartsWith("250 ", host.SendMail($"alice@{Domain}", $"rcpt@{Domain}", signed));
+        Assert.Equal($"550 5.7.1 Rejected by the DMARC policy of {Domain}", host.SendMail($"alice@{Domain}", $"rcpt@{Domain}", message));
 
         Assert.Matches($@"\r\nAuthentication-Results: [^\r\n]+;\r\n    spf=fail smtp\.mailfrom={Domain};\r\n    dkim=pass header\.d={Domain} header\.s=sel;\r\n    dmarc=pass \(p=reject\) header\.from={Domain}\r\n\r\nHello Bob,",
             Assert.Single(Stored(host, "INBOX")));
