@@ -125,7 +125,7 @@ namespace qualetro
 
             // --------------
 
-            builder.Services.AddSingleton(_ => { var conn = new Microsoft.Data.Sqlite.SqliteConnection(builder.Configuration.GetConnectionString("DbConn") ?? "Data Source=data/qualetro.dat"); conn.Open(); return conn; });
+            builder.Services.AddSingleton<Microsoft.Data.Sqlite.SqliteConnection>(_ => { var conn = new SharedSqliteConnection(builder.Configuration.GetConnectionString("DbConn") ?? "Data Source=data/qualetro.dat"); conn.Open(); return conn; });
             builder.Services.AddSingleton<IServices, Services>();
             builder.Services.AddSingleton<IBindings, Bindings>();
             builder.Services.AddSingleton<IDeliveryService, DeliveryService>();
