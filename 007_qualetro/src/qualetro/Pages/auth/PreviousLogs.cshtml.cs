@@ -37,6 +37,11 @@ namespace qualetro.Pages.auth
             _logger.LogInformation("PreviousLogsModel OnGetLogContentAsync called for file {FileName}:", fileName);
             try
             {
+                // Only a file of the log list is read, so a name outside the log folder is not found.
+                if (!_api.GetLogFileInfoList().Exists(f => f.FullName == Path.GetFullPath(fileName)))
+                {
+                    return NotFound($"Log file \"{fileName}\" not found.");
+                }
                 string logContent = await System.IO.File.ReadAllTextAsync(fileName);
                 string mimetype = "text/plain";
                 byte[] encodedLog = System.Text.Encoding.UTF8.GetBytes(logContent);

@@ -50,6 +50,11 @@ namespace qualetro.Pages.auth
             _logger.LogInformation("ViewLogsModel OnGetLogContentAsync called for file {FileName}:", fileName);
             try
             {
+                // Only a file of the log list is read, so a name outside the log folder is not found.
+                if (!_qualetroApiInterface.GetLogFileInfoList().Exists(f => f.FullName == Path.GetFullPath(fileName)))
+                {
+                    return NotFound($"Log file \"{fileName}\" not found.");
+                }
                 string fileContent = await System.IO.File.ReadAllTextAsync(fileName);
 
                 // Set the content type and return the content
