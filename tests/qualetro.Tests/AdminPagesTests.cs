@@ -64,8 +64,10 @@ public class AdminPagesTests(AdminPagesTests.Site site) : IClassFixture<AdminPag
     {
         using var browser = SignIn(site.Host);
         int port = ProgramHost.FreePort();
-        await AssertSuccessAsync(browser.PostAsync("/auth/Services?Handler=UpdateService", Form("serviceType", "smtp", "enable", "on", "greeting", "Admin pages ready", "limit", "0")));
-        await AssertSuccessAsync(browser.PostAsync("/auth/Services?Handler=AddBinding", Form("serviceType", "smtp", "ipAddress", "127.0.0.1", "port", port.ToString())));
+        string token = Token(await browser.GetStringAsync("/auth/Services"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await browser.PostAsync("/auth/Services?Handler=AddBinding", Form("serviceType", "smtp", "ipAddress", "127.0.0.1", "port", port.ToString()))).StatusCode);
+        await AssertSuccessAsync(browser.PostAsync("/auth/Services?Handler=UpdateService", Form("__RequestVerificationToken", token, "serviceType", "smtp", "enable", "on", "greeting", "Admin pages ready", "limit", "0")));
+        await AssertSuccessAsync(browser.PostAsync("/auth/Services?Handler=AddBinding", Form("__RequestVerificationToken", token, "serviceType", "smtp", "ipAddress", "127.0.0.1", "port", port.ToString())));
         Assert.Contains($">{port}</td>", await browser.GetStringAsync("/auth/Services"));
         Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
 

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace qualetro.Pages.auth;
 
 [Authorize(Roles = "Admin")]
-[IgnoreAntiforgeryToken]
+[ValidateAntiForgeryToken]
 public class ServicesModel : PageModel
 {
     private readonly QualetroApiInterface _apiInterface;
