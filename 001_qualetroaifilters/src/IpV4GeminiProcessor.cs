@@ -241,9 +241,9 @@ namespace qualetro.aifilters
                         catch (JsonException)
                         {
                             spamResponse = null;
-                            // This error is counted and execution still reaches the passed count
-                            // below, so one message increments both counters.
+                            // Counted as an error only; the passed count below is not reached.
                             await spamStatsItem.IncrementErrorAsync();
+                            return false;
                         }
                     }
                 }

@@ -152,6 +152,7 @@ public class GeminiProcessor : qualetro.aifilters.IAIFilterProcessor
                 {
                     spamResponse = null;
                     await spamStatsItem.IncrementErrorAsync();
+                    return false;
                 }
 
             }
