@@ -86,8 +86,8 @@ namespace qualetro.data
         /// <summary>
         /// Updates the autolockout settings in the database by inserting or modifying the current configuration.
         /// </summary>
-        /// <remarks>If a database error occurs during the operation, the error is logged instead of
-        /// throwing an exception. This method does not throw exceptions for database failures.</remarks>
+        /// <remarks>If a database error occurs during the operation, the error is logged and the
+        /// exception is thrown again to the caller.</remarks>
         public async Task UpdateAsync()
         {
             logger.LogInformation("Upserting Autolockout settings in database.");
@@ -126,7 +126,8 @@ namespace qualetro.data
             }
             catch
             {
-                logger.LogError("Failed to upsert Autolockout settings in database. Will load defaults.");
+                logger.LogError("Failed to upsert Autolockout settings in database.");
+                throw;
             }
         }
     }

@@ -108,7 +108,8 @@ public class GeminiSettings : IAIFilterSettings
         }
         catch
         {
-            logger.LogError("Failed to upsert Gemini settings in database. Will load defaults.");
+            logger.LogError("Failed to upsert Gemini settings in database.");
+            throw;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace qualetro.data {
     public class LoginOptions : ILoginOptions {
         public int LoginExpiryDays { get; set; } = 30;
         public string AdminUserName { get; set; } = "admin";
-        public string AdminPassword { get; set; } = Security.Encrypt("admin");
+        public string AdminPassword { get; set; } = "admin";
 
         private readonly ILogger<ILoginOptions> logger;
         private readonly SqliteConnection conn;
@@ -62,12 +62,10 @@ namespace qualetro.data {
                 command.Parameters.AddWithValue("@LoginExpiryDays", this.LoginExpiryDays);
 
                 await command.ExecuteNonQueryAsync();
-                if (changePassword) {
-                    this.AdminPassword = Security.Decrypt(this.AdminPassword!); // Decrypt for use in memory
-                }
                 logger.LogInformation("LoginOptions updated successfully.");             
             } catch (Exception ex) {
                 logger.LogError(ex, "Failed to update Loginoptions in database.");
+                throw;
             }
         }
     }

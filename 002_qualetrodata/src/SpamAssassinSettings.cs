@@ -99,8 +99,9 @@ public class SpamAssassinSettings : ISpamAssassinSettings
         }
         catch (System.Exception ex)
         {
-            // Failures are only logged, and the in-memory values stay as set.
-            logger.LogError(ex, "Failed to upsert SpamAssassin settings in database. Will load defaults.");
+            // Failures are logged and thrown again; the in-memory values stay as set.
+            logger.LogError(ex, "Failed to upsert SpamAssassin settings in database.");
+            throw;
         }
     }
 }

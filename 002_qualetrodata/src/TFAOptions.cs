@@ -62,6 +62,7 @@ namespace qualetro.data {
                 logger.LogInformation("LoginOptions updated successfully.");             
             } catch (Exception ex) {
                 logger.LogError(ex, "Failed to update Loginoptions in database.");
+                throw;
             }
         }
     }

@@ -83,6 +83,14 @@ public class DataTests : IDisposable
         var loginOptions = new LoginOptions(NullLogger<ILoginOptions>.Instance, conn);
         Assert.Equal(("admin", "admin"), (loginOptions.AdminUserName, loginOptions.AdminPassword));
         Assert.DoesNotContain("|admin|admin", dump);
+        loginOptions.AdminPassword = "new-Pw1";
+        await loginOptions.UpdateAsync();
+        Assert.Equal(("new-Pw1", "new-Pw1"), (loginOptions.AdminPassword, new LoginOptions(NullLogger<ILoginOptions>.Instance, conn).AdminPassword));
+        // Without the rows the defaults hold (admin/admin), and a save fails.
+        new SqliteCommand("DROP TABLE loginoptions; DROP TABLE tfaoptions", conn).ExecuteNonQuery();
+        Assert.Equal("admin", new LoginOptions(NullLogger<ILoginOptions>.Instance, conn).AdminPassword);
+        await Assert.ThrowsAsync<SqliteException>(loginOptions.UpdateAsync);
+        await Assert.ThrowsAsync<SqliteException>(new TFAOptions(NullLogger<ITFAOptions>.Instance, conn).UpdateAsync);
     }
 
     [Fact]
