@@ -529,7 +529,7 @@ namespace qualetro.data
 
             using var conn = new SqliteConnection(connString);
             conn.Open();
-            using var cmd = new SqliteCommand("SELECT COUNT(*) FROM logins WHERE GroupId=@groupId AND Login=@login", conn);
+            using var cmd = new SqliteCommand("SELECT COUNT(*) FROM logins WHERE GroupId=@groupId AND Login=@login COLLATE NOCASE", conn);
             cmd.Parameters.AddWithValue("@groupId", groupId);
             cmd.Parameters.AddWithValue("@login", login);
             return (long)cmd.ExecuteScalar() > 0;
@@ -660,6 +660,14 @@ namespace qualetro.data
             
             using var conn = new SqliteConnection(connString);
             await conn.OpenAsync();
+
+            // Check for logins that another account in the group already has
+            var duplicatedLogins = GetDuplicatedLoginsInAccount(account).Where(login => FindAccountIdByLoginNameAndDomainGroupId(conn, login, account.ParentGroupId) != account.Id).ToList();
+            if (duplicatedLogins.Count > 0)
+            {
+                throw new InvalidOperationException($"The following logins already exist in the group: {string.Join(", ", duplicatedLogins)}");
+            }
+            
             using var cmd = conn.CreateCommand();
             
             // Update account with or without changing password
@@ -788,6 +796,20 @@ namespace qualetro.data
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = "DELETE FROM domaingroups WHERE GroupId=@GroupId";
+                cmd.Parameters.AddWithValue("@GroupId", groupId);
+                await cmd.ExecuteNonQueryAsync();
+            }
+            
+            // Delete the DKIM records of this domain group's domains, then the domains
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "DELETE FROM dkim WHERE DomainName IN (SELECT DomainName FROM domains WHERE GroupId=@GroupId)";
+                cmd.Parameters.AddWithValue("@GroupId", groupId);
+                await cmd.ExecuteNonQueryAsync();
+            }
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "DELETE FROM domains WHERE GroupId=@GroupId";
                 cmd.Parameters.AddWithValue("@GroupId", groupId);
                 await cmd.ExecuteNonQueryAsync();
             }

@@ -128,5 +128,24 @@ public class DataTests : IDisposable
         Assert.Null(accountList.AuthenticateAccount("alice@example.com", "other-Pw"));
         string stored = Query("SELECT Password FROM accounts").Single();
         Assert.DoesNotContain("s3cret-Pw", stored);
+
+        // A login of another account in the group is refused on update, and the account keeps its own.
+        await accountList.AddAccountAsync(new Account { Logins = ["bob"], Password = "bob-Pw1" });
+        var bob = accountList.FindAccount("bob", "example.com");
+        bob.Password = "";
+        bob.Logins = ["alice", "bob"];
+        await Assert.ThrowsAsync<InvalidOperationException>(() => accountList.UpdateAccountAsync(bob));
+        Assert.Equal(["bob"], accountList.AuthenticateAccount("bob@example.com", "bob-Pw1")?.Logins);
+        bob.Logins = ["bob", "robert"];
+        await accountList.UpdateAccountAsync(bob);
+        Assert.Equal("bob", accountList.AuthenticateAccount("robert@example.com", "bob-Pw1")?.Logins[0]);
+
+        // Deleting a domain group deletes its domains and their DKIM rows.
+        await accountList.AddDomainGroupAsync("other");
+        await accountList.AddDomainNameAsync("other", "other.test");
+        await accountList.UpdateDKIMForDomainAsync("other.test", new DKIM { Selector = "s1" });
+        await accountList.DeleteDomainGroupAsync("other");
+        Assert.False(accountList.IsLocalAddress("carol@other.test"));
+        Assert.Empty(Query("SELECT * FROM dkim"));
     }
 }
