@@ -76,13 +76,15 @@ namespace qualetro.data
                     }
 
                     NetworkStream stream = client.GetStream();
-                    string str = await ReadResponseAsync(stream);
+                    // A server that sends no greeting within 5 seconds counts as down
+                    using CancellationTokenSource readCts = new(5000);
+                    string str = await ReadResponseAsync(stream, readCts.Token);
                     log.LogDebug("Received: {str}", str);
                     responseReceived = true;
 
                     log.LogDebug("Sending QUIT");
                     await SendCommandAsync(stream, "QUIT");
-                    str = await ReadResponseAsync(stream);
+                    str = await ReadResponseAsync(stream, readCts.Token);
                     log.LogDebug("Received: {str}", str);
                     client.Close();
                     log.LogDebug("Server {host}:{port} is online", host, port);
@@ -263,10 +265,10 @@ namespace qualetro.data
             return null;
         }
 
-        internal static async Task<string> ReadResponseAsync(Stream stream)
+        internal static async Task<string> ReadResponseAsync(Stream stream, CancellationToken token)
         {
             byte[] buffer = new byte[1024];
-            int c = await stream.ReadAsync(buffer);
+            int c = await stream.ReadAsync(buffer, token);
             string str = Encoding.UTF8.GetString(buffer, 0, c).Trim();
             return str;
         }

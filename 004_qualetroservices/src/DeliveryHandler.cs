@@ -136,12 +136,14 @@ namespace qualetro.services
                 client.ClientCertificates.Add(certificate.Cert);
             }
 
+            bool sent = false;
             try
             {
                 await client.LoginAsync(5000);
                 try
                 {
                     (List<string> rejected, List<string> accepted) = await client.SendAsync(item.From, item.GetToAddresses(), data);
+                    sent = true;
 
                     if (rejected.Count > 0)
                     {
@@ -157,6 +159,12 @@ namespace qualetro.services
                     await client.LogoutAsync();
                 }
 
+                return DeliveryStatus.Success;
+            }
+            catch (Exception e) when (sent)
+            {
+                // The server has taken the message; trying again would deliver it twice
+                logger.LogError("Error after the server accepted the message: {message}", e.GetExtendedExceptionMessage());
                 return DeliveryStatus.Success;
             }
             catch (ServerException e)

@@ -137,11 +137,10 @@ namespace qualetro.net
         protected string MakeAuthPlainString()
         {
             // PLAIN auth payload is an empty authorization identity, NUL, user name, NUL,
-            // password, then Base64 of the ASCII bytes. For user "a" and password "b" the bytes
-            // are 00 61 00 62, which encode to "AGEAYg==". Characters outside ASCII become '?'
-            // before encoding.
+            // password, then Base64 of the UTF-8 bytes. For user "a" and password "b" the bytes
+            // are 00 61 00 62, which encode to "AGEAYg==".
             string s = "\0" + Auth.UserName + '\0' + Auth.Password;
-            return Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(s));
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s));
         }
 
         private bool CertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)

@@ -99,7 +99,7 @@ public sealed class DeliveryFixture : IDisposable
         new MailbagsData(NullLogger<MailbagsData>.Instance, config).InsertMailbag(
             new Mailbag { Id = "bag", Domains = ["bag.test"], DestinationServer = "127.0.0.1", DestinationPort = relayPort, ValidUsers = ["dan"] }).Wait();
         new SqliteCommand("UPDATE Options SET AllowRelay=1; UPDATE delivery SET DeliveryQueuePeriod=1; UPDATE smartserver SET Enable=1, " +
-            $"Host='127.0.0.1', Port={relayPort}, UserName='relay-user', Password='relay-Pw', Domains='smart.test'", conn).ExecuteNonQuery();
+            $"Host='127.0.0.1', Port={relayPort}, UserName='relay-user', Password='relay-Pwé', Domains='smart.test'", conn).ExecuteNonQuery();
     }
 
     public void Dispose()
@@ -184,12 +184,17 @@ public class DeliveryTests(DeliveryFixture fixture) : IClassFixture<DeliveryFixt
             Assert.StartsWith("250", smtp.Ask("MAIL FROM:<someone@elsewhere.test>"));
             Assert.StartsWith("550", smtp.Ask("RCPT TO:<eve@bag.test>"));
             Assert.StartsWith("502", smtp.Ask("DATA"));
+            var silent = new TcpListener(IPAddress.Loopback, 0); // takes the connection, never greets: a mailbag server that is down
+            silent.Start();
+            Host.Sql($"INSERT INTO mailbags (Id, DomainNames, DestinationServer, DestinationPort, AcceptOnlyIfDown, ValidUsers) VALUES ('quiet', 'quiet.test', '127.0.0.1', {((IPEndPoint)silent.LocalEndpoint).Port}, 1, '')");
+            Assert.StartsWith("250", smtp.Ask("RCPT TO:<dan@quiet.test>"));
+            silent.Stop();
         }
         SendFromAlice(Host, "carol@smart.test");
         SendFromAlice(Host, "dan@bag.test");
 
         var smart = WaitFor(() => fixture.Relay.Received.FirstOrDefault(m => m.To.Contains("carol@smart.test")), m => m.Data != null);
-        Assert.Equal("\0relay-user\0relay-Pw", smart.Auth);
+        Assert.Equal("\0relay-user\0relay-Pwé", smart.Auth);
         var mailbag = WaitFor(() => fixture.Relay.Received.FirstOrDefault(m => m.To.Contains("dan@bag.test")), m => m.Data != null);
         Assert.Equal(("", "alice@example.com"), (mailbag.Auth, mailbag.From));
         Assert.Contains("Subject: For dan@bag.test\r\n", mailbag.Data);
