@@ -193,13 +193,13 @@ namespace qualetro.services
 
                 UpdateAutoLockoutRec(autoLockoutRec);
             }
-            else
+            else if (autoLockoutRec.LockExpires <= DateTime.Now)
             {
                 // Information, but not a spammer.  Reset
                 _logger.LogDebug("Not within a period.  Will be resetting the record for IP address {ipAddress}", ipAddress);
 
-                // Outside the window the record restarts as a fresh first offense. This also
-                // clears a lock that had not yet been removed by cleanup.
+                // Outside the window, and with no lock in force, the record restarts as a fresh
+                // first offense. This also clears an expired lock not yet removed by cleanup.
                 autoLockoutRec.FirstOffense = DateTime.Now;
 
                 autoLockoutRec.OffenseCount = 1;

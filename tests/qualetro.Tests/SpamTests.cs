@@ -108,6 +108,8 @@ public class SpamTests
             new AbuseIPDbSettings(NullLogger<AbuseIPDbSettings>.Instance, config) { Enable = true, Key = "test-key", MinConfidenceScore = 100 }.UpdateAsync().Wait();
         }, abuseIpDb + OutsideServices.BaseAddress))
         {
+            using var early = new LineClient(host.Smtp); // a session from before the lock
+            early.ReadLine();
             using (var pop = new LineClient(host.Pop))
             {
                 Assert.StartsWith("+OK", pop.ReadLine());
@@ -124,6 +126,12 @@ public class SpamTests
                 using var client = new LineClient(port);
                 Assert.EndsWith("Your IP address is locked out", client.ReadLine());
             }
+            // Its next offense, TimePeriod minutes after the first, leaves the lock in place.
+            host.Sql("UPDATE autolockout SET FirstOffense=datetime('now', 'localtime', '-1 day')");
+            Assert.StartsWith("535", early.Ask("AUTH PLAIN " + Convert.ToBase64String("\0rcpt@spam.test\0wrong"u8)));
+            early.Ask("NOOP"); // answered once the offense is stored
+            using (var pop = new LineClient(host.Pop))
+                Assert.EndsWith("Your IP address is locked out", pop.ReadLine());
 
             // The admin pages' calls, on the program's database.
             var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:DbConn"] = host.ConnString }).Build();
