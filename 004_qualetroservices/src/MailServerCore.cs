@@ -30,6 +30,7 @@ namespace qualetro.services
         /// </summary>
         private readonly List<Task> tasks;
         private CancellationTokenSource _cts;
+        private CancellationToken _stoppingToken;
 
         public MailServerCore(
             IServiceProvider serviceProvider,
@@ -108,6 +109,7 @@ namespace qualetro.services
         {
             // Linked to the host's stopping token, so host shutdown and CancelRunningTasks both
             // cancel every listener.
+            _stoppingToken = stoppingToken;
             _cts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
             var token = _cts.Token;
 
@@ -155,15 +157,15 @@ namespace qualetro.services
         /// </summary>
         public async Task RestartAsync()
         {
-            // The awaits below surface a cancelled or faulted task as an exception, which this
-            // method does not catch.
+            // A cancelled or faulted task does not stop the restart; the housekeeping awaits below
+            // may still throw, which this method does not catch.
             _logger.LogInformation("Stopping services...");
 
             // Cancel the existing tasks
             CancelRunningTasks();
 
             // Await the completion of all tasks
-            await Task.WhenAll(tasks);
+            await Task.WhenAll(tasks).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
             // Clear the tasks list
             tasks.Clear();
@@ -172,10 +174,9 @@ namespace qualetro.services
             // list is emptied only after every task has completed.
             _logger.LogInformation("Restarting mail server core...");
 
-            // Create a new CancellationTokenSource
-            _cts = new CancellationTokenSource();
-            // This token is not linked to the host's stopping token, so after a restart only
-            // CancelRunningTasks cancels the new listeners.
+            // Create a new CancellationTokenSource, linked to the host's stopping token as at
+            // startup, so host shutdown and CancelRunningTasks both cancel the new listeners.
+            _cts = CancellationTokenSource.CreateLinkedTokenSource(_stoppingToken);
             var token = _cts.Token;
 
             // Re-initialize necessary components
