@@ -62,8 +62,8 @@ namespace qualetro.services
         {
             var bindings = new List<Binding>();
 
-            // Read errors are logged and swallowed. The caller then gets the rows read so far, or
-            // an empty list, which it cannot tell from having no bindings.
+            // Read errors are logged and passed on to the caller, which otherwise could not tell
+            // a failed read from having no bindings.
             try
             {
                 using var cmd = _conn.CreateCommand();
@@ -95,6 +95,7 @@ namespace qualetro.services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error loading bindings for {ServiceType}", serviceType);
+                throw;
             }
 
             return bindings;
@@ -102,7 +103,7 @@ namespace qualetro.services
 
         public async Task UpdateBindingAsync(Binding binding)
         {
-            // Failures are only logged. The caller cannot tell whether the update happened.
+            // Failures are logged and passed on to the caller.
             try
             {
                 using var cmd = _conn.CreateCommand();
@@ -123,12 +124,13 @@ namespace qualetro.services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error updating binding for service {ServiceType}", binding.RecNo);
+                throw;
             }
         }
 
         public async Task AddBindingAsync(Binding binding)
         {
-            // Failures are only logged. The new RecNo is not returned to the caller.
+            // Failures are logged and passed on to the caller. The new RecNo is not returned.
             try
             {
                 using var cmd = _conn.CreateCommand();
@@ -146,6 +148,7 @@ namespace qualetro.services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error adding binding for service {ServiceType}", binding.ServiceType);
+                throw;
             }
         }
 
@@ -164,6 +167,7 @@ namespace qualetro.services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error deleting binding with RecNo {RecNo}", recNo);
+                throw;
             }
         }
     }

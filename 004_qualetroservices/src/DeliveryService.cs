@@ -79,6 +79,7 @@ namespace qualetro.services
          catch (Exception ex)
          {
             logger.LogError(ex, "Error updating delivery service configuration");
+            throw;
          }
       }
    }

@@ -31,15 +31,16 @@ namespace qualetro.services
         }
 
         /// <summary>
-        /// Removes by user, not by connection. If the same user has a newer connection, closing an
-        /// older one still drops the mapping.
+        /// Removes the user's mapping only when it belongs to this connection, so closing an older
+        /// connection keeps the mapping of a newer one.
         /// </summary>
         public override async Task OnDisconnectedAsync(Exception exception)
         {
             // Extract the user from the ClaimsPrincipal
             var user = Context.User?.Identity?.Name ?? Context.ConnectionId;
 
-            userFolderMap.TryRemove(user, out _);
+            if (userFolderMap.TryGetValue(user, out var userInfo) && userInfo.ConnectionId == Context.ConnectionId)
+                userFolderMap.TryRemove(KeyValuePair.Create(user, userInfo));
             await base.OnDisconnectedAsync(exception);
         }
 
