@@ -20,6 +20,7 @@ namespace qualetro.services
         private readonly ServerSettings serverSettings;
         private readonly SqliteConnection conn;
         private int Id = 0;
+        private volatile bool delivering = false;
 
         public MBDeliveryServer(ILogger<IMBDeliveryServer> logger, IHelpers helpers, ICertificate certificate, ServerSettings serverSettings, SqliteConnection conn)
         {
@@ -33,14 +34,18 @@ namespace qualetro.services
         {
             logger.LogInformation("Starting the mailbag delivery service");
             var deliveryQueuePeriod = serverSettings.Services.MailbagDelivery.DeliveryQueuePeriod;
-            // Each pass takes a snapshot of the queue and hands it to a worker without waiting, so
-            // the next pass can start while earlier deliveries are still running.
+            // Each pass takes a snapshot of the queue and hands it to a worker without waiting. A
+            // pass is skipped while the last worker still runs, so no row is delivered twice and
+            // one worker at a time uses the counter and the connection.
             while (!stopToken.IsCancellationRequested)
             {
-                logger.LogDebug("{{mbd}} Checking delivery queue");
-                List<MBOutboxItem> outbox = GetOutboxItems();
-                logger.LogDebug("{{mbd}} Found {count} delivery items", outbox.Count);
-                LaunchDelivery(outbox);
+                if (!delivering)
+                {
+                    logger.LogDebug("{{mbd}} Checking delivery queue");
+                    List<MBOutboxItem> outbox = GetOutboxItems();
+                    logger.LogDebug("{{mbd}} Found {count} delivery items", outbox.Count);
+                    LaunchDelivery(outbox);
+                }
                 // The period setting is in seconds; a value of 30 waits 30000 ms. Cancelling the
                 // token ends the delay with an exception rather than a normal loop exit.
                 await Task.Delay(1000 * deliveryQueuePeriod, stopToken);
@@ -156,12 +161,14 @@ namespace qualetro.services
             };
             bw.RunWorkerCompleted += (object? _, RunWorkerCompletedEventArgs e) =>
             {
+                delivering = false;
                 if (e.Error != null)
                 {
                     logger.LogError("Error: {error}", e.Error.Message);
                 };
                 return;
             };
+            delivering = true;
             bw.RunWorkerAsync();
         }
 
@@ -200,7 +207,7 @@ namespace qualetro.services
             catch (Exception ex)
             {
                 logger.LogError("Error getting MB outbox items: {error}", ex.Message);
-                return null;
+                return new List<MBOutboxItem>();
             }
         }
     }
