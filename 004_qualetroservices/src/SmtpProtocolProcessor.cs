@@ -447,7 +447,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             foreach (ImapProtocolProcessor p in connectionsNotified.Cast<ImapProtocolProcessor>())
             {
                 logger.LogDebug("Sending status change to imap connection {id:6}", p.Id);
-                p.ProcessStatusChange($"* {mailHandler.GetCountOfMessages(account, "INBOX")} EXISTS");
+                p.ProcessStatusChange($"* {mailHandler.GetCountOfMessages(account, folder)} EXISTS");
             }
 
             var connectionId = MessageHub.GetConnectionIdForAccountAndFolder(account, folder);
@@ -729,7 +729,16 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
                     var allowRelay = options.AllowRelay;
                     if (smtpCommand.Arguments.Count <= 0) break;
-                    var toAddress = PickAddress(smtpCommand.Arguments[0]);
+                    string toAddress;
+                    try
+                    {
+                        toAddress = PickAddress(smtpCommand.Arguments[0]);
+                    }
+                    catch (SyntaxErrorException ex)
+                    {
+                        SendLine("501 Syntax Error: " + ex.Message);
+                        break;
+                    }
                     var user = accountList.FindAccountByEmailAddress(toAddress) ?? accountList.FindCatchAllAccount(toAddress);
                     if (user != null)
                     {
@@ -742,7 +751,12 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                         {
                             if (accountList.IsLocalAddress(user.ForwardTo))
                             {
-                                var account = accountList.FindAccountByEmailAddress(user.ForwardTo);
+                                var account = accountList.FindAccountByEmailAddress(user.ForwardTo) ?? accountList.FindCatchAllAccount(user.ForwardTo);
+                                if (account == null)
+                                {
+                                    SendLine("551 Local user not found");
+                                    break;
+                                }
                                 rcptTo.Add(account);
                                 logger.LogDebug("Will be forwarding to local account {id}", account.Id);
                             }
@@ -937,8 +951,6 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                         msgData = InsertDKIM(msgData, senderDomain);
                     if (rcptTo.Count > 0 || (mailbagRcptTo.Count > 0 && !IsTrusted))
                         msgData = InsertAuthResultHeader(msgData);
-                    SendLine(string.Format("250 Message accepted for delivery ({0} bytes)", msgData.Length));
-                    connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
 
                     //
                     //  Deliver to local recipients...
@@ -980,6 +992,17 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                             recipient);
                     }
 
+                    SendLine(string.Format("250 Message accepted for delivery ({0} bytes)", msgData.Length));
+                    connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
+
+                    // The transaction ends with its message; the next one starts again from MAIL FROM
+                    mailFrom = "null";
+                    rcptTo.Clear();
+                    remoteRcptTo.Clear();
+                    mailbagRcptTo.Clear();
+                    spfResultForAuthResultHeader = "spf=none (no checking performed)";
+                    dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
+                    dmarcResultForAuthResultHeader = "";
                     break;
                 }
                 case "noop":

@@ -103,6 +103,12 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         Assert.StartsWith("354", smtp.Ask("DATA"));
         smtp.Send("Subject: Second note\r\n\r\nsecond\r\n.");
         Assert.StartsWith("250", smtp.ReadLine());
+        // Each message ends its envelope: RCPT needs a new MAIL FROM.
+        Assert.StartsWith("502", smtp.Ask("RCPT TO:<carol@example.com>"));
+        // An account forwarding to a local address that has no account.
+        Host.Sql("INSERT INTO accounts (AccountId, Logins, ForwardTo) VALUES ('frank', 'frank', 'nobody@example.com'); INSERT INTO logins (Login, GroupId, AccountId) VALUES ('frank', '_default', 'frank')");
+        Assert.StartsWith("250", smtp.Ask("MAIL FROM:<carol@example.com>"));
+        Assert.StartsWith("551", smtp.Ask("RCPT TO:<frank@example.com>"));
         Assert.StartsWith("221", smtp.Ask("QUIT"));
 
         var stored = Stored("carol", "INBOX");

@@ -56,11 +56,21 @@ public class SpamTests
             new OpenAISettings(NullLogger<OpenAISettings>.Instance, config) { Enable = true, SpamAction = openAIAction, ApiKey = "test-key", EndPoint = OutsideServices.BaseAddress + "/v1/chat/completions" }.UpdateAsync().Wait();
         });
         string Reply(SpamAction action) => action == SpamAction.Reject ? "550 " : "250 ";
+        // rcpt idles in the Spam folder over IMAP while the messages come in.
+        using var imap = new LineClient(host.Imap);
+        imap.ReadLine();
+        imap.Send($"a LOGIN rcpt@{Domain} s3cret-Pw");
+        Assert.StartsWith("a OK", imap.ReadUntil("a ")[^1]);
+        imap.Send("b SELECT Spam");
+        Assert.StartsWith("b OK", imap.ReadUntil("b ")[^1]);
+        Assert.StartsWith("+ ", imap.Ask("c IDLE"));
 
         Assert.StartsWith(Reply(saAction), host.SendMail("sender@elsewhere.test", $"rcpt@{Domain}", Message("GTUBE", "XJS*C4JDBQADN1.NSBN3*2IDNEN*GTUBE-STANDARD-ANTI-UBE-TEST-EMAIL*C.34X")));
         // The OpenAI stand-in's rule: the word "lottery" makes spam.
         Assert.StartsWith(Reply(openAIAction), host.SendMail("sender@elsewhere.test", $"rcpt@{Domain}", Message("Lucky you", "You have won the lottery, send your bank details.")));
         Assert.StartsWith("250 ", host.SendMail("sender@elsewhere.test", $"rcpt@{Domain}", Message("Lunch", "See you at noon at the usual place.")));
+        // It hears the count of its own folder, not of INBOX.
+        Assert.Equal("* 1 EXISTS", imap.ReadLine());
 
         Assert.Contains("\r\nSubject: Lunch\r\n", Assert.Single(Stored(host, "INBOX")));
         Assert.Contains(saAction == SpamAction.Quarantine ? "\r\nX-Spam-Flag: YES\r\n" : "\r\nSubject: Lucky you\r\n", Assert.Single(Stored(host, "Spam")));
