@@ -73,7 +73,7 @@ namespace qualetro.services
                 // truncated or overlong body for non-ASCII mail.
                 byte[] inputMaterial = Encoding.UTF8.GetBytes(data);
                 NetworkStream networkStream = new NetworkStream(saSocket);
-                using (var writer = new StreamWriter(networkStream, Encoding.UTF8))
+                using (var writer = new StreamWriter(networkStream, new UTF8Encoding(false)))
                 using (var reader = new StreamReader(networkStream, Encoding.UTF8))
                 {
                     writer.Write("PROCESS SPAMC/1.2\r\n");
@@ -84,10 +84,10 @@ namespace qualetro.services
                     writer.Flush();
                     networkStream.Write(inputMaterial, 0, inputMaterial.Length);
 
-                    // ReadLine returns null if the daemon closes without replying, and Contains
-                    // would then throw a NullReferenceException.
+                    // ReadLine returns null if the daemon closes without replying; that is an
+                    // error too.
                     string status = reader.ReadLine(); // check for OK/NO
-                    if (status.Contains("EX_OK") == false)
+                    if (status == null || status.Contains("EX_OK") == false)
                     {
                         spamStatsItem.IncrementErrorAsync().Wait();
                         throw new Exception("Error talking to SpamAssassin: " + status);
