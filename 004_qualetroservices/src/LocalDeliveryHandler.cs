@@ -43,7 +43,7 @@ namespace qualetro.services
 
             // Create a unique email file name.
             var newFileName = Guid.NewGuid().ToString("n");
-            string workPath = StringUtils.NormalizePath(Path.Combine(folderPath, newFileName, ".eml"), true);
+            string workPath = StringUtils.NormalizePath(Path.Combine(folderPath, newFileName + ".eml"), true);
             File.WriteAllText(workPath, mailData);
 
             // The name is the GUID as 32 hex digits with no hyphens.
