@@ -126,9 +126,8 @@ namespace qualetro.services
             SendLine("220 " + GenerateGreeting(serverSettings.Services.Mailbag.Greeting));
             commandsReceived = 0;
             rcptTo = string.Empty;
-            // The session starts with "NULL", while the sequence checks below compare with
-            // lower-case "null"; only RSET sets the lower-case value.
-            mailFrom = "NULL";
+            // "null" until MAIL FROM gives a sender; the sequence checks below compare with it.
+            mailFrom = "null";
             mailbag = null;
             spfResultForAuthResultHeader = "spf=none (no checking performed);";
             dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
@@ -212,13 +211,22 @@ namespace qualetro.services
                         if (serverCommand.Arguments.Count > 0)
                         {
                             // One recipient per envelope: a second RCPT is refused until RSET
-                            // clears the first.
+                            // or the accepted message clears the first.
                             if (!string.IsNullOrEmpty(rcptTo))
                             {
                                 SendLine("500 One recipient at a time, please");
                                 break;
                             }
-                            var recipient = PickAddress(serverCommand.Arguments[0]);
+                            string recipient;
+                            try
+                            {
+                                recipient = PickAddress(serverCommand.Arguments[0]);
+                            }
+                            catch (SyntaxErrorException e)
+                            {
+                                SendLine("501 Syntax Error: " + e.Message);
+                                break;
+                            }
                             mailbag = mailbagUtils.FindMailbag(recipient);
                             if (mailbag is null)
                             {
@@ -299,6 +307,9 @@ namespace qualetro.services
                         indata = InsertAuthResultHeader(indata);
                         PutToOutbox(indata);
                         SendLine(string.Format("250 Message accepted for delivery ({0} bytes)", indata.Length));
+                        // The envelope ends with its message; the next one starts again from MAIL FROM.
+                        mailFrom = "null";
+                        rcptTo = string.Empty;
                         break;
                     case "noop":
                         SendLine("250 OK");
@@ -379,7 +390,7 @@ namespace qualetro.services
                     }
 
                     var stream = client.GetStream();
-                    var response = await GetServerResponseAsync(stream);
+                    var response = await GetServerResponseAsync(stream).WaitAsync(TimeSpan.FromSeconds(5));
                     logger.LogDebug($"Received: {{str}}", response);
                     responseReceived = true;
                     logger.LogDebug($"Sending QUIT");
