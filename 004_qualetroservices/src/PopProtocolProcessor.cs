@@ -105,9 +105,8 @@ namespace qualetro.services
             SendLine("+OK");
             WriteToLog($"Sending {contents.Length} bytes...");
             Writer.BaseStream.Write(contents, 0, contents.Length);
-            // A message that does not end with CRLF puts this dot on the same line as its last
-            // text.
-            SendLine(".");
+            // A message that does not end with CRLF gets one, so this dot is on a line of its own.
+            SendLine(mailString.Length == 0 || mailString.EndsWith("\r\n") ? "." : "\r\n.");
         }
 
         /// <summary>

@@ -142,6 +142,26 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         }
         Assert.Empty(Stored("dave", "INBOX"));
         Assert.Empty(Directory.GetFiles(Mailbox("dave", "INBOX"), "*.eml"));
+
+        // A message stored over IMAP whose last line has no line break: TOP 1 0 gives its headers, RETR ends with a lone dot.
+        using (var imap = new LineClient(Host.Imap))
+        {
+            imap.ReadLine();
+            imap.Send("a LOGIN dave@example.com s3cret-Pw");
+            Assert.StartsWith("a OK", imap.ReadUntil("a ")[^1]);
+            Assert.StartsWith("+", imap.Ask("b APPEND INBOX {22}"));
+            Assert.StartsWith("b OK", imap.Ask("Subject: x\r\n\r\nno break"));
+        }
+        using (var pop = new LineClient(Host.Pop))
+        {
+            pop.ReadLine();
+            pop.Ask("USER dave@example.com");
+            Assert.StartsWith("+OK", pop.Ask("PASS s3cret-Pw"));
+            pop.Send("TOP 1 0");
+            Assert.Equal(["+OK", "Subject: x", "", "."], pop.ReadUntil("."));
+            pop.Send("RETR 1");
+            Assert.Equal(["+OK", "Subject: x", "", "no break", "."], pop.ReadUntil("."));
+        }
     }
 
     [Fact]
