@@ -1050,10 +1050,11 @@ namespace qualetro.data
             fetchItems = new List<FetchItem>();
             orphanedItems = new List<int>();
             string sql = @"SELECT RecNo, Uid, Uidl, Received, Size, Answered, Flagged, Deleted, Draft, Recent, Seen, Headers FROM messages 
-                WHERE UserId=@UserId AND FolderName=@FolderName AND " + sqlCondition + @" ORDER BY Uid";
+                WHERE GroupId=@GroupId AND UserId=@UserId AND FolderName=@FolderName AND " + sqlCondition + @" ORDER BY Uid";
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = sql;
+                cmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
                 cmd.Parameters.AddWithValue("@UserId", account.Id);
                 cmd.Parameters.AddWithValue("@FolderName", folderName);
                 using (var rdr = cmd.ExecuteReader())

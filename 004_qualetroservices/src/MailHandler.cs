@@ -481,7 +481,7 @@ namespace qualetro.services
                     _logger.LogInformation("Delivery item {recNo} has been deleted from outbox", item.RecNo);
                 }
 
-                File.Delete(item.FileName);
+                File.Delete(Path.Combine(outbox, item.FileName));
             }
         }
 
@@ -911,10 +911,11 @@ namespace qualetro.services
             fetchItems = [];
             orphanedItems = [];
             string selectStatement = "SELECT RecNo, Uid, Uidl, Received, Size, Answered, Flagged, Deleted, Draft, Recent, Seen, Headers" +
-                                    " FROM messages WHERE UserId=@UserId AND FolderName=@FolderName AND " + sqlCondition + " ORDER BY Uid";
+                                    " FROM messages WHERE GroupId=@GroupId AND UserId=@UserId AND FolderName=@FolderName AND " + sqlCondition + " ORDER BY Uid";
 
             using var cmd = _sqliteConnection.CreateCommand();
             cmd.CommandText = selectStatement;
+            cmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
             cmd.Parameters.AddWithValue("@UserId", account.Id);
             cmd.Parameters.AddWithValue("@FolderName", folderName);
 
