@@ -283,13 +283,13 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
     private static string SanitizeFolderName(string folderName)
     {
-        folderName = folderName.Trim('"');
+        folderName = folderName.Trim('"').Replace(separator, '/');
 
-        if (folderName.Contains("Inbox", StringComparison.InvariantCultureIgnoreCase))
+        if (folderName.Equals("Inbox", StringComparison.InvariantCultureIgnoreCase) || folderName.StartsWith("Inbox/", StringComparison.InvariantCultureIgnoreCase))
         {
-            return folderName.ToUpper();
+            return "INBOX" + folderName[5..];
         }
-        return folderName.Replace(separator, '/');
+        return folderName;
     }
 
     private static void ParseListCommand(string argument, out string reference, out string name)
@@ -533,14 +533,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
     private string MakeMailboxFolderName(string mailboxName)
     {
-        int pos = mailboxName.ToLower().IndexOf("inbox");
-        if (pos > -1)
-        {
-            mailboxName = mailboxName.Remove(pos, 5);
-            mailboxName = mailboxName.Insert(pos, "INBOX");
-        }
-
-        string str = StringUtils.Unquote(mailboxName.Replace(separator, '/'));
+        string str = SanitizeFolderName(StringUtils.Unquote(mailboxName));
         string root = helpers.GetMailboxRoot(Account!);
         string path = Path.Combine(root, str);
         if (!IsWithinRoot(root, path, false))
@@ -611,7 +604,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
             Directory.Delete(mailboxFolders, true);
             // Wipeout messages for the deleted folder.
-            mailHandler.DeleteFolderAsync(Account!, imapCommand.Arguments).Wait();
+            mailHandler.DeleteFolderAsync(Account!, SanitizeFolderName(imapCommand.Arguments)).Wait();
 
             SendLineTag(imapCommand.Tag, "OK DELETE completed");
         }
@@ -729,7 +722,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
 
             }
-            SendLine($"* STATUS \"{mailboxName}\" ({dataBuilder.ToString().Trim()})");
+            SendLine($"* STATUS \"{mailboxName.Replace('/', separator)}\" ({dataBuilder.ToString().Trim()})");
             SendLineTag(imapCommand.Tag, "OK STATUS completed");
         }
         catch (Exception ex)
@@ -740,13 +733,13 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
     private string ReceiveCountChars(int count)
     {
-        byte[] bytes = new byte[count];
+        byte[] bytes = new byte[Math.Min(count, bufSize)];
         int n = 0;
         using (MemoryStream ms = new())
         {
             while (n < count)
             {
-                int x = Reader!.BaseStream.Read(bytes, 0, count - n);
+                int x = Reader!.BaseStream.Read(bytes, 0, Math.Min(bytes.Length, count - n));
                 if (x == 0)
                 {
                     break;
@@ -1420,7 +1413,8 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
                     if (literalBytes.Count > 0)
                     {
                         string[] lines = StringUtils.RemoveTrailingBlanks(StringUtils.NormalizeText(messageBuilder.ToString())).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                        if (lines.Length != literalBytes.Count)
+                        // Items after the last literal, such as BODY, make one more line
+                        if (lines.Length != literalBytes.Count && lines.Length != literalBytes.Count + 1)
                         {
                             throw new Exception("Error processing literals");
                         }
@@ -1439,7 +1433,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
                             WriteToLog($"<<buffer of {literalBytes[i].Length} bytes>>");
                             Writer!.BaseStream.Write(literalBytes[i], 0, literalBytes[i].Length);
                         }
-                        SendUTF8Line(")");
+                        SendUTF8Line(lines.Length > literalBytes.Count ? $" {lines[^1].Trim()})" : ")");
                     }
                     else
                     {
@@ -1509,9 +1503,15 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
             bool addFlags = !name.Contains('-');
             bool silent = name.ToLower().Contains("silent");
+            condition = "(" + condition + ")";
 
             Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(logger, "SQL Condition: {cond}", condition);
-            int affected = mailHandler.SetTheFlags(Account!, CurrentFolder!, flags.ToArray(), condition, addFlags);
+            if (addFlags && !name.StartsWith('+'))
+            {
+                // FLAGS without + or - replaces the flags: the ones not listed are cleared first
+                mailHandler.SetTheFlags(Account!, CurrentFolder!, ["Seen", "Answered", "Flagged", "Deleted", "Draft"], condition, false);
+            }
+            int affected = flags.Count == 0 ? 0 : mailHandler.SetTheFlags(Account!, CurrentFolder!, flags.ToArray(), condition, addFlags);
             Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(logger, "Updated flags for {count} messages", affected);
             List<long> indexes = sequenceParser.GetNumbersFromSequence(sequence, uidMax);
             imapItems = mailHandler.GetImapItems(Account!, CurrentFolder!);
@@ -1704,7 +1704,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
         try
         {
             imapUtils.ParseRenameCommand(imapCommand.Arguments, out string oldMailboxName, out string newMailboxName);
-            mailHandler.RenameMailbox(Account!, oldMailboxName, newMailboxName);
+            mailHandler.RenameMailbox(Account!, SanitizeFolderName(oldMailboxName), SanitizeFolderName(newMailboxName));
 
             SendLineTag(imapCommand.Tag, "OK RENAME completed");
         }

@@ -196,6 +196,18 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         Assert.Contains("* SEARCH 1 2", Ask("SEARCH ALL"));
         Assert.StartsWith("* 2 FETCH (FLAGS", Ask("FETCH * (FLAGS)")[0]);
         Assert.StartsWith("* 2 FETCH (", Ask("UID FETCH * (FLAGS)")[0]);
+        Assert.Contains("* 1 FETCH (FLAGS (\\Flagged))", Ask("STORE 1 FLAGS (\\Flagged)"));
+        Assert.StartsWith(" BODY (", Ask("FETCH 1 (BODY.PEEK[TEXT] BODY)")[^2]);
+        Ask("CREATE INBOX.Sub");
+        Ask("COPY 1 INBOX.Sub");
+        Ask("UID STORE 3,1 +FLAGS.SILENT (\\Answered)");
+        Ask("RENAME INBOX.Sub INBOX.Old");
+        Assert.Contains("* STATUS \"INBOX.Old\" (MESSAGES 1)", Ask("STATUS INBOX.Old (MESSAGES)"));
+        Ask("SELECT INBOX.Old");
+        Assert.Contains("* 1 FETCH (FLAGS ())", Ask("FETCH 1 (FLAGS)"));
+        Ask("DELETE INBOX.Old");
+        Ask("CREATE INBOX.Old");
+        Assert.Contains("* 0 EXISTS", Ask("SELECT INBOX.Old"));
         Ask("LOGOUT");
     }
 
