@@ -25,9 +25,7 @@ public class SequenceParser : ISequenceParser
 
                     if (vals[0].Trim() == "*")
                     {
-                        // A leading "*" becomes 0. In position mode, RecNoAt rejects 0, so the
-                        // call fails.
-                        r1 = 0;
+                        r1 = maxNumber;
                     }
                     else
                     {
@@ -43,8 +41,13 @@ public class SequenceParser : ISequenceParser
                         r2 = Convert.ToInt64(vals[1].Trim());
                     }
 
-                    // Upper bounds above maxNumber are clamped. Lower bounds are not, and a
-                    // reversed range produces a BETWEEN that matches nothing.
+                    // A reversed range is the same range; upper bounds above maxNumber are
+                    // clamped, lower bounds are not.
+                    if (r1 > r2)
+                    {
+                        (r1, r2) = (r2, r1);
+                    }
+
                     if (r2 > maxNumber)
                     {
                         r2 = maxNumber;
@@ -144,7 +147,7 @@ public class SequenceParser : ISequenceParser
 
                     if (vals[0].Trim() == "*")
                     {
-                        r1 = 0;
+                        r1 = maxNumber;
                     }
                     else
                     {
@@ -160,6 +163,11 @@ public class SequenceParser : ISequenceParser
                         r2 = Convert.ToInt64(vals[1].Trim());
                     }
 
+                    if (r1 > r2)
+                    {
+                        (r1, r2) = (r2, r1);
+                    }
+
                     if (r2 > maxNumber)
                     {
                         r2 = maxNumber;
@@ -170,7 +178,6 @@ public class SequenceParser : ISequenceParser
                         throw new FormatException("Sequence numbers cannot be negative");
                     }
 
-                    // When r1 exceeds r2, nothing is added for that range.
                     for (long i = r1; i <= r2; i++)
                     {
                         numbers.Add(i);
