@@ -19,6 +19,7 @@ namespace qualetro.services
             }
 
             HashSet<long> values = [];
+            List<(long Low, long High)> ranges = [];
 
             foreach (string token in sequence.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
@@ -42,12 +43,8 @@ namespace qualetro.services
                         long low = Math.Min(a, b);
                         long high = Math.Max(a, b);
 
-                        // Every number in the range is added one by one, so the work grows with
-                        // the width of the range.
-                        for (long i = low; i <= high; i++)
-                        {
-                            values.Add(i);
-                        }
+                        // The range is kept whole; the work does not grow with its width.
+                        ranges.Add((low, high));
                     }
                 }
                 else if (long.TryParse(value, out long single))
@@ -56,34 +53,34 @@ namespace qualetro.services
                 }
             }
 
-            if (values.Count == 0)
+            if (values.Count == 0 && ranges.Count == 0)
             {
                 return string.Empty;
             }
 
             // The HashSet has already removed duplicates and has no order. Grouping runs of
-            // consecutive numbers needs ascending order.
-            var sorted = values.OrderBy(n => n).ToList();
+            // consecutive or overlapping ranges needs ascending order.
+            var sorted = values.Select(n => (Low: n, High: n)).Concat(ranges).OrderBy(r => r.Low).ToList();
 
             List<string> parts2 = new();
 
-            long start = sorted[0];
-            long prev = sorted[0];
+            long start = sorted[0].Low;
+            long prev = sorted[0].High;
 
             for (int i = 1; i < sorted.Count; i++)
             {
-                long current = sorted[i];
+                var current = sorted[i];
 
-                if (current == prev + 1)
+                if (current.Low <= prev || current.Low == prev + 1)
                 {
-                    prev = current;
+                    prev = Math.Max(prev, current.High);
                     continue;
                 }
 
                 AddGroup(parts2, start, prev, minRangeLength);
 
-                start = current;
-                prev = current;
+                start = current.Low;
+                prev = current.High;
             }
 
             // Closes the last run, which the loop never flushes itself.
@@ -111,9 +108,9 @@ namespace qualetro.services
             }
             else
             {
-                for (long n = start; n <= prev; n++)
+                for (long n = 0; n < length; n++)
                 {
-                    parts.Add(n.ToString());
+                    parts.Add((start + n).ToString());
                 }
             }
         }
