@@ -96,8 +96,7 @@ namespace qualetro.services
             }
 
             // Flags are lowercased, stripped of backslashes and given an upper-case first letter.
-            // For example, "(\Seen" becomes "Seen". The last word always loses its final char,
-            // which is taken to be ')'.
+            // For example, "(\Seen" becomes "Seen". The last word loses a closing ')'.
             for (int i = 2; i < parts.Count; i++)
             {
                 var flag = parts[i].ToLower().Trim();
@@ -106,7 +105,7 @@ namespace qualetro.services
                     flag = flag.Substring(1);
                 }
 
-                if (i == parts.Count - 1)
+                if (i == parts.Count - 1 && flag.EndsWith(")"))
                 {
                     flag = flag.Substring(0, flag.Length - 1);
                 }
@@ -188,7 +187,6 @@ namespace qualetro.services
             var langs = new List<string>();
             var keys = StringUtils.SplitString(argument);
 
-            int size = 0;
             // Each case must consume its key and any arguments. Otherwise the loop would see the
             // same head again and never end.
             while (keys.Count > 0)
@@ -338,7 +336,7 @@ namespace qualetro.services
                             throw new Exception("Invalid parameters at LARGER");
                         }
                         var largerInt = StringUtils.ToIntDef(keys[0], -1);
-                        if (size == -1)
+                        if (largerInt == -1)
                         {
                             throw new Exception("Invalid parameter at LARGER");
                         }
@@ -375,6 +373,12 @@ namespace qualetro.services
                         var on = keys[0];
                         langs.Add("on " + StringUtils.Quote(on));
                         keys.RemoveAt(0);
+                        break;
+
+                    // OR is added as a marker like NOT. SearchKeysMatch ORs the next two keys.
+                    case "or":
+                        keys.RemoveAt(0);
+                        langs.Add("or");
                         break;
 
                     case "recent":
@@ -476,7 +480,7 @@ namespace qualetro.services
                             throw new Exception("Invalid parameters at SMALLER");
                         }
                         var size2 = StringUtils.ToIntDef(keys[0], -1);
-                        if (size == -1)
+                        if (size2 == -1)
                         {
                             throw new Exception("Invalid parameter at SMALLER");
                         }
@@ -1800,10 +1804,12 @@ namespace qualetro.services
         /// </summary>
         public bool SearchKeysMatch(Account account, int totalItems, int uid, int number, string userFolder, ImapItem imapItem, List<string> searchCommands)
         {
-            // finalMatch starts true and each real key is ANDed in unless a preceding "or"
-            // switches that one key to OR. For example, "seen or flagged" gives (true && seen) ||
-            // flagged, evaluated strictly left to right with no grouping.
-            bool finalMatch, match = false, isOr = false, isNot = false, charset = false;
+            // finalMatch starts true and each real key is ANDed in. An "or" takes the next two
+            // keys and ANDs in whether either matched, and an "or" among them adds one more key to
+            // the same group. For example, "seen or flagged draft" gives seen && (flagged || draft).
+            bool finalMatch, match = false, isNot = false, charset = false;
+            bool orMatch = false, orNot = false;
+            int orKeys = 0;
             finalMatch = true;
             for (int i = 0; i < searchCommands.Count; i++)
             {
@@ -1840,9 +1846,9 @@ namespace qualetro.services
                     case "body":
                     case "text":
                         var text = _mailHandler.GetMessageBody(account, imapItem.Uidl, userFolder);
-                        // This is an ordinal, case-sensitive substring test on the body text, and
-                        // TEXT is handled the same as BODY here.
-                        match = text.IndexOf(keys[1]) > -1;
+                        // This is an ordinal, case-insensitive substring test on the message text,
+                        // and TEXT is handled the same as BODY here.
+                        match = text.IndexOf(keys[1], StringComparison.OrdinalIgnoreCase) > -1;
                         break;
 
                     case "cc":
@@ -1899,7 +1905,14 @@ namespace qualetro.services
                         break;
 
                     case "or":
-                        isOr = true;
+                        // A "not" just before the first "or" applies to the whole group.
+                        if (orKeys == 0)
+                        {
+                            orMatch = false;
+                            orNot = isNot;
+                            isNot = false;
+                        }
+                        orKeys = orKeys == 0 ? 2 : orKeys + 1;
                         charset = true;
                         break;
 
@@ -2015,36 +2028,24 @@ namespace qualetro.services
                 }
 
                 // Marker keys (charset, not, or and anything unknown) set charset so that they
-                // never fold into finalMatch. They only arm isNot or isOr for the next real key.
+                // never fold into finalMatch. They only arm isNot or an OR for the next real keys.
                 if (!charset)
                 {
                     if (isNot)
                     {
-                        if (isOr)
-                        {
-                            // A key preceded by both "not" and "or" is ORed in negated, and both
-                            // flags are cleared after this one key.
-                            finalMatch = finalMatch || !match;
-                            isOr = false;
-                        }
-                        else
-                        {
-                            finalMatch = finalMatch && !match;
-                        }
+                        match = !match;
                         isNot = false;
                     }
-                    else
+                    if (orKeys > 0)
                     {
-                        if (isOr)
+                        orMatch = orMatch || match;
+                        if (--orKeys > 0)
                         {
-                            finalMatch = (finalMatch || match);
-                            isOr = false;
+                            continue;
                         }
-                        else
-                        {
-                            finalMatch = (finalMatch && match);
-                        }
+                        match = orNot ? !orMatch : orMatch;
                     }
+                    finalMatch = finalMatch && match;
                 }
             }
 

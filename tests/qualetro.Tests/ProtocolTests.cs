@@ -171,6 +171,8 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         Assert.Contains("* SEARCH 1", Ask("SEARCH FROM \"alice\""));
         Assert.Contains("* SEARCH 1", Ask("SEARCH SUBJECT \"quarterly\""));
         Assert.Contains("* SEARCH 1", Ask("SEARCH NOT ON 1-Jan-2000"));
+        Assert.Contains("* SEARCH 1", Ask("SEARCH OR BODY \"numbers\" SUBJECT \"nothing\""));
+        Assert.Contains("* 1 FETCH (FLAGS ())", Ask("STORE 1 -FLAGS \\Seen"));
         Assert.Contains("* 1 FETCH (FLAGS (\\Seen))", Ask("STORE 1 +FLAGS (\\Seen)"));
         Ask("COPY 1 Spam");
         Assert.Contains("Subject: Quarterly report für Erin", Assert.Single(Stored("erin", "Spam")));
