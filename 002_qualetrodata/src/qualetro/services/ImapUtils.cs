@@ -102,7 +102,7 @@ namespace qualetro.services
                 {
                     value = value.Substring(1);
                 }
-                if (i == (unbracketList.Count - 1))
+                if ((i == (unbracketList.Count - 1)) && (value.EndsWith(")")))
                 {
                     value = value.Substring(0, value.Length - 1);
                 }
@@ -165,7 +165,6 @@ namespace qualetro.services
             var result = new List<string>();
 
             var parts = StringUtils.SplitString(argument);
-            int iv = 0;
 
             while (parts.Count > 0)
             {
@@ -297,7 +296,7 @@ namespace qualetro.services
                             throw new Exception("Invalid parameters at LARGER");
                         }
                         int n = StringUtils.ToIntDef(parts[0], -1);
-                        if (iv == -1)
+                        if (n == -1)
                         {
                             throw new Exception("Invalid parameter at LARGER");
                         }
@@ -316,6 +315,10 @@ namespace qualetro.services
                     case "old":
                         parts.RemoveAt(0);
                         result.Add("old");
+                        break;
+                    case "or":
+                        parts.RemoveAt(0);
+                        result.Add("or");
                         break;
                     case "on":
                         parts.RemoveAt(0);
@@ -406,6 +409,7 @@ namespace qualetro.services
                         parts.RemoveAt(0);
                         break;
                     case "savedatesupported":
+                        parts.RemoveAt(0);
                         result.Add("savedatesupported");
                         break;
                     case "smaller":
@@ -415,7 +419,7 @@ namespace qualetro.services
                             throw new Exception("Invalid parameters at SMALLER");
                         }
                         int num2 = StringUtils.ToIntDef(parts[0], -1);
-                        if (iv == -1)
+                        if (num2 == -1)
                         {
                             throw new Exception("Invalid parameter at SMALLER");
                         }
@@ -1269,7 +1273,7 @@ namespace qualetro.services
                             var highDate = d.AddDays(1).ToString(defaultDateSeparator);
                             if (notSet)
                             {
-                                strWhere.Append($"(Received NOT BETWEEN ('{lowDate}' AND '{highDate}')) AND ");
+                                strWhere.Append($"(Received NOT BETWEEN '{lowDate}' AND '{highDate}') AND ");
                                 notSet = false;
                             }
                             else
@@ -1589,8 +1593,11 @@ namespace qualetro.services
             bool result = true;
 
             bool test = false;
-            bool or = false;
             bool not = false;
+            // An "or" takes the next two keys, and an "or" among them adds one more key to the group.
+            int orKeys = 0;
+            bool orTest = false;
+            bool orNot = false;
 
             var skipToNext = false;
             for (int i = 0; i < searchCommands.Count; i++)
@@ -1629,7 +1636,7 @@ namespace qualetro.services
                     case "body":
                     case "text":
                         {
-                            test = _mailHandler.GetMessageBody(account, imapItem.Uidl, userFolder).IndexOf(parts[1]) > -1;
+                            test = _mailHandler.GetMessageBody(account, imapItem.Uidl, userFolder).IndexOf(parts[1], StringComparison.OrdinalIgnoreCase) > -1;
                         }
                         break;
                     case "cc":
@@ -1691,7 +1698,13 @@ namespace qualetro.services
                         break;
                     case "or":
                         {
-                            @or = true;
+                            if (orKeys == 0)
+                            {
+                                orTest = false;
+                                orNot = not;
+                                not = false;
+                            }
+                            orKeys = orKeys == 0 ? 2 : orKeys + 1;
                             skipToNext = true;
                         }
                         break;
@@ -1806,26 +1819,19 @@ namespace qualetro.services
                 {
                     if (not)
                     {
-                        if (or)
-                        {
-                            result = result || test == false;
-                            or = false;
-                        }
-                        else
-                        {
-                            result = result && test == false;
-                        }
+                        test = test == false;
                         not = false;
                     }
-                    else if (or)
+                    if (orKeys > 0)
                     {
-                        result = result || test;
-                        or = false;
+                        orTest = orTest || test;
+                        if (--orKeys > 0)
+                        {
+                            continue;
+                        }
+                        test = orNot ? orTest == false : orTest;
                     }
-                    else
-                    {
-                        result = result && test;
-                    }
+                    result = result && test;
                 }
             }
 
