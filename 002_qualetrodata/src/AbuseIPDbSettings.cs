@@ -96,8 +96,8 @@ namespace qualetro.data
         /// <summary>
         /// Inserts or updates the AbuseIPDb settings in the database using the current property values.
         /// </summary>
-        /// <remarks>If the operation fails due to a database error, the error is logged. This method does
-        /// not throw exceptions on database failures; callers should inspect the application logs for error details.</remarks>
+        /// <remarks>If the operation fails due to a database error, the error is logged and the exception is
+        /// thrown again to the caller.</remarks>
         public async Task UpdateAsync()
         {
             logger.LogInformation("Upserting AbuseIPDb settings in database.");
@@ -138,8 +138,9 @@ namespace qualetro.data
             catch (Exception ex)
             {
                 // On failure the stored row is left unchanged while this instance keeps the values
-                // the caller set, so memory and database can disagree until the next load.
-                logger.LogError(ex, "Failed to upsert AbuseIPDb settings in database. Will load defaults.");
+                // the caller set; the caller gets the exception.
+                logger.LogError(ex, "Failed to upsert AbuseIPDb settings in database.");
+                throw;
             }
         }
     }

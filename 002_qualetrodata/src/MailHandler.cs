@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -971,6 +972,13 @@ namespace qualetro.data
         public int SetTheFlags(Account account, string folderName, string[] flags, 
             string sqlCondition, bool onoff)
         {
+            // Flag names become column names: only the five flag columns are set, other flags (keywords) are not kept
+            flags = flags.Where(f => new[] { "Seen", "Answered", "Flagged", "Deleted", "Draft" }.Contains(f, StringComparer.OrdinalIgnoreCase)).ToArray();
+            if (flags.Length == 0)
+            {
+                return 0;
+            }
+
             // Build the flags section
             string MakeFlagsSection()
             {

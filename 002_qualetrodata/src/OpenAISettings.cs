@@ -85,7 +85,8 @@ namespace qualetro.data
             }
             catch
             {
-                logger.LogError("Failed to upsert OpenAI settings in database. Will load defaults.");
+                logger.LogError("Failed to upsert OpenAI settings in database.");
+                throw;
             }
         }
     }

@@ -149,8 +149,9 @@ public class Options : IOptions
         }
         catch (System.Exception e)
         {
-            // Failures are only logged, and the awaiting caller sees the task complete normally.
+            // Failures are logged and thrown again to the awaiting caller.
             logger.LogError(e, "Failed to update options in database.");
+            throw;
         }
 
     }

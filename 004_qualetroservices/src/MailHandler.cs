@@ -860,6 +860,13 @@ namespace qualetro.services
 
         public int SetTheFlags(Account account, string folderName, string[] flags, string sqlCondition, bool onoff)
         {
+            // Flag names become column names: only the five flag columns are set, other flags (keywords) are not kept
+            flags = flags.Where(f => new[] { "Seen", "Answered", "Flagged", "Deleted", "Draft" }.Contains(f, StringComparer.OrdinalIgnoreCase)).ToArray();
+            if (flags.Length == 0)
+            {
+                return 0;
+            }
+
             string MakeFlagsSection()
             {
                 var sb = new System.Text.StringBuilder();

@@ -60,6 +60,7 @@ namespace qualetro.services
             catch (Exception ex)
             {
                 logger.LogError(ex, "Error updating smart server configuration");
+                throw;
             }
         }
     }

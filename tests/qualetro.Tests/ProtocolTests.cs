@@ -225,6 +225,7 @@ public class ProtocolTests(MailServerFixture server) : IClassFixture<MailServerF
         Assert.StartsWith("* 2 FETCH (FLAGS", Ask("FETCH * (FLAGS)")[0]);
         Assert.StartsWith("* 2 FETCH (", Ask("UID FETCH * (FLAGS)")[0]);
         Assert.Contains("* 1 FETCH (FLAGS (\\Flagged))", Ask("STORE 1 FLAGS (\\Flagged)"));
+        Assert.Contains("* 1 FETCH (FLAGS (\\Flagged))", Ask("STORE 1 +FLAGS ($Forwarded)")); // a keyword is not kept
         Assert.StartsWith(" BODY (", Ask("FETCH 1 (BODY.PEEK[TEXT] BODY)")[^2]);
         Ask("CREATE INBOX.Sub");
         Ask("COPY 1 INBOX.Sub");
