@@ -1511,7 +1511,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
                 // FLAGS without + or - replaces the flags: the ones not listed are cleared first
                 mailHandler.SetTheFlags(Account!, CurrentFolder!, ["Seen", "Answered", "Flagged", "Deleted", "Draft"], condition, false);
             }
-            int affected = flags.Count == 0 ? 0 : mailHandler.SetTheFlags(Account!, CurrentFolder!, flags.ToArray(), condition, addFlags);
+            int affected = mailHandler.SetTheFlags(Account!, CurrentFolder!, flags.ToArray(), condition, addFlags);
             Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(logger, "Updated flags for {count} messages", affected);
             List<long> indexes = sequenceParser.GetNumbersFromSequence(sequence, uidMax);
             imapItems = mailHandler.GetImapItems(Account!, CurrentFolder!);

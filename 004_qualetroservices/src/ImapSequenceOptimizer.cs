@@ -18,8 +18,7 @@ namespace qualetro.services
                 return string.Empty;
             }
 
-            HashSet<long> values = [];
-            List<(long Low, long High)> ranges = [];
+            List<(long Low, long High)> values = [];
 
             foreach (string token in sequence.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
@@ -44,23 +43,23 @@ namespace qualetro.services
                         long high = Math.Max(a, b);
 
                         // The range is kept whole; the work does not grow with its width.
-                        ranges.Add((low, high));
+                        values.Add((low, high));
                     }
                 }
                 else if (long.TryParse(value, out long single))
                 {
-                    values.Add(single);
+                    values.Add((single, single));
                 }
             }
 
-            if (values.Count == 0 && ranges.Count == 0)
+            if (values.Count == 0)
             {
                 return string.Empty;
             }
 
-            // The HashSet has already removed duplicates and has no order. Grouping runs of
-            // consecutive or overlapping ranges needs ascending order.
-            var sorted = values.Select(n => (Low: n, High: n)).Concat(ranges).OrderBy(r => r.Low).ToList();
+            // Grouping runs of consecutive or overlapping ranges (a repeated number overlaps
+            // itself) needs ascending order.
+            var sorted = values.OrderBy(r => r.Low).ToList();
 
             List<string> parts2 = new();
 
