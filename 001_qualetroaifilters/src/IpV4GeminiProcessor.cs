@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using qualetro.aiflters;
 using qualetro.data;
 using qualetro.mime;
 using Google.GenAI;

@@ -5,7 +5,7 @@ using Google.GenAI.Types;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 
-namespace qualetro.aiflters;
+namespace qualetro.aifilters;
 
 /// <summary>
 /// Spam checker backed by the Gemini API. Skipped, oversized and unreadable messages return false,
