@@ -29,8 +29,7 @@ public class GeminiProcessor : qualetro.aifilters.IAIFilterProcessor
         // the key is empty.
         if (!string.IsNullOrEmpty(geminiSettings.ApiKey))
         {
-            var apiKey = geminiSettings.ApiKey;
-            client = new(apiKey: apiKey);
+            client = new(apiKey: geminiSettings.ApiKey);
         }
     }
 
