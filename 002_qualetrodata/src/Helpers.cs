@@ -77,8 +77,7 @@ public class Helpers : IHelpers
     // Generates the path of the group folder in the mail directory
     public string GenerateDomainGroupFolderName(string groupId)
     {
-        string folderName = Path.Combine(mailFolder, groupId).NormalizePath();
-        return folderName;
+        return Path.Combine(mailFolder, groupId).NormalizePath();
     }
 
     // Generates the folder name of the user's mailbox folder in the mail directory

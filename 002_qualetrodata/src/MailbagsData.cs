@@ -224,7 +224,7 @@ namespace qualetro.data
             if (await reader.ReadAsync())
             {
                 List<string> domainNames = reader["DomainNames"].ToString()!.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(d => d.Trim()).ToList();
-                Mailbag mailbag = new()
+                return new Mailbag()
                 {
                     RecNo = Convert.ToInt32(reader["RecNo"]),
                     Id = reader["Id"].ToString()!,
@@ -234,7 +234,6 @@ namespace qualetro.data
                     AcceptOnlyIfDown = Convert.ToBoolean(reader["AcceptOnlyIfDown"]),
                     ValidUsers = reader["ValidUsers"].ToString()!.Trim().Split(",", StringSplitOptions.RemoveEmptyEntries).Select(u => u.Trim()).ToList()
                 };
-                return mailbag;
             }
             return null;
         }
@@ -250,7 +249,7 @@ namespace qualetro.data
             if (await reader.ReadAsync())
             {
                 List<string> domainNames = reader["DomainNames"].ToString()!.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(d => d.Trim()).ToList();
-                Mailbag mailbag = new()
+                return new Mailbag()
                 {
                     RecNo = Convert.ToInt32(reader["RecNo"]),
                     Id = reader["Id"].ToString()!,
@@ -260,7 +259,6 @@ namespace qualetro.data
                     AcceptOnlyIfDown = Convert.ToBoolean(reader["AcceptOnlyIfDown"]),
                     ValidUsers = reader["ValidUsers"].ToString()!.Trim().Split(",", StringSplitOptions.RemoveEmptyEntries).Select(u => u.Trim()).ToList()
                 };
-                return mailbag;
             }
             return null;
         }
@@ -269,8 +267,7 @@ namespace qualetro.data
         {
             byte[] buffer = new byte[1024];
             int c = await stream.ReadAsync(buffer, token);
-            string str = Encoding.UTF8.GetString(buffer, 0, c).Trim();
-            return str;
+            return Encoding.UTF8.GetString(buffer, 0, c).Trim();
         }
           internal static async Task SendCommandAsync(Stream stream, string str)
         {
