@@ -41,17 +41,17 @@ namespace qualetro.data {
             // does the file exist?
             if (File.Exists(fileName)) {
                 // read as json
-                using Stream fs2 = File.OpenRead(fileName);
+                using Stream fs = File.OpenRead(fileName);
                 // Default serializer options match property names case-sensitively; unmatched JSON
                 // keys are ignored.
-                return JsonSerializer.Deserialize<ServerSettings>(fs2)!;
+                return JsonSerializer.Deserialize<ServerSettings>(fs)!;
             }
 
             // is there a sample at app root?
             else if (File.Exists("serversettings.sample.json")) {
                 // copy it
-                using Stream fs2 = File.OpenRead("serversettings.sample.json");
-                ServerSettings srvSettings = JsonSerializer.Deserialize<ServerSettings>(fs2)!;
+                using Stream fs = File.OpenRead("serversettings.sample.json");
+                ServerSettings srvSettings = JsonSerializer.Deserialize<ServerSettings>(fs)!;
                 // save the ServerSettings object immediately
                 srvSettings.Save();
                 return srvSettings;
