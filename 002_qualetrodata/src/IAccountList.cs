@@ -59,7 +59,7 @@ namespace qualetro.data
 		/// Returns the account that receives mail for unknown addresses in the domain, or null if
 		/// the domain has none.
 		/// </summary>
-		Account FindCatchAllAccount(string domainName);
+		Account FindCatchAllAccount(string address);
 
 		/// <summary>
 		/// Find DKIM info for a specific domain.
