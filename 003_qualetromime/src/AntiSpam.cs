@@ -81,14 +81,14 @@ namespace qualetro.mime
             string from = message.Headers.GetFieldValue("From") ?? "";
             string to = message.Headers.GetFieldValue("To") ?? "";
             string received = message.Headers.GetFieldAndParameters("Received") ?? "";
-            string receivedSPF = message.Headers.GetFieldAndParameters("Authentication-Results") ?? "";
+            string authenticationResults = message.Headers.GetFieldAndParameters("Authentication-Results") ?? "";
 
             StringBuilder sb = new StringBuilder();
             if (!string.IsNullOrEmpty(subject)) sb.AppendLine($"Subject: {subject}");
             if (!string.IsNullOrEmpty(from)) sb.AppendLine($"From: {from}");
             if (!string.IsNullOrEmpty(to)) sb.AppendLine($"To: {to}");
             if (!string.IsNullOrEmpty(received)) sb.AppendLine($"Received: {received}");
-            if (!string.IsNullOrEmpty(receivedSPF)) sb.AppendLine($"Authentication-Results: {receivedSPF}");
+            if (!string.IsNullOrEmpty(authenticationResults)) sb.AppendLine($"Authentication-Results: {authenticationResults}");
 
             string headers = sb.ToString();
 
