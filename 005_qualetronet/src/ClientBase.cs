@@ -139,8 +139,7 @@ namespace qualetro.net
             // PLAIN auth payload is an empty authorization identity, NUL, user name, NUL,
             // password, then Base64 of the UTF-8 bytes. For user "a" and password "b" the bytes
             // are 00 61 00 62, which encode to "AGEAYg==".
-            string s = "\0" + Auth.UserName + '\0' + Auth.Password;
-            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s));
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("\0" + Auth.UserName + '\0' + Auth.Password));
         }
 
         private bool CertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
@@ -246,24 +245,24 @@ namespace qualetro.net
 
         private async Task<string> ReadLineFromStreamAsync()
         {
-            CancellationTokenSource tct = new CancellationTokenSource();
+            CancellationTokenSource cts = new CancellationTokenSource();
             try
             {
                 Task<string> task = SimpleReader.ReadLineAsync();
                 // Only the first line of a reply is limited by Timeout (seconds converted to
                 // milliseconds). On timeout the read task is left pending on the stream.
-                if (await Task.WhenAny(task, Task.Delay(1000 * Timeout, tct.Token)) == task)
+                if (await Task.WhenAny(task, Task.Delay(1000 * Timeout, cts.Token)) == task)
                 {
                     // Cancelling stops the delay task so that its timer does not stay alive for
                     // the rest of the timeout.
-                    tct.Cancel();
+                    cts.Cancel();
                     return await task;
                 }
                 throw new TimeoutException("Timeout when waiting from data");
             }
             finally
             {
-                tct.Dispose();
+                cts.Dispose();
             }
         }
 
@@ -460,8 +459,7 @@ namespace qualetro.net
             // No CRLF is added here, and DefaultEncoding is used rather than UTF-8.
             byte[] b = DefaultEncoding.GetBytes(s);
             // Timeout is in seconds; a write that times out keeps running after the exception.
-            bool res = WriteBytesAsync(SimpleWriter.BaseStream, b, 0, b.Length).Wait(1000 * Timeout);
-            if (!res)
+            if (!WriteBytesAsync(SimpleWriter.BaseStream, b, 0, b.Length).Wait(1000 * Timeout))
                 throw new TimeoutException("Timed out when sending data.");
         }
 

@@ -22,7 +22,7 @@ namespace qualetro.net
         /// <summary>
         /// Google public DNS servers; IPv4 and IPv6
         /// </summary>
-        readonly IPAddress[] gServers = new IPAddress[] {
+        readonly IPAddress[] googleServers = new IPAddress[] {
         IPAddress.Parse("8.8.8.8"),
         IPAddress.Parse("8.8.4.4"),
         IPAddress.Parse("2001:4860:4860::8888"),
@@ -50,7 +50,7 @@ namespace qualetro.net
             // addition to configured ones.
             if (addresses.Count == 0)
             {
-                foreach (IPAddress ipAddress in gServers)
+                foreach (IPAddress ipAddress in googleServers)
                 {
                     addresses.Add(ipAddress);
                 }

@@ -126,11 +126,9 @@ namespace qualetro.net
             // This split matches DsnRecipientList.ToString. Commas inside an address or orcpt
             // would break the round trip. An empty string gives one recipient with an empty
             // address.
-            string[] a = str.Split(',');
-            foreach (string s in a)
+            foreach (string s in str.Split(','))
             {
-                DsnRecipient obj = DsnRecipient.Parse(s);
-                Add(obj);
+                Add(DsnRecipient.Parse(s));
             }
         }
 
