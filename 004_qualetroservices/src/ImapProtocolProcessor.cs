@@ -507,7 +507,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
         }
     }
 
-    private void ProcessUnsibsribeCommand(ImapCommand imapCommand)
+    private void ProcessUnsubscribeCommand(ImapCommand imapCommand)
     {
         if (RequireLoginAndFolder(imapCommand, false) == false)
         {
@@ -2059,7 +2059,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
                     ProcessSubscribeCommand(imapCommand);
                     break;
                 case "unsubscribe":
-                    ProcessUnsibsribeCommand(imapCommand);
+                    ProcessUnsubscribeCommand(imapCommand);
                     break;
                 case "create":
                     ProcessCreateCommand(imapCommand);
