@@ -1005,8 +1005,7 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
     private static string GetMessageBody(string fileName)
     {
-        string output = File.ReadAllText(fileName);
-        return output;
+        return File.ReadAllText(fileName);
     }
 
     private static MimeMessage LoadMimeMessage(string fileName)
@@ -1304,8 +1303,8 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
     {
         int maxUID = isUid ? mailHandler.GetUidNext(Account!, CurrentFolder!) - 1 : imapItems.Count;
         string condition = isUid
-                 ? sequenceParser.SequenceToSql(sequence, (long)maxUID, null)
-                 : sequenceParser.SequenceToSql(sequence, (long)maxUID, imapItems);
+                 ? sequenceParser.SequenceToSql(sequence, maxUID, null)
+                 : sequenceParser.SequenceToSql(sequence, maxUID, imapItems);
 
         if (condition.IndexOf("OR") > -1)
         {
@@ -1498,8 +1497,8 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
 
             //get numbers from the sequence
             string condition = isUid
-                 ? sequenceParser.SequenceToSql(sequence, (long)uidMax, null)
-                 : sequenceParser.SequenceToSql(sequence, (long)uidMax, imapItems);
+                 ? sequenceParser.SequenceToSql(sequence, uidMax, null)
+                 : sequenceParser.SequenceToSql(sequence, uidMax, imapItems);
 
             bool addFlags = !name.Contains('-');
             bool silent = name.ToLower().Contains("silent");
@@ -1656,9 +1655,8 @@ public class ImapProtocolProcessor : ProtocolProcessorBase
                 throw new Exception("Invalid arguments");
             }
 
-            string data = literal;
             int uidValidity = mailHandler.GetUidlValidity(Account!, mailboxName);
-            int uid = mailHandler.DeliverMailToMailboxAsync(Account!, mailboxName, data, "").Result;
+            int uid = mailHandler.DeliverMailToMailboxAsync(Account!, mailboxName, literal, "").Result;
             if (messageFlags.Count > 0)
                 mailHandler.SetTheFlags(Account!, mailboxName, messageFlags.ToArray(), $"Uid={uid}", true);
             SendLineTag(imapCommand.Tag, "OK APPEND completed");
