@@ -61,7 +61,7 @@ namespace qualetro.services
             // itself) needs ascending order.
             var sorted = values.OrderBy(r => r.Low).ToList();
 
-            List<string> parts2 = new();
+            List<string> groups = new();
 
             long start = sorted[0].Low;
             long prev = sorted[0].High;
@@ -76,16 +76,16 @@ namespace qualetro.services
                     continue;
                 }
 
-                AddGroup(parts2, start, prev, minRangeLength);
+                AddGroup(groups, start, prev, minRangeLength);
 
                 start = current.Low;
                 prev = current.High;
             }
 
             // Closes the last run, which the loop never flushes itself.
-            AddGroup(parts2, start, prev, minRangeLength);
+            AddGroup(groups, start, prev, minRangeLength);
 
-            return string.Join(",", parts2);
+            return string.Join(",", groups);
         }
 
         /// <summary>
