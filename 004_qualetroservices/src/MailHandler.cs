@@ -135,11 +135,11 @@ namespace qualetro.services
         public async Task AdjustMailboxesAsync()
         {
             int adjustmentDays = 10;
-            DateTime lastAdjustMent = await _helpers.GetLastAdjustmentDateAsync();
+            DateTime lastAdjustment = await _helpers.GetLastAdjustmentDateAsync();
 
-            if (lastAdjustMent > DateTime.Now.AddDays(-adjustmentDays))
+            if (lastAdjustment > DateTime.Now.AddDays(-adjustmentDays))
             {
-                _logger.LogInformation("Last account adjustment was done on {date}. Next - after {nextDate}.", lastAdjustMent, lastAdjustMent.AddDays(adjustmentDays));
+                _logger.LogInformation("Last account adjustment was done on {date}. Next - after {nextDate}.", lastAdjustment, lastAdjustment.AddDays(adjustmentDays));
                 return;
             }
 
@@ -295,8 +295,7 @@ namespace qualetro.services
                 cmd.CommandText = "SELECT UIDL FROM messages WHERE RecNo=@RecNo";
                 cmd.Parameters.AddWithValue("@RecNo", recNo);
                 var uidl = cmd.ExecuteScalar()!.ToString()!;
-                var fileName = _helpers.GenerateEmailFileName(account, uidl, srcFolder);
-                return fileName;
+                return _helpers.GenerateEmailFileName(account, uidl, srcFolder);
             }
 
             using var transaction = _sqliteConnection.BeginTransaction();
@@ -321,8 +320,7 @@ namespace qualetro.services
             cmd.Parameters.AddWithValue("@UserId", account.Id);
             cmd.Parameters.AddWithValue("@FolderName", folder);
             cmd.Parameters.AddWithValue("@Uid", uid);
-            var uidl = (await cmd.ExecuteScalarAsync())?.ToString().Trim() ?? string.Empty;
-            return uidl;
+            return (await cmd.ExecuteScalarAsync())?.ToString().Trim() ?? string.Empty;
         }
 
         public async Task CopyMessageAsync(Account account, string srcFolder, string destFolder, int uid)
@@ -382,7 +380,7 @@ namespace qualetro.services
             File.WriteAllText(outboxFileName, item.Data);
         }
 
-        public void AppendToMailbagDeliveryQueue(string ipAddress, string mailFrom, MailbagRecipient recipient, string msgDate)
+        public void AppendToMailbagDeliveryQueue(string ipAddress, string mailFrom, MailbagRecipient recipient, string msgData)
         {
             var fileName = outbox + Guid.NewGuid().ToString("n") + ".eml";
 
@@ -402,7 +400,7 @@ namespace qualetro.services
             cmd.ExecuteNonQuery();
 
             //save the email data into the file:
-            File.WriteAllText(fileName, msgDate);
+            File.WriteAllText(fileName, msgData);
         }
 
         private async Task SetJournalModeAsync()
@@ -1099,8 +1097,7 @@ namespace qualetro.services
         public string GetMessageBody(Account account, string uidl, string folderName)
         {
             string fileName = _helpers.GenerateEmailFileName(account, uidl, folderName);
-            var body = File.ReadAllText(fileName);
-            return body;
+            return File.ReadAllText(fileName);
         }
 
         public List<int> GetSearchResults(Account account, string folderName, string? sqlString)
