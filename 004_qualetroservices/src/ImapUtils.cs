@@ -1807,7 +1807,7 @@ namespace qualetro.services
             // finalMatch starts true and each real key is ANDed in. An "or" takes the next two
             // keys and ANDs in whether either matched, and an "or" among them adds one more key to
             // the same group. For example, "seen or flagged draft" gives seen && (flagged || draft).
-            bool finalMatch, match = false, isNot = false, charset = false;
+            bool finalMatch, match = false, isNot = false, skipToNext = false;
             bool orMatch = false, orNot = false;
             int orKeys = 0;
             finalMatch = true;
@@ -1818,11 +1818,11 @@ namespace qualetro.services
                 {
                     throw new Exception("Error processing search");
                 }
-                charset = false;
+                skipToNext = false;
                 switch (keys[0])
                 {
                     case "charset":
-                        charset = true;
+                        skipToNext = true;
                         break;
 
                     case "all":
@@ -1890,7 +1890,7 @@ namespace qualetro.services
                         break;
 
                     case "not":
-                        charset = true;
+                        skipToNext = true;
                         isNot = true;
                         break;
 
@@ -1913,7 +1913,7 @@ namespace qualetro.services
                             isNot = false;
                         }
                         orKeys = orKeys == 0 ? 2 : orKeys + 1;
-                        charset = true;
+                        skipToNext = true;
                         break;
 
                     case "seen":
@@ -2023,13 +2023,13 @@ namespace qualetro.services
                     // Unknown words are treated like markers, so they neither match nor fail a
                     // message.
                     default:
-                        charset = true;
+                        skipToNext = true;
                         break;
                 }
 
-                // Marker keys (charset, not, or and anything unknown) set charset so that they
+                // Marker keys (charset, not, or and anything unknown) set skipToNext so that they
                 // never fold into finalMatch. They only arm isNot or an OR for the next real keys.
-                if (!charset)
+                if (!skipToNext)
                 {
                     if (isNot)
                     {
