@@ -479,12 +479,12 @@ namespace qualetro.services
                         {
                             throw new Exception("Invalid parameters at SMALLER");
                         }
-                        var size2 = StringUtils.ToIntDef(keys[0], -1);
-                        if (size2 == -1)
+                        var smaller = StringUtils.ToIntDef(keys[0], -1);
+                        if (smaller == -1)
                         {
                             throw new Exception("Invalid parameter at SMALLER");
                         }
-                        langs.Add("smaller " + size2.ToString());
+                        langs.Add("smaller " + smaller.ToString());
                         keys.RemoveAt(0);
                         break;
 
@@ -558,8 +558,8 @@ namespace qualetro.services
                         {
                             throw new Exception("Invalid parameters at UNKEYWORD");
                         }
-                        var keyword2 = keys[0];
-                        langs.Add("unkeyword " + keyword2);
+                        var unkeyword = keys[0];
+                        langs.Add("unkeyword " + unkeyword);
                         keys.RemoveAt(0);
                         break;
 
@@ -878,21 +878,21 @@ namespace qualetro.services
                 return mditems;
             }
 
-            List<string> mditems2 = new List<string>();
+            List<string> newResult = new List<string>();
             for (int i= 0; i < mditems.Count; i++)
             {
                 if (!bIndexes.Contains(i))
                 {
-                    mditems2.Add(mditems[i]);
+                    newResult.Add(mditems[i]);
                 }
             }
 
             for (int i = 0; i < bIndexes.Count; i++)
             {
                 var num = bIndexes[i];
-                mditems2.Add(mditems[num]);
+                newResult.Add(mditems[num]);
             }
-            return mditems2;
+            return newResult;
         }
 
         /// <summary>
@@ -932,13 +932,13 @@ namespace qualetro.services
                 return "NIL";
             }
 
-            var surs = str.Split('/');
-            if (surs.Length != 2)
+            var parts = str.Split('/');
+            if (parts.Length != 2)
             {
                 return "NIL";
             }
 
-            return FormatForBodyStructure(surs[portion - 1]);
+            return FormatForBodyStructure(parts[portion - 1]);
         }
 
         private static string GetEncodingString(MimeEncoding encoding)
@@ -1087,8 +1087,7 @@ namespace qualetro.services
         private static string MakeImapString(string str, string charset)
         {
             var enc = GetEncoding(charset);
-            bool b = HasHighCharacters(str);
-            if (!b)
+            if (!HasHighCharacters(str))
             {
                 return str;
             }
@@ -1116,9 +1115,9 @@ namespace qualetro.services
         {
             if (item.IsMultipart)
             {
-                foreach (MimeItem item2 in item.SubItems)
+                foreach (MimeItem subItem in item.SubItems)
                 {
-                    string? s = GetCharset(item2);
+                    string? s = GetCharset(subItem);
                     if (!string.IsNullOrEmpty(s))
                     {
                         return s;
@@ -1675,15 +1674,15 @@ namespace qualetro.services
 
                     case "sequence":
                         {
-                            var s = keys[1];
-                            var l = _sequenceParser.SequenceToSql(s, maxPossible, imapItems);
+                            var seq = keys[1];
+                            var sqlwhere = _sequenceParser.SequenceToSql(seq, maxPossible, imapItems);
                             // A sequence clause containing OR is wrapped in parentheses so that
                             // the surrounding ANDs bind around the whole clause.
-                            if (l.IndexOf("OR") > -1)
+                            if (sqlwhere.IndexOf("OR") > -1)
                             {
-                                l = "(" + l + ")";
+                                sqlwhere = "(" + sqlwhere + ")";
                             }
-                            langSb.Append(l + " AND ");
+                            langSb.Append(sqlwhere + " AND ");
                         }
                         break;
                 }
@@ -1778,8 +1777,8 @@ namespace qualetro.services
         /// </summary>
         private static DateTime GetFileLastWriteDate(string userFolder, ImapItem imapItem)
         {
-            string palPath = userFolder + "/" + imapItem.Uidl + ".eml";
-            FileInfo fileInfo = new FileInfo(palPath);
+            string path = userFolder + "/" + imapItem.Uidl + ".eml";
+            FileInfo fileInfo = new FileInfo(path);
             return fileInfo.LastWriteTime.Date;
         }
 
@@ -2012,8 +2011,7 @@ namespace qualetro.services
                     case "sequence":
                         // Message sequence numbers are bounded by the mailbox item count, not by
                         // any UID.
-                        var l = totalItems;
-                        match = _sequenceParser.GetNumbersFromSequence(keys[1], l).Contains(number);
+                        match = _sequenceParser.GetNumbersFromSequence(keys[1], totalItems).Contains(number);
                         break;
 
                     // Accepted but sets no match, so it leaves finalMatch unchanged.
