@@ -30,10 +30,10 @@ namespace qualetro.services
                 throw new Exception("Invalid arguments");
             }
 
-            mailboxName = (string)list[0];
+            mailboxName = list[0];
             for (int i = 1; i < list.Count; i++)
             {
-                string str = (string)list[i];
+                string str = list[i];
                 if (i == 1)
                 {
                     str = str.Replace('(', ' ');
@@ -168,9 +168,9 @@ namespace qualetro.services
 
             while (parts.Count > 0)
             {
-                string mystr = parts[0].ToLower();
+                string key = parts[0].ToLower();
 
-                switch (mystr)
+                switch (key)
                 {
                     case "charset":
                         parts.RemoveAt(0);
@@ -418,12 +418,12 @@ namespace qualetro.services
                         {
                             throw new Exception("Invalid parameters at SMALLER");
                         }
-                        int num2 = StringUtils.ToIntDef(parts[0], -1);
-                        if (num2 == -1)
+                        int smaller = StringUtils.ToIntDef(parts[0], -1);
+                        if (smaller == -1)
                         {
                             throw new Exception("Invalid parameter at SMALLER");
                         }
-                        result.Add("smaller " + num2.ToString());
+                        result.Add("smaller " + smaller.ToString());
                         parts.RemoveAt(0);
                         break;
                     case "subject":
@@ -482,7 +482,7 @@ namespace qualetro.services
                     case "undeleted":
                     case "unflagged":
                         parts.RemoveAt(0);
-                        result.Add(mystr);
+                        result.Add(key);
                         break;
                     case "unkeyword":
                         parts.RemoveAt(0);
@@ -490,8 +490,8 @@ namespace qualetro.services
                         {
                             throw new Exception("Invalid parameters at UNKEYWORD");
                         }
-                        string flag2 = parts[0];
-                        result.Add("unkeyword " + flag2);
+                        string unkeyword = parts[0];
+                        result.Add("unkeyword " + unkeyword);
                         parts.RemoveAt(0);
                         break;
                     default:
@@ -499,7 +499,7 @@ namespace qualetro.services
                         {
                             var numbers = _sequenceParser.GetNumbersFromSequence(parts[0], maxPossible);
                             parts.RemoveAt(0);
-                            result.Add("sequence " + mystr);
+                            result.Add("sequence " + key);
                         }
                         catch
                         {
@@ -1127,12 +1127,12 @@ namespace qualetro.services
         {
             string result = dateString;
 
-            const int maxTries = 6;
+            const int maxParts = 6;
 
             string[] dateParts = dateString.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-            if (dateParts.Length > maxTries)
+            if (dateParts.Length > maxParts)
             {
-                result = string.Join(" ", dateParts, 0, maxTries);
+                result = string.Join(" ", dateParts, 0, maxParts);
             }
 
             if (MimeUtils.IsValidRfc822DateTime(result))
@@ -1154,17 +1154,17 @@ namespace qualetro.services
         {
             StringBuilder strWhere = new StringBuilder();
 
-            const string defaultDateSeparator = "yyyy-MM-dd";
+            const string fmt = "yyyy-MM-dd";
             bool notSet = false;
 
             for (int i = 0; i < searchCommands.Count; i++)
             {
-                var parts2 = StringUtils.SplitString(searchCommands[i]);
-                if (parts2.Count == 0)
+                var keys = StringUtils.SplitString(searchCommands[i]);
+                if (keys.Count == 0)
                 {
                     throw new Exception("Error processing search");
                 }
-                string key = parts2[0];
+                string key = keys[0];
                 switch (key)
                 {
                     case "answered":
@@ -1180,8 +1180,8 @@ namespace qualetro.services
                         break;
                     case "before":
                         {
-                            var d = MimeUtils.ImapSearchDateToDateTime(parts2[1]);
-                            var dateString = d.ToString(defaultDateSeparator);
+                            var d = MimeUtils.ImapSearchDateToDateTime(keys[1]);
+                            var dateString = d.ToString(fmt);
 
                             if (notSet)
                             {
@@ -1229,15 +1229,15 @@ namespace qualetro.services
                         break;
                     case "larger":
                         {
-                            int opt1 = Convert.ToInt32(parts2[1]);
+                            int size = Convert.ToInt32(keys[1]);
                             if (notSet)
                             {
-                                strWhere.Append($"Size<={opt1} AND ");
+                                strWhere.Append($"Size<={size} AND ");
                                 notSet = false;
                             }
                             else
                             {
-                                strWhere.Append($"Size>{opt1} AND ");
+                                strWhere.Append($"Size>{size} AND ");
                             }
                         }
                         break;
@@ -1268,9 +1268,9 @@ namespace qualetro.services
                         break;
                     case "on":
                         {
-                            var d = MimeUtils.ImapSearchDateToDateTime(parts2[1]);
-                            var lowDate = d.ToString(defaultDateSeparator);
-                            var highDate = d.AddDays(1).ToString(defaultDateSeparator);
+                            var d = MimeUtils.ImapSearchDateToDateTime(keys[1]);
+                            var lowDate = d.ToString(fmt);
+                            var highDate = d.AddDays(1).ToString(fmt);
                             if (notSet)
                             {
                                 strWhere.Append($"(Received NOT BETWEEN '{lowDate}' AND '{highDate}') AND ");
@@ -1295,8 +1295,8 @@ namespace qualetro.services
                         break;
                     case "since":
                         {
-                            var d = MimeUtils.ImapSearchDateToDateTime(parts2[1]);
-                            var dateString = d.ToString(defaultDateSeparator);
+                            var d = MimeUtils.ImapSearchDateToDateTime(keys[1]);
+                            var dateString = d.ToString(fmt);
                             if (notSet)
                             {
                                 strWhere.Append($"Received<'{dateString}' AND ");
@@ -1310,21 +1310,21 @@ namespace qualetro.services
                         }
                     case "smaller":
                         {
-                            int opt2 = Convert.ToInt32(parts2[1]);
+                            int size = Convert.ToInt32(keys[1]);
                             if (notSet)
                             {
-                                strWhere.Append($"Size>={opt2} AND ");
+                                strWhere.Append($"Size>={size} AND ");
                                 notSet = false;
                             }
                             else
                             {
-                                strWhere.Append($"Size<{opt2} AND ");
+                                strWhere.Append($"Size<{size} AND ");
                             }
                             break;
                         }
                     case "subject":
                         {
-                            var subj = EscapeSqlLiteral(parts2[1]);
+                            var subj = EscapeSqlLiteral(keys[1]);
                             if (notSet)
                             {
                                 strWhere.Append($"NOT (Subject LIKE '%{subj}%') AND ");
@@ -1338,23 +1338,23 @@ namespace qualetro.services
                         break;
                     case "header":
                         {
-                            var fn = EscapeSqlLiteral(parts2[1].ToLower());
-                            var tv = EscapeSqlLiteral(parts2[2].ToLower());
+                            var fieldName = EscapeSqlLiteral(keys[1].ToLower());
+                            var fieldValue = EscapeSqlLiteral(keys[2].ToLower());
 
                             if (notSet)
                             {
-                                strWhere.Append($"NOT (LOWER(Headers) LIKE '%{fn.ToLower()}: {tv}%') AND ");
+                                strWhere.Append($"NOT (LOWER(Headers) LIKE '%{fieldName.ToLower()}: {fieldValue}%') AND ");
                                 notSet = false;
                             }
                             else
                             {
-                                strWhere.Append($"LOWER(Headers) LIKE '%{fn.ToLower()}: {tv}%' AND ");
+                                strWhere.Append($"LOWER(Headers) LIKE '%{fieldName.ToLower()}: {fieldValue}%' AND ");
                             }
                             break;
                         }
                     case "sxsubject":
                         {
-                            var subj = EscapeSqlLiteral(StringUtils.GetSoundexForSentence(parts2[1]));
+                            var subj = EscapeSqlLiteral(StringUtils.GetSoundexForSentence(keys[1]));
                             if (notSet)
                             {
                                 strWhere.AppendFormat("NOT (SXSubject LIKE '%{0}%') AND ", subj);
@@ -1368,7 +1368,7 @@ namespace qualetro.services
                         break;
                     case "from":
                         {
-                            var fromStr = EscapeSqlLiteral(parts2[1]);
+                            var fromStr = EscapeSqlLiteral(keys[1]);
                             if (notSet)
                             {
                                 strWhere.AppendFormat("NOT (FromAddr LIKE '%{0}%') AND ", fromStr);
@@ -1382,7 +1382,7 @@ namespace qualetro.services
                         break;
                     case "sxfrom":
                         {
-                            var fromStr = EscapeSqlLiteral(StringUtils.GetSoundexForSentence(parts2[1]));
+                            var fromStr = EscapeSqlLiteral(StringUtils.GetSoundexForSentence(keys[1]));
                             if (notSet)
                             {
                                 strWhere.AppendFormat("NOT (SXFromAddr LIKE '%{0}%') AND ", fromStr);
@@ -1451,7 +1451,7 @@ namespace qualetro.services
                         break;
                     case "sequence":
                         {
-                            var seq = parts2[1];
+                            var seq = keys[1];
                             var sqlwhere = _sequenceParser.SequenceToSql(seq, maxPossible, imapItems);
                             if (sqlwhere.IndexOf("OR") > -1)
                             {
@@ -1463,12 +1463,12 @@ namespace qualetro.services
                 }
             }
 
-            var text8 = StringUtils.NormalizeText(strWhere.ToString());
-            if (text8.EndsWith(" AND "))
+            var res = StringUtils.NormalizeText(strWhere.ToString());
+            if (res.EndsWith(" AND "))
             {
-                text8 = text8.Substring(0, text8.Length - 5).Trim();
+                res = res.Substring(0, res.Length - 5).Trim();
             }
-            return text8;
+            return res;
         }
 
         private static bool ContainsBcc(string headers, string bccStr)
@@ -1662,17 +1662,17 @@ namespace qualetro.services
                         break;
                     case "header":
                         {
-                            var fn = parts[1];
-                            var fn2 = parts[2];
-                            test = HeaderMatch(imapItem.Headers, fn, fn2);
+                            var fieldName = parts[1];
+                            var fieldValue = parts[2];
+                            test = HeaderMatch(imapItem.Headers, fieldName, fieldValue);
                         }
                         break;
                     case "keyword":
                         throw new Exception("KEYWORD key is not supported");
                     case "larger":
                         {
-                            int num2 = Convert.ToInt32(parts[1]);
-                            test = imapItem.Size > num2;
+                            int size = Convert.ToInt32(parts[1]);
+                            test = imapItem.Size > size;
                         }
                         break;
                     case "recent":
@@ -1762,8 +1762,8 @@ namespace qualetro.services
                         break;
                     case "smaller":
                         {
-                            int num3 = Convert.ToInt32(parts[1]);
-                            test = imapItem.Size < num3;
+                            int smaller = Convert.ToInt32(parts[1]);
+                            test = imapItem.Size < smaller;
                         }
                         break;
                     case "subject":
