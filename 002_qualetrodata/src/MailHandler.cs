@@ -53,26 +53,26 @@ namespace qualetro.data
 
             using (var sr = new StringReader(mailData))
             {
-                var flagopen = false;
+                var isSubject = false;
                 do
                 {
                     var s = sr.ReadLine();
                     if (string.IsNullOrEmpty(s)) break;
                     sHeaders.AppendLine(s);
-                    if (flagopen)
+                    if (isSubject)
                     {
                         if (s.StartsWith(' ') || s.StartsWith('\t'))
                         {
                             subject += " " + s;
                         } else
                         {
-                            flagopen = false;
+                            isSubject = false;
                         }
                     }
                     if (s.ToLower().StartsWith("subject"))
                     {
                         subject = s[8..].Trim();
-                        flagopen = true;
+                        isSubject = true;
                         continue;
                     }
                 } while (true);
