@@ -15,7 +15,7 @@ namespace qualetro.services
         /// </summary>
         bool IsLocked (string ipAddress, out DateTime lockExpires);
 
-        Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync (string? filer = null);
+        Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync (string? filter = null);
 
         Task DeleteLockedOutIpAddressAsync (int recNo);
 

@@ -246,9 +246,9 @@ namespace qualetro.services
 
             if (sender != "")
             {
-                var sender_adddress = new EmailAddress(sender.Substring(7).Trim());
-                if (sender_adddress.Email != "")
-                    return StringUtils.PickDomain(sender_adddress.Email).Trim();
+                var sender_address = new EmailAddress(sender.Substring(7).Trim());
+                if (sender_address.Email != "")
+                    return StringUtils.PickDomain(sender_address.Email).Trim();
                 else
                     return "";
             }
