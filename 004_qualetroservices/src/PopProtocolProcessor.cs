@@ -117,9 +117,9 @@ namespace qualetro.services
         {
             bool PurgeNeeded()
             {
-                foreach (var imapItem in popItems)
+                foreach (var popItem in popItems)
                 {
-                    if (imapItem.Deleted)
+                    if (popItem.Deleted)
                     {
                         return true;
                     }
