@@ -357,8 +357,8 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
     private static void GetAuthPlainUserNamePassword(string argument, out string userName, out string password)
     {
-        var lab = Convert.FromBase64String(argument);
-        var temp = Encoding.ASCII.GetString(lab).Trim('\0');
+        var bytes = Convert.FromBase64String(argument);
+        var temp = Encoding.ASCII.GetString(bytes).Trim('\0');
         var upDetails = temp.Split('\0');
         if (upDetails.Length == 3)
         {
@@ -635,18 +635,18 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
                     break;
                 case "auth_plain" when !options.DisableSmtpAuth:
-                    string temp2;
+                    string credentials;
                     if (smtpCommand.Arguments.Count == 0)
                     {
                         SendLine("334 Go on...");
-                        temp2 = ReceiveLine(false);
+                        credentials = ReceiveLine(false);
                     }
                     else
                     {
-                        temp2 = smtpCommand.Arguments[0];
+                        credentials = smtpCommand.Arguments[0];
                     }
 
-                    GetAuthPlainUserNamePassword(temp2, out userName, out password);
+                    GetAuthPlainUserNamePassword(credentials, out userName, out password);
                     Account = accountList.AuthenticateAccount(userName, password);
                     if (Account != null)
                     {
@@ -1054,18 +1054,18 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
         logger.LogInformation("DKIM for domain {domain} found: {Enable}", senderDomain, dkim?.Enable);
 
-        string header;
+        string signedData;
         if ((dkim != null) && dkim.Enable)
         {
             try
             {
-                header =
+                signedData =
                     dkimSigner.InsertDKIMSignature(msgData, senderDomain, dkim);
             }
             catch (Exception ex)
             {
                 logger.LogError("Error inserting DKIM signature {message}", ex.Message);
-                header = msgData;
+                signedData = msgData;
             }
         }
         else
@@ -1073,7 +1073,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             return msgData;
         }
 
-        return header;
+        return signedData;
     }
 
     private string PreProcess(string msgBody, out string msgId)
