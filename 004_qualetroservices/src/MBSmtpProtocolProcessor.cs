@@ -442,8 +442,8 @@ namespace qualetro.services
             var path = Path.Combine(StringUtils.NormalizePath(config.GetValue<string>("Storage:Data") ?? "data/", false), "outbox/");
             // A random GUID in "n" format, 32 hex digits, gives the file name and the logged UIDL.
             // The queue's RecNo is a separate key.
-            var recNo = Guid.NewGuid().ToString("n");
-            var fileName = Path.Combine(path, recNo + ".eml");
+            var uidl = Guid.NewGuid().ToString("n");
+            var fileName = Path.Combine(path, uidl + ".eml");
             // A separate connection is opened per message rather than reusing the service's, so
             // each session writes on its own.
             var conn = new SqliteConnection(config.GetConnectionString("DbConn"));
@@ -466,7 +466,7 @@ VALUES (@Created,@MailFrom,@RcptTo,@FileName,@Server,@Port,0)";
                     command.ExecuteNonQuery();
                 }
                 File.WriteAllText(fileName, StringUtils.NormalizeText(msgData));
-                logger.LogInformation("Message with UIDL {uidl} has been saved", recNo);
+                logger.LogInformation("Message with UIDL {uidl} has been saved", uidl);
             }
             finally
             {
