@@ -40,7 +40,7 @@ namespace qualetro.services
         {
             // Where filters down to ImapProtocolProcessor instances and Cast then types them. The
             // query is lazy, so it reads the list when enumerated, not when called.
-            return (IEnumerable<ImapProtocolProcessor>)this.Where(item =>
+            return this.Where(item =>
             {
                 // A session that has not logged in yet has no Account and never matches.
                 if (item.ProtocolType == ServerProtocols.Imap && item.Account?.Id == account.Id)

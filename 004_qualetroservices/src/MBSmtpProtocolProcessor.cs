@@ -270,7 +270,7 @@ namespace qualetro.services
                         WriteToLog(string.Format("Received {0} bytes", indata.Length));
                         // Short bodies that are just QUIT, with dots removed, are treated as a
                         // client that sent QUIT into the data phase, and are refused.
-                        if ((indata.Length < 20) && (string.Compare(indata.ToString().Trim().Replace(".", ""), "QUIT", true) == 0))
+                        if ((indata.Length < 20) && (string.Compare(indata.Trim().Replace(".", ""), "QUIT", true) == 0))
                         {
                             SendLine("550 Message contains single word \"QUIT\". Rejecting.");
                             autoLockout.HandleAutoLockout(this.Peer, "18", "Attempts to hack a password");

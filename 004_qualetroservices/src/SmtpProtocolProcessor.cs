@@ -227,8 +227,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
         string header = sb.ToString().NormalizeText().Trim();
         while (header.EndsWith(';'))
         {
-            string t = header;
-            header = t[..^1];
+            header = header[..^1];
         }
 
         header += "\r\n";
@@ -262,11 +261,9 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             }
         }
 
-        string temp;
         if (sender != "")
         {
-            temp = sender;
-            var email = new EmailAddress(temp[7..].Trim());
+            var email = new EmailAddress(sender[7..].Trim());
             if (email.Email != "")
                 return StringUtils.PickDomain(email.Email).Trim();
             return "";
@@ -274,8 +271,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
         if (!string.IsNullOrEmpty(from))
         {
-            temp = from;
-            var addresses = new EmailAddresses(temp[5..].Trim());
+            var addresses = new EmailAddresses(from[5..].Trim());
             if (addresses.Count > 0)
                 return StringUtils.PickDomain(addresses[0].Email).Trim();
             return "";
@@ -444,7 +440,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             var connectionsNotified = connectionList.GetMatchingImapProcessors(account, folder);
             logger.LogDebug("Found {count} matching imap connections",
                 connectionsNotified.Count());
-            foreach (ImapProtocolProcessor p in connectionsNotified.Cast<ImapProtocolProcessor>())
+            foreach (ImapProtocolProcessor p in connectionsNotified)
             {
                 logger.LogDebug("Sending status change to imap connection {id:6}", p.Id);
                 p.ProcessStatusChange($"* {mailHandler.GetCountOfMessages(account, folder)} EXISTS");
@@ -873,7 +869,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                     WriteToLog($"Received {msgData.Length} bytes");
 
                     if ((msgData.Length < 20) &&
-                        (string.Compare(msgData.ToString().Trim().Replace(".", ""), "QUIT", true) == 0))
+                        (string.Compare(msgData.Trim().Replace(".", ""), "QUIT", true) == 0))
                     {
                         deliveryStats.IncrementFailedAsync().Wait();
                         SendLine("550 Message contains single word \"QUIT\". Rejecting.");
