@@ -227,8 +227,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
         string header = sb.ToString().NormalizeText().Trim();
         while (header.EndsWith(';'))
         {
-            string t = header;
-            header = t[..^1];
+            header = header[..^1];
         }
 
         header += "\r\n";
@@ -262,11 +261,9 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             }
         }
 
-        string temp;
         if (sender != "")
         {
-            temp = sender;
-            var email = new EmailAddress(temp[7..].Trim());
+            var email = new EmailAddress(sender[7..].Trim());
             if (email.Email != "")
                 return StringUtils.PickDomain(email.Email).Trim();
             return "";
@@ -274,8 +271,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
         if (!string.IsNullOrEmpty(from))
         {
-            temp = from;
-            var addresses = new EmailAddresses(temp[5..].Trim());
+            var addresses = new EmailAddresses(from[5..].Trim());
             if (addresses.Count > 0)
                 return StringUtils.PickDomain(addresses[0].Email).Trim();
             return "";
@@ -357,8 +353,8 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
     private static void GetAuthPlainUserNamePassword(string argument, out string userName, out string password)
     {
-        var lab = Convert.FromBase64String(argument);
-        var temp = Encoding.ASCII.GetString(lab).Trim('\0');
+        var bytes = Convert.FromBase64String(argument);
+        var temp = Encoding.ASCII.GetString(bytes).Trim('\0');
         var upDetails = temp.Split('\0');
         if (upDetails.Length == 3)
         {
@@ -444,7 +440,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             var connectionsNotified = connectionList.GetMatchingImapProcessors(account, folder);
             logger.LogDebug("Found {count} matching imap connections",
                 connectionsNotified.Count());
-            foreach (ImapProtocolProcessor p in connectionsNotified.Cast<ImapProtocolProcessor>())
+            foreach (ImapProtocolProcessor p in connectionsNotified)
             {
                 logger.LogDebug("Sending status change to imap connection {id:6}", p.Id);
                 p.ProcessStatusChange($"* {mailHandler.GetCountOfMessages(account, folder)} EXISTS");
@@ -635,18 +631,18 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
                     break;
                 case "auth_plain" when !options.DisableSmtpAuth:
-                    string temp2;
+                    string credentials;
                     if (smtpCommand.Arguments.Count == 0)
                     {
                         SendLine("334 Go on...");
-                        temp2 = ReceiveLine(false);
+                        credentials = ReceiveLine(false);
                     }
                     else
                     {
-                        temp2 = smtpCommand.Arguments[0];
+                        credentials = smtpCommand.Arguments[0];
                     }
 
-                    GetAuthPlainUserNamePassword(temp2, out userName, out password);
+                    GetAuthPlainUserNamePassword(credentials, out userName, out password);
                     Account = accountList.AuthenticateAccount(userName, password);
                     if (Account != null)
                     {
@@ -873,7 +869,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
                     WriteToLog($"Received {msgData.Length} bytes");
 
                     if ((msgData.Length < 20) &&
-                        (string.Compare(msgData.ToString().Trim().Replace(".", ""), "QUIT", true) == 0))
+                        (string.Compare(msgData.Trim().Replace(".", ""), "QUIT", true) == 0))
                     {
                         deliveryStats.IncrementFailedAsync().Wait();
                         SendLine("550 Message contains single word \"QUIT\". Rejecting.");
@@ -1054,18 +1050,18 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
 
         logger.LogInformation("DKIM for domain {domain} found: {Enable}", senderDomain, dkim?.Enable);
 
-        string header;
+        string signedData;
         if ((dkim != null) && dkim.Enable)
         {
             try
             {
-                header =
+                signedData =
                     dkimSigner.InsertDKIMSignature(msgData, senderDomain, dkim);
             }
             catch (Exception ex)
             {
                 logger.LogError("Error inserting DKIM signature {message}", ex.Message);
-                header = msgData;
+                signedData = msgData;
             }
         }
         else
@@ -1073,7 +1069,7 @@ public class SmtpProtocolProcessor : ProtocolProcessorBase
             return msgData;
         }
 
-        return header;
+        return signedData;
     }
 
     private string PreProcess(string msgBody, out string msgId)
