@@ -34,7 +34,7 @@ public class QualetroApiInterface(IConfiguration config, ITFAOptions tfaOptions,
     /// <summary>
     /// Throws unless the p= key published at selector._domainkey.domain is the public half of the private key.
     /// </summary>
-    public void TestkDomainKeys(string domain, string selector, string privateKey)
+    public void TestDomainKeys(string domain, string selector, string privateKey)
     {
         using var rsa = RSA.Create();
         rsa.ImportFromPem(privateKey);

@@ -105,7 +105,7 @@ namespace qualetro.Pages.auth
                 }
 
                 // Test the DomainKeys
-                _qualetroApiInterface.TestkDomainKeys(selectedDomain, dkimSelector, privateKey);
+                _qualetroApiInterface.TestDomainKeys(selectedDomain, dkimSelector, privateKey);
 
                 return new JsonResult(new { success = true });
             }
