@@ -56,7 +56,7 @@ namespace qualetro.Pages.auth
                 {
                     Content = $"The log file \"{fileName}\" is currently in use and cannot be read. Please try again later.",
                     ContentType = "text/plain",
-                    StatusCode = 423 // Locked
+                    StatusCode = StatusCodes.Status423Locked // Locked
                 };
             }
             catch (FileNotFoundException)
@@ -71,7 +71,7 @@ namespace qualetro.Pages.auth
                 {
                     Content = $"An error occurred while reading the log file: {ex.Message}",
                     ContentType = "text/plain",
-                    StatusCode = 500
+                    StatusCode = StatusCodes.Status500InternalServerError
                 };
             }
         }
