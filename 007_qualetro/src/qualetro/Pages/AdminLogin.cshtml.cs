@@ -78,10 +78,9 @@ public class AdminLoginModel(ILogger<IndexModel> logger, ILoginOptions loginOpti
                 // empty secret signs in with password alone.
                 if (tfaOptions.Enabled && !string.IsNullOrEmpty(tfaOptions.SecretKey))
                 {
-                    string key = tfaOptions.SecretKey;
                     // The secret is stored as Base32, the form authenticator apps use; a key that
                     // is not valid Base32 makes this construction fail before any code is checked.
-                    var totp = new Totp(Base32Encoding.ToBytes(key));
+                    var totp = new Totp(Base32Encoding.ToBytes(tfaOptions.SecretKey));
 
                     if (string.IsNullOrEmpty(TwoFactorCode))
                     {
@@ -92,8 +91,7 @@ public class AdminLoginModel(ILogger<IndexModel> logger, ILoginOptions loginOpti
                     // A backup code is checked before the authenticator code, so any code the API
                     // recognises skips TOTP verification entirely; whether it is consumed here
                     // depends on the API call.
-                    bool backupFound = await apiInterface.BackupCodeFoundAsync(TwoFactorCode);
-                    if (backupFound)
+                    if (await apiInterface.BackupCodeFoundAsync(TwoFactorCode))
                     {
                         logger?.LogInformation("User {UserName} used a backup code for 2FA.", UserName);
                     }
