@@ -77,12 +77,12 @@ namespace qualetro
             
 
             // Auto create / update database
-            var sqLiteFactory = new LoggerFactory().AddSerilog(Log.Logger, false);
+            var loggerFactory = new LoggerFactory().AddSerilog(Log.Logger, false);
 
             // Database work runs before the host is built and before any service is registered, so
             // every singleton that reads the database at startup sees the final schema, the
             // default rows and the adjusted admin account.
-            var dbManager = new DbManager(sqLiteFactory.CreateLogger<DbManager>(), builder.Configuration);
+            var dbManager = new DbManager(loggerFactory.CreateLogger<DbManager>(), builder.Configuration);
             // The order matters: tables must exist before defaults are inserted, and defaults must
             // exist before the adjustments and the admin account step rely on them.
             await dbManager.CreateOrUpdateDatabaseAsync();
