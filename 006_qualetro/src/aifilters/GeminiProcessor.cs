@@ -11,7 +11,7 @@ namespace qualetro.aifilters;
 /// Spam checker backed by the Gemini API. Skipped, oversized and unreadable messages return false,
 /// so mail is only ever flagged on an explicit positive verdict.
 /// </summary>
-public class GeminiProcessor : qualetro.aifilters.IAIFilterProcessor
+public class GeminiProcessor : IAIFilterProcessor
 {
     private readonly ILogger<GeminiProcessor> logger;
     private readonly IAIFilterSettings geminiSettings;
