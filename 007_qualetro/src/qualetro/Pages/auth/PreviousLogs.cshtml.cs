@@ -56,7 +56,7 @@ namespace qualetro.Pages.auth
                 {
                     Content = $"The log file \"{fileName}\" is currently in use and cannot be read. Please try again later.",
                     ContentType = "text/plain",
-                    StatusCode = StatusCodes.Status423Locked // Locked
+                    StatusCode = StatusCodes.Status423Locked
                 };
             }
             catch (FileNotFoundException)
