@@ -11,6 +11,8 @@ public class FolderInfo
     public int UidlValidity { get; set; } = 1;
     public int UidNext { get; set; } = 1;
     public DateTime LastUpdated { get; set; } = DateTime.Now;
+    // No reader or writer of a folderinfo.json meets a file that another thread is writing
+    private static readonly object fileLock = new();
 
     /// <summary>
     /// Returns defaults when the file is missing. A file holding the JSON "null" yields null
@@ -18,10 +20,13 @@ public class FolderInfo
     /// </summary>
     public static FolderInfo Load(string fileName)
     {
-        if (File.Exists(fileName))
+        lock (fileLock)
         {
-            var json = File.ReadAllText(fileName);
-            return JsonSerializer.Deserialize<FolderInfo>(json)!;
+            if (File.Exists(fileName))
+            {
+                var json = File.ReadAllText(fileName);
+                return JsonSerializer.Deserialize<FolderInfo>(json)!;
+            }
         }
 
         return new FolderInfo();
@@ -33,6 +38,6 @@ public class FolderInfo
         // save time.
         this.LastUpdated = DateTime.Now;
         var json = JsonSerializer.Serialize(this);
-        File.WriteAllText(fileName, json);
+        lock (fileLock) File.WriteAllText(fileName, json);
     }
 }

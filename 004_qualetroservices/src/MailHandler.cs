@@ -18,6 +18,7 @@ namespace qualetro.services
         private readonly IAccountOptionsHandler _accountOptionsHandler;
         private readonly SqliteConnection _sqliteConnection;
         private readonly string outbox;
+        private static readonly SemaphoreSlim uidLock = new(1, 1);
 
         public MailHandler(IConfiguration config, IHelpers helpers, ILogger<MailHandler> logger, IAccountList accountList, IAccountOptionsHandler accountOptionsHandler, SqliteConnection conn)
         {
@@ -245,27 +246,36 @@ namespace qualetro.services
             var from = parsedHeaders.Headers.GetFieldValue("From");
 
             await using var cmd = _sqliteConnection.CreateCommand();
-            var uid = GetUidNext(account, folderName);
-            cmd.CommandText = "INSERT INTO messages (GroupId,UserId,FolderName,UIDL,Uid,Received,Size,Seen,Answered,Flagged,Deleted,Draft,Recent,Headers,Subject,FromAddress,FromAddr,SXSubject,SXFromAddr) VALUES (@GroupId,@UserId,@FolderName,@UIDL,@Uid,@Received,@Size,false,false,false,false,false,true,@Headers,@Subject,@FromAddress,@FromAddr,@SXSubject,@SXFromAddr)";
-            cmd.Parameters.AddWithValue("@GroupId", string.IsNullOrEmpty(account.ParentGroupId) ? "_default" : account.ParentGroupId);
-            cmd.Parameters.AddWithValue("@UserId", account.Id);
-            cmd.Parameters.AddWithValue("@FolderName", folderName);
-            cmd.Parameters.AddWithValue("@UIDL", uidl);
-            cmd.Parameters.AddWithValue("@Uid", uid);
-            cmd.Parameters.AddWithValue("@Received", DateTime.Now);
-            cmd.Parameters.AddWithValue("@Size", Encoding.UTF8.GetByteCount(mailData));
-            cmd.Parameters.AddWithValue("@Headers", headers);
-            cmd.Parameters.AddWithValue("@Subject", subject);
-            cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
-            cmd.Parameters.AddWithValue("@FromAddr", from);
-            cmd.Parameters.AddWithValue("@SXSubject", StringUtils.GetSoundexForSentence(parsedHeaders.Subject));
-            cmd.Parameters.AddWithValue("@SXFromAddr", StringUtils.GetSoundexForSentence(from));
-            await cmd.ExecuteNonQueryAsync();
+            // The folder's next UID is read and moved on by one caller at a time, across all MailHandlers
+            await uidLock.WaitAsync();
+            try
+            {
+                var uid = GetUidNext(account, folderName);
+                cmd.CommandText = "INSERT INTO messages (GroupId,UserId,FolderName,UIDL,Uid,Received,Size,Seen,Answered,Flagged,Deleted,Draft,Recent,Headers,Subject,FromAddress,FromAddr,SXSubject,SXFromAddr) VALUES (@GroupId,@UserId,@FolderName,@UIDL,@Uid,@Received,@Size,false,false,false,false,false,true,@Headers,@Subject,@FromAddress,@FromAddr,@SXSubject,@SXFromAddr)";
+                cmd.Parameters.AddWithValue("@GroupId", string.IsNullOrEmpty(account.ParentGroupId) ? "_default" : account.ParentGroupId);
+                cmd.Parameters.AddWithValue("@UserId", account.Id);
+                cmd.Parameters.AddWithValue("@FolderName", folderName);
+                cmd.Parameters.AddWithValue("@UIDL", uidl);
+                cmd.Parameters.AddWithValue("@Uid", uid);
+                cmd.Parameters.AddWithValue("@Received", DateTime.Now);
+                cmd.Parameters.AddWithValue("@Size", Encoding.UTF8.GetByteCount(mailData));
+                cmd.Parameters.AddWithValue("@Headers", headers);
+                cmd.Parameters.AddWithValue("@Subject", subject);
+                cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
+                cmd.Parameters.AddWithValue("@FromAddr", from);
+                cmd.Parameters.AddWithValue("@SXSubject", StringUtils.GetSoundexForSentence(parsedHeaders.Subject));
+                cmd.Parameters.AddWithValue("@SXFromAddr", StringUtils.GetSoundexForSentence(from));
+                await cmd.ExecuteNonQueryAsync();
 
-            _logger.LogDebug("Message with UIDL {uidl} has been inserted into the database for account {account}, folder {folderName}", uidl, account.Id, folderName);
+                _logger.LogDebug("Message with UIDL {uidl} has been inserted into the database for account {account}, folder {folderName}", uidl, account.Id, folderName);
 
-            IncrementUidNext(account, folderName);
-            return uid;
+                IncrementUidNext(account, folderName);
+                return uid;
+            }
+            finally
+            {
+                uidLock.Release();
+            }
         }
 
         public async Task<int> DeliverMailToMailboxAsync(Account account, string folderName, string mailData, string mailFrom = "")
@@ -345,8 +355,17 @@ namespace qualetro.services
 
             File.Move(srcFileName, destFileName);
 
-            var newUid = GetUidNext(account, destFolder);
-            IncrementUidNext(account, destFolder);
+            int newUid;
+            await uidLock.WaitAsync();
+            try
+            {
+                newUid = GetUidNext(account, destFolder);
+                IncrementUidNext(account, destFolder);
+            }
+            finally
+            {
+                uidLock.Release();
+            }
 
             await using var cmd = _sqliteConnection.CreateCommand();
             cmd.CommandText = "UPDATE messages SET FolderName=@DestFolder, Uid=@Uid WHERE GroupId=@GroupId AND UserId=@UserId AND FolderName=@SrcFolder AND Uid=@SrcUid";

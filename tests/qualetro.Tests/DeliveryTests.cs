@@ -96,6 +96,7 @@ public sealed class DeliveryFixture : IDisposable
         var config = ProgramHost.Config(conn);
         var accountList = ProgramHost.Accounts(config, "example.com");
         accountList.AddAccountAsync(new Account { Logins = ["alice"], Password = "alice-Pw1" }).Wait();
+        accountList.AddAccountAsync(new Account { Logins = ["erin"], Password = "erin-Pw1" }).Wait();
         new MailbagsData(NullLogger<MailbagsData>.Instance, config).InsertMailbag(
             new Mailbag { Id = "bag", Domains = ["bag.test"], DestinationServer = "127.0.0.1", DestinationPort = relayPort, ValidUsers = ["dan"] }).Wait();
         new SqliteCommand("UPDATE Options SET AllowRelay=1; UPDATE delivery SET DeliveryQueuePeriod=1; UPDATE smartserver SET Enable=1, " +
@@ -224,6 +225,32 @@ public class DeliveryTests(DeliveryFixture fixture) : IClassFixture<DeliveryFixt
         Host.Sql("UPDATE deliveryqueue SET Attempts=9, NextAttemptTime=datetime('now', 'localtime', '-1 minute') WHERE ToAddresses='later'");
         Assert.Contains(WaitFor(AliceInbox, texts => texts.Count == 3), text => text.Contains("to later@delivery.test\r\nis still undelivered after 10 attempts."));
         Assert.Equal(0, Query(Host, "SELECT COUNT(*) FROM deliveryqueue WHERE ToAddresses='later'"));
+    }
+
+    [Fact]
+    public void MessagesDeliveredIntoOneFolderAtTheSameMomentGetDistinctUids()
+    {
+        var sessions = Enumerable.Range(0, 10).Select(_ => new LineClient(Host.Smtp)).ToList();
+        foreach (var smtp in sessions)
+        {
+            smtp.ReadLine();
+            smtp.Ask("HELO client.test");
+            smtp.Ask("MAIL FROM:<someone@elsewhere.test>");
+            Assert.StartsWith("250", smtp.Ask("RCPT TO:<erin@example.com>"));
+            Assert.StartsWith("354", smtp.Ask("DATA"));
+            smtp.Send("Subject: At once\r\n\r\nHello");
+        }
+        foreach (var smtp in sessions) smtp.Send(".");
+        foreach (var smtp in sessions) using (smtp) Assert.StartsWith("250", smtp.ReadLine());
+
+        const string erin = "FROM messages m JOIN logins l ON l.AccountId = m.UserId WHERE l.Login = 'erin' AND m.FolderName = 'INBOX'";
+        Assert.Equal(10, WaitFor(() => Query(Host, "SELECT COUNT(*) " + erin), n => n == 10));
+        Assert.Equal(10, Query(Host, "SELECT COUNT(DISTINCT Uid) " + erin));
+        Assert.Equal(10, Query(Host, "SELECT MAX(Uid) " + erin));
+        using var conn = new SqliteConnection(Host.ConnString);
+        conn.Open();
+        var account = (string)new SqliteCommand("SELECT AccountId FROM logins WHERE Login = 'erin'", conn).ExecuteScalar()!;
+        Assert.Equal(11, FolderInfo.Load(Path.Combine(Host.Folder, "data", "mail", "_default", account, "INBOX", "folderinfo.json")).UidNext);
     }
 }
 
