@@ -75,7 +75,7 @@ public sealed class SmtpPeer : IDisposable
 }
 
 /// <summary>
-/// One running program with the local domain example.com and its user alice, relaying for authenticated users,
+/// One running program with the local domain example.com and its users alice and erin, relaying for authenticated users,
 /// the queue checked every second. The MX of delivery.test is localhost, where Mx listens on port 25; Relay, on a
 /// free port, is the smart server (with AUTH) for smart.test and the destination of the mailbag of bag.test (user dan).
 /// </summary>
